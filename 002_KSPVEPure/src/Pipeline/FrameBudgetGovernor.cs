@@ -3,7 +3,8 @@ namespace KSPVE.Pure.Pipeline;
 using System;
 using System.Collections.Generic;
 
-/// <summary>What the governor did this frame, beyond possibly changing a level.</summary>
+/// <summary>What the governor did this frame, beyond possibly changing a level.
+/// Hold is zero and therefore the default value.</summary>
 public enum GovernorAction {
     Hold, Lowered, Raised, AtFloor, AtCeiling
 }

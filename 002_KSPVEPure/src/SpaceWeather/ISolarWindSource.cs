@@ -6,6 +6,7 @@ using KSPVE.Pure.Numerics;
 /// <summary>
 /// A source of solar wind conditions. Everything downstream reads the plain numbers it returns,
 /// so it cannot tell a computed source from a measured one.
+/// Wind state is looked up by star name, position and time ut.
 /// </summary>
 public interface ISolarWindSource {
     /// <summary>
