@@ -248,10 +248,10 @@ namespace KSPVE.Space
                     // A zero or negative unit size would give a degenerate quad, so the object is
                     // skipped.
                     if (scaleFactor <= 0f) continue;
-                    double starUnits = definition.Kind == SpaceObjectKind.MainSequence ? definition.StarRadius : body.Radius / shaderMeters;
+                    double starUnits = definition.Kind == SpaceObjectKind.NeutronStar ? definition.StarRadius : body.Radius / shaderMeters;
 
                     // An object on a body that also carries a black hole hosts that hole.
-                    BlackHoleDefinition hosting = hole || definition.Kind == SpaceObjectKind.MainSequence ? null : HoleOn(body);
+                    BlackHoleDefinition hosting = hole || definition.Kind == SpaceObjectKind.NeutronStar ? null : HoleOn(body);
                     double hostedHole = hosting != null ? hosting.HorizonMeters(body) / shaderMeters : 0;
                     if (hostedHole > 0) starUnits = hostedHole;
                     // HoleBound is in the hole's horizon units, so multiplying by the horizon in
@@ -268,7 +268,7 @@ namespace KSPVE.Space
                         definition.FieldShellRatio, definition.Beams, definition.JetLength, definition.ComaSize, definition.IonTailLength, definition.DustTailLength, definition.DustTailCurve);
                     float radius = (float)(definition.BoundRadius > 0 ? definition.BoundRadius : bound);
 
-                    bool host = definition.Kind == SpaceObjectKind.AccretionColumn || definition.Kind == SpaceObjectKind.MainSequence;
+                    bool host = definition.Kind == SpaceObjectKind.BlackHole || definition.Kind == SpaceObjectKind.NeutronStar;
                     // The quad has to cover the companion's stream as well.
                     float stream = host ? StreamPath(definition, body, shaderMeters, time, out _) : 0f;
                     radius = Mathf.Max(radius, stream);
@@ -473,8 +473,8 @@ namespace KSPVE.Space
             block.SetVector(ObjComaColorId, Rgb(h.ComaColor));
             // The hosted hole's size and reach
             block.SetVector(ObjExtraId, new Vector4((float)h.Shell, (float)h.Striae, (float)holeUnits, (float)holeReach));
-            // Only an Oort cloud needs the sun direction and motion below.
-            if (h.Kind != SpaceObjectKind.OortCloud) return;
+            // Only a comet needs the sun direction and motion below.
+            if (h.Kind != SpaceObjectKind.Comet) return;
             // The direction to the light source, and the body's motion relative to it
             var light = BlackHoles.LightSourceOf(h, body);
             Vector3d sun = light != null && light != body ? light.position - body.position : Vector3d.up;

@@ -336,7 +336,7 @@ namespace KSPVE.Space
         {
             return kind == SpaceObjectKind.DebrisDisk
                 || kind == SpaceObjectKind.AsteroidBelt
-                || kind == SpaceObjectKind.Ring;
+                || kind == SpaceObjectKind.ProtoplanetaryDisk;
         }
 
         /// <summary>

@@ -189,7 +189,7 @@ namespace KSPVE.Space
                 instance.Changed();
             }
 
-            if (config.Kind == StructureKind.Torus)
+            if (config.Kind == StructureKind.ToroidalPlanet)
             {
                 Gui.Note("SPECULATIVE: no such planet is known, and a torus is unstable (Liu 2012). It is drawn only with the switch below on.");
             }
@@ -387,7 +387,7 @@ namespace KSPVE.Space
                         break;
                     }
 
-                    case StructureKind.RingedMoon:
+                    case StructureKind.RingingMoon:
                     {
                         // The body's mean density is its mass over the volume of a sphere of its
                         // radius.

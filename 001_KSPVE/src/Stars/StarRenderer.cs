@@ -186,10 +186,8 @@ namespace KSPVE.Stars
             foreach (KSPVE.Space.BlackHoleDefinition hole in KSPVE.Space.BlackHoles.Definitions)
             {
                 if (!hole.Enabled || hole.BodyName != body.bodyName) continue;
-                if (hole.Kind == KSPVE.Pure.Space.SpaceObjectKind.Star
-                    || hole.Kind == KSPVE.Pure.Space.SpaceObjectKind.BlackHole
-                    || hole.Kind == KSPVE.Pure.Space.SpaceObjectKind.DustTorus
-                    || hole.Kind == KSPVE.Pure.Space.SpaceObjectKind.Ring) return true;
+                if (hole.Kind == KSPVE.Pure.Space.SpaceObjectKind.NeutronStar
+                    || hole.Kind == KSPVE.Pure.Space.SpaceObjectKind.BlackHole) return true;
             }
             return false;
         }
@@ -227,11 +225,11 @@ namespace KSPVE.Stars
             StarScene snapshot = scene.Scene;
             // The draw extent in star radii: CenterId carries the radius, and ScreenRect is given
             // maximum × radius.
-            float maximum = view2 == StarView.Realistic ? 3.5f : 5f;
+            float maximum = view2 == StarView.Eye ? 3.5f : 5f;
             float reach = 0f;
             foreach (StarStructure u in snapshot.Structures)
             {
-                if (u.Kind == StructureKind.Spot)
+                if (u.Kind == StructureKind.Arch)
                     reach = Mathf.Max(reach, (float)(u.Height * StarSettings.LoopSize + (u.A - u.B).Length) + 1.2f);
             }
             maximum = Mathf.Max(maximum, reach);
@@ -271,7 +269,7 @@ namespace KSPVE.Stars
                 {
                     // continue rather than break: non-spot structures are skipped, and filling
                     // stops at StructureMax.
-                    if (structure.Kind != StructureKind.Spot || count >= StructureMax) continue;
+                    if (structure.Kind != StructureKind.Arch || count >= StructureMax) continue;
                     StarStructure drawn = structure;
                     float renderZoom = (float)StarSettings.LoopSize;
                     // Height grows with LoopSize and width with its square root: at LoopSize 4,

@@ -91,7 +91,7 @@ namespace KSPVE.Stars
             int view = KSPVE.UI.Gui.Choice("View of the star's magnetic structures", (int)StarSettings.View, ViewNames, 3);
             // A choice outside the names leaves the view unchanged.
             if (view >= 0 && view < ViewNames.Length) StarSettings.View = (KSPVE.Pure.Stars.StarView)view;
-            KSPVE.UI.Gui.Note(StarSettings.View == KSPVE.Pure.Stars.StarView.Realistic
+            KSPVE.UI.Gui.Note(StarSettings.View == KSPVE.Pure.Stars.StarView.Eye
                 ? "Realistic white-light prominences and loops."
                 : StarSettings.View == KSPVE.Pure.Stars.StarView.HAlpha
                     ? "A hydrogen-alpha telescope's view (656.3 nm): prominences and loops glow red-orange."

@@ -999,7 +999,7 @@ namespace KSPVE.UI
 
                 // Spacing and largest size apply only to SolidRocks. The range below applies to
                 // every setting but Off.
-                if (h.RockCollisions == RockCollisions.SolidRocks)
+                if (h.RockCollisions == RockCollisions.AsDrawn)
                 {
                     h.SolidRockSpacing = Slider("        Spacing of the solid rocks (m)", h.SolidRockSpacing, 50d, 20000d, "0");
                     h.SolidRockSize = Slider("        Largest solid rock (radius, m)", h.SolidRockSize, 1d, 2000d, "0");
