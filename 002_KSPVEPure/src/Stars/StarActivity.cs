@@ -471,12 +471,12 @@ namespace KSPVE.Pure.Stars
                 // The cache is rebuilt on a new bucket, on a wider age than cached, when the
                 // injected count changes, or on first use.
                 if (key != _cmeKey || maxAge > _cmeAge || _cmeInjected != _injected.Count || _cmeCache == null) {
-                    // The window runs to the end of the bucket and back at least an hour. It
-                    // therefore contains [ut - maxAge, ut] for every ut in the bucket. For
-                    // example, ut = 1000 gives the window [1200 - age, 1200].
+                    // The window runs from at least an hour before the start of the bucket to
+                    // its end. It therefore contains [ut - maxAge, ut] for every ut in the
+                    // bucket. For example, ut = 1000 gives the window [600 - age, 1200].
                     double to = (key + 1) * bucket;
                     double age = Math.Max(maxAge, 3600.0);
-                    _cmeCache = Collect(to - age, to);
+                    _cmeCache = Collect(to - bucket - age, to);
                     _cmeKey = key;
                     _cmeAge = age;
                     _cmeInjected = _injected.Count;
