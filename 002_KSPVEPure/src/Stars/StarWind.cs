@@ -79,6 +79,7 @@ namespace KSPVE.Pure.Stars
         {
             var f = new CmeForecast { Cme = cme, Arrival = double.NaN, Departure = double.NaN, StormClass = "none" };
             double d = toBody.Length;
+            // Sample works out the angular offset even at launch, before any zone exists.
             if (cme.Sample(toBody, cme.LaunchTime).Offset > 1.0) return f;
             f.Arrival = cme.ArrivalTime(d);
             f.Departure = cme.ArrivalTime(d / (1.0 - cme.Thickness));
