@@ -162,16 +162,16 @@ namespace KSPVE.Pure.Space
                         ulong key = Key(seed, i, s, k);
                         // Jitter stays in the middle 60% of each cell, which keeps neighbours
                         // apart. Channels 1 to 5 are independent draws from the cell's key.
-                        double rr = (i + 0.2 + 0.6 * Unit(key, 1)) * pitch;
-                        double beta = betaClock + (sec + 0.2 + 0.6 * Unit(key, 2)) * width;
-                        double zz = (k + 0.2 + 0.6 * Unit(key, 3)) * pitch;
+                        double rr = (i + 0.2 + 0.6 * Rng.U(key, 1)) * pitch;
+                        double beta = betaClock + (sec + 0.2 + 0.6 * Rng.U(key, 2)) * width;
+                        double zz = (k + 0.2 + 0.6 * Rng.U(key, 3)) * pitch;
                         var p = new Double3(rr * Math.Cos(beta), rr * Math.Sin(beta), zz);
 
                         double chance = share * shape.Chance(p);
                         // Keeps the rock with probability chance.
-                        if (chance <= 0.0 || Unit(key, 4) >= chance) continue;
+                        if (chance <= 0.0 || Rng.U(key, 4) >= chance) continue;
 
-                        double size = Unit(key, 5);
+                        double size = Rng.U(key, 5);
                         // Realistic sizes follow a power law: size 0.9 gives 500 * 0.1^-0.4, about
                         // 1256 m, and 50 km is reached only when size exceeds 1 - 1e-5. Otherwise
                         // a sizeSpread of 0 makes every rock largest, and a sizeSpread of 1
@@ -203,22 +203,7 @@ namespace KSPVE.Pure.Space
 
         private static ulong Key(ulong seed, long i, long j, long k)
         {
-            // Each index is mixed in turn, so a change in any one index changes every key bit.
-            return Mix(Mix(Mix(seed ^ (ulong)i) ^ (ulong)(j * -7046029254386353131L)) ^ (ulong)(k * -4417276706812531889L));
-        }
-
-        private static double Unit(ulong key, int n)
-        {
-            // The top 53 bits are scaled to [0, 1).
-            return (Mix(key + (ulong)n * 7146057691288625177UL) >> 11) * (1.0 / (1L << 53));
-        }
-
-        private static ulong Mix(ulong z)
-        {
-            z += 11400714819323198485UL;
-            z = (z ^ (z >> 30)) * 13787848793156543929UL;
-            z = (z ^ (z >> 27)) * 10723151780598845931UL;
-            return z ^ (z >> 31);
+            return Rng.Mix(Rng.Key(seed, i, j) ^ (ulong)(k * -4417276706812531889L));
         }
     }
 }

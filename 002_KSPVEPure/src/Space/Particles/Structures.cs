@@ -62,7 +62,7 @@ namespace KSPVE.Pure.Space.Particles
         }
 
         /// <summary>An orthonormal basis whose first vector is <paramref name="axis"/>.</summary>
-        private static Double3 Perpendicular(Double3 axis, out Double3 second)
+        internal static Double3 Perpendicular(Double3 axis, out Double3 second)
         {
             Double3 normal = axis.Normalized();
             // Cross with X unless the axis lies nearly along X, where the product would vanish.
@@ -225,8 +225,7 @@ namespace KSPVE.Pure.Space.Particles
                 return start;
             }
 
-            double hours = c.N("ageRate") * (Math.Max(x.Ut, 0.0) + (c.N("startAgeHours") * 3600.0));
-            return Evaporation.AtmosphereAfter(EvaporationInputs(c, x, start), start, hours);
+            return Evaporation.AtmosphereAfter(EvaporationInputs(c, x, start), start, Age(c, x));
         }
 
         public static EvaporationState EvaporationNow(StructureConfig c, StructureContext x)

@@ -65,7 +65,7 @@ public static class UniversalKepler
             x = Math.Sign(dt)
                 * Math.Sqrt(-1d / (Math.Abs(oneOverA) > 1e-14 ? oneOverA : -1e-14))
                 * Math.Log(Math.Max(
-                    -2d * mu * Math.Abs(oneOverA) * Math.Abs(dt)
+                    -2d * mu * oneOverA * dt
                     / (Double3.Dot(r0, v0) + Math.Sign(dt) * Math.Sqrt(-mu / oneOverA)
                        * (1d - a * oneOverA)),
                     1e-30));
