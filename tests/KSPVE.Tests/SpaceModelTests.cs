@@ -86,7 +86,7 @@ namespace KSPVE.Tests
             Assert.Equal(now.EnergyLimited + now.RocheOverflow, now.Total);
             Assert.True(now.EnergyLimited > 0);
 
-            // Without evolution, or at no elapsed time, the configured share stays.
+            // Without evolution the configured share stays; a bare planet sheds only dust.
             config.Set("evolve", 0);
             Assert.Equal(1.0, Structures.AtmosphereNow(config, At(1e7)));
             config.Set("atmosphereLeft", 0);
@@ -201,6 +201,241 @@ namespace KSPVE.Tests
             UniversalKepler.Propagate(mu, r0, v0, dt, out Double3 r, out Double3 v);
             Assert.True((r - r1).Length < 1e-7 * r1.Length, $"{r.X} {r.Y} against {r1.X} {r1.Y}");
             Assert.True((v - v1).Length < 1e-7 * v1.Length);
+        }
+
+        [Theory]
+        [InlineData(1000.0, 2000.0)]      // bound, thrown up and out
+        [InlineData(-12000.0, 3000.0)]    // unbound, coming in
+        public void AReaccretingParticleMeetsTheSurfaceAtItsHitTime(double radial, double sideways)
+        {
+            double mu = 3.986004418e14, radius = 6.371e6;
+            var r0 = new Double3(2 * radius, 0, 0);
+            var v0 = new Double3(radial, sideways, 0);
+            double hit = Structures.HitTime(mu, radius, r0, v0);
+            UniversalKepler.Propagate(mu, r0, v0, hit, out Double3 landed, out _);
+            Assert.Equal(radius, landed.Length, 1e-3);
+            UniversalKepler.Propagate(mu, r0, v0, hit * 0.99, out Double3 before, out _);
+            Assert.True(before.Length > radius);
+            Assert.Equal(double.PositiveInfinity, Structures.HitTime(mu, radius, r0, new Double3(2000, 15000, 0)));
+        }
+
+        [Fact]
+        public void TheConfiguredDiskDragsAVesselTowardsTheGasUpToItsCap()
+        {
+            DiskState disk = DiskState.Configured(3, 20, 0.1, 1, 50);
+            Assert.Equal((1.0, 3.0, 20.0, 1.0), (disk.Presence, disk.ShapeInner, disk.ShapeOuter, disk.Brightness));
+            DiskDragResult Drag(Double3 p, double spin) => DiskDrag.Compute(p, Double3.Zero, Double3.UnitZ, spin, 1e12, 1000,
+                disk.Inner, disk.Outer, disk.Thickness, 10, 5);
+
+            // At 5 horizons the gas orbits at √(μ/r) = 14142 m/s; the pull, 1414 m/s², is capped
+            // at 5 × 15/5.
+            DiskDragResult drag = Drag(new Double3(5000, 0, 0), 1);
+            Assert.Equal(1, drag.Weight, 12);
+            Assert.Equal(Math.Sqrt(2e8), drag.RelativeSpeed, 6);
+            Assert.Equal(15, drag.Acceleration.Y, 9);
+            Assert.Equal(-15, Drag(new Double3(5000, 0, 0), -1).Acceleration.Y, 9);
+            Assert.Equal(0, Drag(new Double3(5000, 0, 5000), 1).Weight);
+            Assert.Equal(0, Drag(new Double3(2000, 0, 0), 1).Weight);
+        }
+
+        [Fact]
+        public void DiskGapsAreTheListedOnesOrGeneratedRings()
+        {
+            var gaps = new DiskGap[DiskGaps.Max];
+            Assert.Equal(2, DiskGaps.Fill(3, 20, 5, 0.8, 0.02, "0.3, 0.6", "0.05", "2", gaps));
+            Assert.Equal((6.0, 1.0, 1.0), (gaps[0].Radius, gaps[0].Width, gaps[0].Depth));
+            Assert.Equal((12.0, 0.4, 0.8), (gaps[1].Radius, gaps[1].Width, gaps[1].Depth));
+
+            Assert.Equal(2, DiskGaps.Fill(3, 20, 2.5, 0.8, 0.02, "", "", "", gaps));
+            Assert.True(gaps[0].Radius >= 6 && gaps[0].Radius < gaps[1].Radius && gaps[1].Radius < 20);
+            Assert.InRange(gaps[1].Depth, 0.52, 0.8);
+            Assert.Equal(0, DiskGaps.Fill(3, 20, 0, 0.8, 0.02, null, null, null, gaps));
+        }
+
+        [Fact]
+        public void DiskTurbulenceIsASmoothBoundedSwirlFixedByTimeAndSeed()
+        {
+            Assert.Equal(DiskTurbulence.Sample(12.5, 3), DiskTurbulence.Sample(12.5, 3));
+            Assert.NotEqual(DiskTurbulence.Sample(12.5, 3), DiskTurbulence.Sample(12.5, 4));
+            for (double t = 0; t < 100; t += 0.37)
+            {
+                Double3 s = DiskTurbulence.Sample(t, 7);
+                Assert.True(Math.Max(Math.Abs(s.X), Math.Max(Math.Abs(s.Y), Math.Abs(s.Z))) <= 1);
+                Assert.True((DiskTurbulence.Sample(t + 1e-3, 7) - s).Length < 0.03);
+            }
+        }
+
+        [Fact]
+        public void AStreamShapeRoundTripsThroughItsTextAndStartsOnTheStrikeRing()
+        {
+            List<Double3> fall = RocheStream.Path(0.5, 0.1, 24, 0.02);
+            RocheStream.StreamSpiral spiral = RocheStream.SpiralOf(fall, 1.5, 0.85, 0);
+            List<Double3> shape = StreamShape.FromSpiral(spiral, 64);
+            Assert.Equal(64, shape.Count);
+            Assert.Equal(1, shape[0].Length, 12);
+            Assert.Equal(0.85, shape[63].Length, 9);
+
+            string text = StreamShape.Format(shape);
+            List<Double3> back = StreamShape.Parse(text);
+            Assert.Equal(64, back.Count);
+            for (int i = 0; i < 64; i++) Assert.True((back[i] - shape[i]).Length < 1e-4);
+        }
+
+        [Fact]
+        public void StreamShapeReadsLooselyResamplesEvenlyAndSmoothsInside()
+        {
+            Assert.Empty(StreamShape.Parse(null));
+            Assert.Equal(new[] { new Double3(1, 0, 0), new Double3(0.6, -0.7, 0) }, StreamShape.Parse(" 1 0;0.6,-0.7 ; x y; 3"));
+            Assert.Equal("1 0; 0.6 -0.7", StreamShape.Format(StreamShape.Parse("1 0; 0.6 -0.7")));
+
+            var one = new List<Double3> { Double3.UnitX };
+            Assert.Same(one, StreamShape.Resample(one, 64));
+            List<Double3> even = StreamShape.Resample(new List<Double3> { Double3.Zero, Double3.UnitX, new Double3(1, 3, 0) }, 5);
+            for (int i = 0; i < 5; i++) Assert.True((even[i] - new Double3(Math.Min(i, 1), Math.Max(i - 1, 0), 0)).Length < 1e-12);
+
+            var zigzag = new List<Double3> { Double3.Zero, new Double3(1, 1, 0), new Double3(2, 0, 0), new Double3(3, 1, 0) };
+            List<Double3> smooth = StreamShape.Smooth(zigzag, 1);
+            Assert.Equal(new[] { Double3.Zero, new Double3(1, 0.5, 0), new Double3(2, 0.5, 0), new Double3(3, 1, 0) }, smooth);
+            Assert.Equal(new Double3(1, 1, 0), zigzag[1]);
+        }
+
+        [Fact]
+        public void SolidRocksNearAVesselAreFixedByTimeAndTurnWithTheirRings()
+        {
+            var shape = new RockFieldShape { Inner = 1e7, Outer = 2e7, Thickness = 0.05 };
+            var centre = new Double3(1.5e7, 0, 0);
+            List<SolidRock> Near(RockCollisions mode, double ut)
+            {
+                var found = new List<SolidRock>();
+                SolidRocks.Near(shape, mode, 0.5, 3.986e14, 1, 5e4, 1000, 0.5, SolidRocks.Seed("Kerbin", 0), ut, centre, 2e5, found);
+                return found;
+            }
+
+            List<SolidRock> now = Near(RockCollisions.AsDrawn, 1000);
+            Assert.InRange(now.Count, 50, 2000);
+            Assert.All(now, r => Assert.True((r.Position - centre).Length <= 2e5 + r.Radius && r.Radius <= 1000 && r.Radius >= 200));
+            Assert.Equal(now.Select(r => (r.Id, r.Position)), Near(RockCollisions.AsDrawn, 1000).Select(r => (r.Id, r.Position)));
+            Assert.Empty(Near(RockCollisions.Off, 1000));
+
+            // Ten seconds on, a rock still in range is where its own motion takes it.
+            var later = Near(RockCollisions.AsDrawn, 1010).ToDictionary(r => r.Id);
+            int seen = 0;
+            foreach (SolidRock rock in now)
+                if (later.TryGetValue(rock.Id, out SolidRock moved) && ++seen > 0)
+                    Assert.True((moved.Position - rock.PositionAfter(10)).Length < 1e-6 && (moved.Velocity - rock.VelocityAfter(10)).Length < 1e-9);
+            Assert.True(seen > now.Count / 2);
+            Assert.NotEqual(SolidRocks.Seed("Kerbin", 0), SolidRocks.Seed("Kerbin", 1));
+        }
+
+        [Fact]
+        public void ProceduralObjectsGoInTheWidestGapBeyondThePlanetsAndOnEccentricSmallBodies()
+        {
+            var bodies = new List<SystemBody>
+            {
+                new SystemBody { Name = "Sun", IsStar = true, Radius = 7e8 },
+                new SystemBody { Name = "Inner", Parent = "Sun", Radius = 3e6, SemiMajorAxis = 7e9, OrbitNormal = Double3.UnitZ },
+                new SystemBody { Name = "Giant", Parent = "Sun", Radius = 7e7, SemiMajorAxis = 2.38e10, OrbitNormal = Double3.UnitZ },
+                new SystemBody { Name = "Comet", Parent = "Sun", Radius = 5e3, SemiMajorAxis = 1e10, Eccentricity = 0.7 },
+                new SystemBody { Name = "Moonlet", Parent = "Giant", Radius = 5e3, SemiMajorAxis = 1e8, Eccentricity = 0.7 },
+            };
+            var rules = ProceduralObjects.Schema.Resolve(new CfgNode("KSPVE_PROCEDURAL").Add("enabled", "True").Add("outerDiskChance", "1"), new List<ConfigIssue>());
+            List<CfgNode> nodes = ProceduralObjects.Plan(bodies, rules, new HashSet<string>());
+
+            Assert.Equal(new[] { "Sun AsteroidBelt 13 25.5 1", "Sun DebrisDisk 47.6 88.4 1", "Comet Comet   " },
+                nodes.Select(n => $"{n.GetLast("body")} {n.GetLast("kind")} {n.GetLast("diskInner")} {n.GetLast("diskOuter")} {n.GetLast("normalZ")}"));
+            Assert.Equal(2, ProceduralObjects.Plan(bodies, rules, new HashSet<string> { "Sun|AsteroidBelt" }).Count);
+            Assert.Equal(ProceduralObjects.Hash(1, "Sun", "belt"), ProceduralObjects.Hash(1, "Sun", "belt"));
+        }
+
+        [Fact]
+        public void OrbitPathsTraceEachChildAboutItsParent()
+        {
+            double au = 1.496e11, earth = 3.986e14;
+            var bodies = new[]
+            {
+                new PathBody(-1, SunMu, Double3.Zero, Double3.Zero),
+                new PathBody(0, earth, new Double3(au, 0, 0), new Double3(0, Math.Sqrt(SunMu / au), 0)),
+                new PathBody(1, 4.9e12, new Double3(0, 1e8, 0), new Double3(-Math.Sqrt((earth + 4.9e12) / 1e8), 0, 0)),
+            };
+            OrbitPath[] paths = OrbitPaths.Compute(bodies);
+
+            Assert.Equal(new[] { 1, 2 }, paths.Select(p => p.Body).OrderBy(b => b));
+            foreach (OrbitPath path in paths)
+            {
+                double r = path.Points[0].Length;
+                Assert.True(path.FullLap);
+                Assert.InRange(path.Points.Length, 90, 182);
+                Assert.All(path.Points, p => Assert.InRange(p.Length, r * 0.995, r * 1.005));
+            }
+            Assert.Equal(new[] { 1 }, paths.Single(p => p.Body == 2).CentreBodies);
+            Assert.Empty(OrbitPaths.Compute(new PathBody[0]));
+        }
+
+        [Fact]
+        public void AThinDiskPeaksAtFortyNineThirtySixthsOfItsInnerEdge()
+        {
+            Assert.Equal(1e7, Relativity.AccretionDisk.ShakuraSunyaevTemperature(49.0 / 36 * 3, 3, 1e7), 6);
+            Assert.True(Relativity.AccretionDisk.ShakuraSunyaevTemperature(1.3 * 3, 3, 1e7) < 1e7);
+            Assert.True(Relativity.AccretionDisk.ShakuraSunyaevTemperature(1.4 * 3, 3, 1e7) < 1e7);
+            Assert.Equal(0, Relativity.AccretionDisk.ShakuraSunyaevTemperature(3, 3, 1e7));
+            // Far out T falls as r^-3/4.
+            double far = Relativity.AccretionDisk.ShakuraSunyaevTemperature(3000, 3, 1e7);
+            Assert.Equal(Math.Pow(2, -0.75), Relativity.AccretionDisk.ShakuraSunyaevTemperature(6000, 3, 1e7) / far, 0.005);
+        }
+
+        [Fact]
+        public void RngDrawsAreFixedByKeyAndChannelAndHaveTheirDistributions()
+        {
+            ulong key = Rng.Key(42, -1, 0);
+            Assert.Equal(key, Rng.Key(42, -1, 0));
+            Assert.NotEqual(key, Rng.Key(42, -1, 1));
+            Assert.NotEqual(key, Rng.Key(42, 1, 0));
+            double sum = 0, squares = 0, gauss = 0, gaussSquares = 0;
+            Double3 directions = Double3.Zero;
+            const int n = 20000;
+            for (int i = 0; i < n; i++)
+            {
+                ulong k = Rng.Key(7, i, 0);
+                double u = Rng.U(k, 0), g = Rng.Gauss(k, 1);
+                Assert.InRange(u, 0, 0.9999999999);
+                sum += u; squares += u * u; gauss += g; gaussSquares += g * g;
+                Double3 d = Rng.Direction(k, 3);
+                Assert.Equal(1, d.Length, 12);
+                directions += d;
+            }
+            Assert.Equal(0.5, sum / n, 2);
+            Assert.Equal(1.0 / 3, squares / n, 2);
+            Assert.Equal(0, gauss / n, 1);
+            Assert.Equal(1, gaussSquares / n, 1);
+            Assert.True(directions.Length / n < 0.02);
+        }
+
+        [Fact]
+        public void GlowIsTheBlackbodyColourTimesItsBrightnessOverSunlitWhite()
+        {
+            Double3 colour = StructureLight.Blackbody(2600);
+            Double3 glow = StructureLight.Glow(2600, 0.9, 1361, 1e4, 1);
+            Assert.Equal(1713.5, glow.Y / colour.Y, 0.1);
+            Assert.Equal(colour * 10, StructureLight.Glow(2600, 0.9, 1361, 10, 1));
+            Assert.True(colour.X > colour.Y && colour.Y > colour.Z && colour.Z >= 0);
+            Assert.True(StructureLight.Blackbody(20000).Z > StructureLight.Blackbody(20000).X);
+        }
+
+        [Fact]
+        public void ParticlesBehindOthersOrTheBodyAreShaded()
+        {
+            var set = new ParticleSet();
+            Double3 grey = new Double3(1, 1, 1);
+            set.Add(new Double3(10, 0, 0), 1, grey, Double3.Zero, 1, 0);       // towards the star, in full light
+            set.Add(new Double3(5, 0, 0.5), 1, grey, Double3.Zero, 1, 0);      // behind it
+            set.Add(new Double3(-5, 0.5, 0), 1, grey, Double3.Zero, 1, 0);     // behind the body too
+            set.Add(new Double3(0, 40, 0), 1, grey, Double3.Zero, 1, 0);       // off to the side
+            StructureLight.ApplyShadows(set, Double3.UnitX, 0.5, 2);
+
+            Assert.Equal(grey, set.Items[0].Reflect);
+            Assert.Equal(0.5 + 0.5 * Math.Exp(-Math.PI / 4), set.Items[1].Reflect.X, 12);
+            Assert.Equal(Double3.Zero, set.Items[2].Reflect);
+            Assert.Equal(grey, set.Items[3].Reflect);
         }
     }
 }

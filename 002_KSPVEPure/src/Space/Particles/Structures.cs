@@ -234,7 +234,8 @@ namespace KSPVE.Pure.Space.Particles
         }
 
         /// <summary>
-        /// The L2 distance, in Hill radii, for star/planet mass ratio <paramref name="q"/>, found by
+        /// The L2 distance beyond the planet, as a fraction of the star–planet separation, for
+        /// planet/star mass ratio <paramref name="q"/>, found by
         /// bisecting the compact-planet potential along the star–planet line.
         /// </summary>
         public static double L2Distance(double q)
