@@ -55,3 +55,18 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => Held.Contains(key) && !HeldBefore.Contains(key);
     }
 }
+
+namespace UnityEngine
+{
+    public static class SystemInfo
+    {
+        public static string graphicsDeviceName => "stand-in";
+        public static string graphicsDeviceVersion => "stand-in (nothing is rasterised)";
+        public static bool supportsComputeShaders => true;
+        public static bool supportsAsyncGPUReadback => false;
+        public static bool usesReversedZBuffer => true;
+    }
+
+    /// <summary>Only named by the plug-in (an alias); no member is called.</summary>
+    public static class Random { }
+}

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
@@ -13,14 +14,40 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         internal static readonly List<Object> PendingDestroy = new List<Object>();
-        private static readonly Dictionary<(Type, string), MethodInfo> Methods = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<(System.Type, string), MethodInfo> Methods = new Dictionary<(System.Type, string), MethodInfo>();
         private static HashSet<KeyCode> _next = new HashSet<KeyCode>();
+
+        internal static string PendingClick, PendingLabel, PendingValue;
+        internal static bool TypeArmed;
+
+        /// <summary>The last frame's GUI: a line a control, in order ("Window title", then
+        /// "  Kind text = value" for each control inside it).</summary>
+        public static readonly List<string> Controls = new List<string>();
+
+        /// <summary>What the plug-in asked the renderer for in the last frame, a line a draw:
+        /// camera, event, command buffer and command; DrawMesh; each mesh renderer.</summary>
+        public static readonly List<string> Draws = new List<string>();
+
+        /// <summary>The click or typing of the last frame that met no control, else null.</summary>
+        public static string Missed { get; private set; }
 
         /// <summary>Set by Application.Quit.</summary>
         public static bool QuitRequested { get; set; }
 
         /// <summary>Holds these keys for the next frame.</summary>
         public static void Hold(params KeyCode[] keys) => _next.UnionWith(keys);
+
+        /// <summary>In the next OnGUI, clicks the Button, Toggle or SelectionGrid entry whose
+        /// trimmed text is this.</summary>
+        public static void Click(string text) => PendingClick = text;
+
+        /// <summary>In the next OnGUI, the TextField after the Label whose trimmed text is label
+        /// gets value.</summary>
+        public static void Type(string label, string value)
+        {
+            PendingLabel = label;
+            PendingValue = value;
+        }
 
         /// <summary>One frame: Start, FixedUpdate, Update, coroutines, LateUpdate, cameras,
         /// OnGUI, end-of-frame coroutines, then pending destroys. Clocks advance by one fixed
@@ -30,6 +57,7 @@ namespace UnityEngine
             Input.HeldBefore = Input.Held;
             Input.Held = _next;
             _next = new HashSet<KeyCode>();
+            Draws.Clear();
             float dt = Time.fixedDeltaTime;
             Time.frameCount++;
             Time.time += dt;
@@ -46,6 +74,8 @@ namespace UnityEngine
             Each("Update");
             Resume(false);
             Each("LateUpdate");
+            Render();
+            Gui();
             Resume(true);
             DestroyPending();
         }
@@ -69,11 +99,11 @@ namespace UnityEngine
         /// exception is logged, as the engine does, and the caller goes on.</summary>
         internal static object Send(object target, string message)
         {
-            Type type = target.GetType();
+            System.Type type = target.GetType();
             if (!Methods.TryGetValue((type, message), out MethodInfo method))
             {
-                for (Type t = type; t != null && method == null; t = t.BaseType)
-                    method = t.GetMethod(message, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                for (System.Type t = type; t != null && method == null; t = t.BaseType)
+                    method = t.GetMethod(message, BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, System.Type.EmptyTypes, null);
                 Methods[(type, message)] = method;
             }
             try
@@ -87,8 +117,44 @@ namespace UnityEngine
             }
         }
 
-        private static List<MonoBehaviour> Live() =>
-            Objects.ToArray().SelectMany(go => go.Components).OfType<MonoBehaviour>().ToList();
+        internal static IEnumerable<T> Components<T>() => Objects.ToArray().SelectMany(go => go.Components).OfType<T>();
+
+        internal static void Control(string kind, string text, string value) =>
+            Controls.Add((kind == "Window" ? "" : "  ") + kind + (text == null ? "" : " " + text.Trim()) + (value == null ? "" : " = " + value));
+
+        private static List<MonoBehaviour> Live() => Components<MonoBehaviour>().ToList();
+
+        /// <summary>Each enabled camera: OnPreRender of its behaviours, its command buffers
+        /// listed, OnPostRender; then every mesh renderer.</summary>
+        private static void Render()
+        {
+            foreach (Camera cam in Camera.Enabled().ToList())
+            {
+                var own = cam.gameObject.Components.OfType<MonoBehaviour>().ToList();
+                foreach (MonoBehaviour b in own) if (b.enabled && !b.Destroyed) Send(b, "OnPreRender");
+                foreach (var pair in cam.Buffers)
+                    foreach (CommandBuffer buffer in pair.Value)
+                        foreach (string command in buffer.Commands)
+                            Draws.Add(cam.name + " " + pair.Key + " " + buffer.name + ": " + command);
+                foreach (MonoBehaviour b in own) if (b.enabled && !b.Destroyed) Send(b, "OnPostRender");
+            }
+            foreach (MeshRenderer r in Components<MeshRenderer>())
+                Draws.Add(string.Format("MeshRenderer {0} at {1}: {2} shader {3} {4}", r.name, r.transform.position,
+                    r.GetComponent<MeshFilter>()?.sharedMesh, r.sharedMaterial, r.Properties));
+        }
+
+        /// <summary>OnGUI once, as a Repaint event; then a click or typing that met no control
+        /// goes to Missed.</summary>
+        private static void Gui()
+        {
+            Controls.Clear();
+            Event.current = new Event { type = EventType.Repaint, mousePosition = new Vector2(-1f, -1f) };
+            GUI.changed = false;
+            Each("OnGUI");
+            Missed = PendingClick ?? PendingLabel;
+            PendingClick = PendingLabel = PendingValue = null;
+            TypeArmed = false;
+        }
 
         private static IEnumerable<MonoBehaviour> Enabled() => Live().Where(b => b.enabled && !b.Destroyed);
 
