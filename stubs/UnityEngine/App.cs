@@ -1,7 +1,6 @@
 // Stand-in of the engine's API, written from the plug-in's calls: time, log, application,
-// system info, screen capture and input.
+// system info and input.
 using System.Collections.Generic;
-using System.IO;
 
 namespace UnityEngine
 {
@@ -54,10 +53,7 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Held.Contains(key) && !HeldBefore.Contains(key);
     }
-}
 
-namespace UnityEngine
-{
     public static class SystemInfo
     {
         public static string graphicsDeviceName => "stand-in";

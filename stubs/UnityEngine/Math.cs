@@ -1,6 +1,7 @@
 // Stand-in of the engine's API, written from the plug-in's calls: vectors, quaternions,
 // matrices, bounds, rectangles, colours and Mathf.
 using System;
+using System.Globalization;
 
 namespace UnityEngine
 {
@@ -71,7 +72,7 @@ namespace UnityEngine
             return d < 1e-15f ? 0f : (float)(Math.Acos(Mathf.Clamp(Dot(from, to) / d, -1f, 1f)) * 180.0 / Math.PI);
         }
 
-        public override string ToString() => string.Format("({0:F2}, {1:F2}, {2:F2})", x, y, z);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
     public struct Vector4
@@ -87,7 +88,7 @@ namespace UnityEngine
         }
 
         public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-        public override string ToString() => string.Format("({0}, {1}, {2}, {3})", x, y, z, w);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2}, {3})", x, y, z, w);
     }
 
     public struct Quaternion
@@ -214,7 +215,7 @@ namespace UnityEngine
 
         public static Color clear => new Color(0f, 0f, 0f, 0f);
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public override string ToString() => string.Format("RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public static class Mathf

@@ -83,14 +83,16 @@ namespace UnityEngine
         /// <summary>A scene change: every object not kept by DontDestroyOnLoad is destroyed.</summary>
         public static void UnloadScene()
         {
-            foreach (GameObject go in Objects.ToArray()) if (!go.KeepOnLoad) go.DestroyNow();
+            foreach (GameObject go in Objects.ToArray()) if (!Kept(go.transform)) go.DestroyNow();
             DestroyPending();
         }
+
+        private static bool Kept(Transform t) => t != null && (t.gameObject.KeepOnLoad || Kept(t.parent));
 
         /// <summary>OnApplicationQuit on every behaviour, then every object is destroyed.</summary>
         public static void Quit()
         {
-            Each("OnApplicationQuit");
+            foreach (MonoBehaviour b in Live()) Send(b, "OnApplicationQuit");
             foreach (GameObject go in Objects.ToArray()) go.DestroyNow();
             PendingDestroy.Clear();
         }
