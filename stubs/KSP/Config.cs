@@ -17,7 +17,7 @@ public class ConfigNode
     public List<Value> values = new List<Value>();
     public List<ConfigNode> nodes = new List<ConfigNode>();
 
-    public ConfigNode(string name) { this.name = name; }
+    private ConfigNode(string name) { this.name = name; }
 
     /// <summary>
     /// The file as a root node: its top-level values and nodes, or null with no such file.
