@@ -21,7 +21,7 @@ public class HighLogic
     public static bool LoadedSceneIsFlight => LoadedScene == GameScenes.FLIGHT;
     /// <summary>In a save, past the main menu.</summary>
     public static bool LoadedSceneIsGame => LoadedScene != GameScenes.MAINMENU;
-    public static GUISkin Skin;
+    public static GUISkin Skin = new GUISkin();
     public static string SaveFolder;
     public static Game CurrentGame;
     /// <summary>For the host: the scene a start or launch asked for, to be loaded and cleared.</summary>
