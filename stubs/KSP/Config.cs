@@ -31,8 +31,9 @@ public class ConfigNode
     /// </summary>
     private static ConfigNode Parse(string text)
     {
+        var root = new ConfigNode("root");
         var open = new Stack<ConfigNode>();
-        open.Push(new ConfigNode("root"));
+        open.Push(root);
         string pending = null;
         foreach (string raw in text.Split('\n'))
         {
@@ -61,9 +62,7 @@ public class ConfigNode
                 at = brace + 1;
             }
         }
-        // Nodes left open at the end of the text close there.
-        while (open.Count > 1) open.Pop();
-        return open.Peek();
+        return root;
     }
 
     private static readonly char[] Braces = { '{', '}' };
