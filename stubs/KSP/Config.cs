@@ -78,6 +78,7 @@ public class GameDatabase
     /// <summary>
     /// For the host: every top-level node of every .cfg under gameData, in path order, and the
     /// image files there as texture urls (path from gameData, '/' separators, no extension).
+    /// PluginData folders are a plug-in's own files, not the database's.
     /// </summary>
     public void Load(string gameData)
     {
@@ -85,6 +86,7 @@ public class GameDatabase
         files.Sort(StringComparer.Ordinal);
         foreach (string file in files)
         {
+            if (file.Contains(Path.DirectorySeparatorChar + "PluginData" + Path.DirectorySeparatorChar)) continue;
             string ext = Path.GetExtension(file).ToLowerInvariant();
             if (ext == ".cfg") _nodes.AddRange(ConfigNode.Load(file).nodes);
             else if (ext == ".png" || ext == ".jpg" || ext == ".dds" || ext == ".tga")

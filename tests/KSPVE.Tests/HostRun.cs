@@ -1,0 +1,49 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace KSPVE.Tests
+{
+    /// <summary>
+    /// The built host (Host.dll beside the tests) run as a subprocess on its own fresh temporary
+    /// copy of stubs/game, which it deletes when disposed. Runs may follow each other on the same
+    /// folder, as game sessions do.
+    /// </summary>
+    internal sealed class HostRun : IDisposable
+    {
+        /// <summary>The game folder: write cfgs here before a run, read what the plug-in wrote after.</summary>
+        public string Game { get; } = Host.NewGame();
+
+        /// <summary>Runs the script (commands a line) to its end, which quits; the host's standard output.</summary>
+        public string Run(string script, params string[] options) => Start(script, null, options);
+
+        /// <summary>Kills the host at the first output line holding text: a run that ends without quitting.</summary>
+        public string Kill(string text, string script, params string[] options) => Start(script, text, options);
+
+        /// <summary>A file of the game folder, by a path relative to it.</summary>
+        public string Path(string relative) => System.IO.Path.Combine(Game, relative);
+
+        private string Start(string script, string killAt, string[] options)
+        {
+            File.WriteAllText(Path("script.txt"), script);
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string arg in new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--game", Game, "--script", Path("script.txt") }.Concat(options))
+                info.ArgumentList.Add(arg);
+            using Process host = Process.Start(info);
+            var output = new StringBuilder();
+            for (string line; (line = host.StandardOutput.ReadLine()) != null;)
+            {
+                output.AppendLine(line);
+                if (killAt == null || !line.Contains(killAt)) continue;
+                host.Kill();
+                break;
+            }
+            host.WaitForExit();
+            return output.ToString();
+        }
+
+        public void Dispose() => Directory.Delete(Game, true);
+    }
+}
