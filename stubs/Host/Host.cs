@@ -111,6 +111,7 @@ public static class Host
         if (HighLogic.RequestedScene is GameScenes scene)
         {
             HighLogic.RequestedScene = null;
+            _placed &= scene != GameScenes.FLIGHT; // a launch: on the pad
             Load(scene);
         }
         return StandIn.QuitRequested;

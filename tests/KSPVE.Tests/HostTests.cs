@@ -6,7 +6,13 @@ using Xunit;
 
 namespace KSPVE.Tests
 {
+    /// <summary>Run alone, after the parallel tests: the scene-context test starts the host in
+    /// this process, and the plug-in's statics stay set after it.</summary>
+    [CollectionDefinition("Host", DisableParallelization = true)]
+    public class HostCollection { }
+
     /// <summary>The plug-in started and run by the host, as the game does.</summary>
+    [Collection("Host")]
     public class HostTests
     {
         private const string Marker = "GameData/KSPVE/PluginData/session.marker";
@@ -19,6 +25,7 @@ namespace KSPVE.Tests
             string log = run.Run("frames 1\nscene SPACECENTER\nscene MAINMENU\nframes 1");
             Assert.Single(Regex.Matches(log, "started"));
             Assert.Contains("[KSPVE] KSPVE " + Engine.Version + " started (safe mode: None, self-test: False, shaders: True). Settings: Ctrl+Alt+V.", log);
+            Assert.Contains("[KSPVE] Loaded 3 shaders", log);
             Assert.Contains("[KSPVE] Features: Stars, Structures", log);
         }
 
@@ -81,14 +88,17 @@ namespace KSPVE.Tests
             using var run = new HostRun();
             Directory.CreateDirectory(run.Path("GameData/KSPVE/PluginData"));
             File.WriteAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"), "KSPVE_SPACE\n{\n orbitPaths = True\n}\n");
+            File.WriteAllText(run.Path("GameData/KSPVE/Objects.cfg"),
+                "KSPVE_BLACKHOLE\n{\n body = Jool\n kind = BlackHole\n}\nKSPVE_STRUCTURE\n{\n body = Duna\n}\n");
             string log = run.Run("scene FLIGHT\nmap on\nframes 30\ndraws");
-            Assert.Contains("Star renderer attached to Camera ScaledSpace.", log);
+            foreach (string renderer in new[] { "Black hole", "Star", "Structure" })
+                Assert.Contains(renderer + " renderer attached to Camera ScaledSpace.", log);
             Assert.Contains("Camera ScaledSpace AfterForwardAlpha KSPVE Stars: DrawProcedural shader Hidden/KSPVE/Stars/Star", log);
             Assert.Contains("Camera ScaledSpace: DrawMesh", log);
         }
 
-        /// <summary>In this process: the host's statics and the engine's are one per process,
-        /// so this is the only test that starts the host here.</summary>
+        /// <summary>In this process, to read the engine's context: the host and the engine are
+        /// one per process, so this is the only test that starts the host here.</summary>
         [Fact]
         public void SceneContextFollowsTheGameEachFrame()
         {
