@@ -92,8 +92,9 @@ public static class Host
         return false;
     }
 
-    /// <summary>Universal time advances a fixed step, the vessel's parts and the cameras follow,
-    /// the frame runs; then a scene the game asked for loads.</summary>
+    /// <summary>Universal time advances a fixed step; the parts sit at the vessel, the cameras at
+    /// the vessel (outside flight the pad; ten times as far out in the map and tracking station)
+    /// looking at the sun; the frame runs; then a scene the game asked for loads.</summary>
     private static bool Frame()
     {
         Planetarium.SetUniversalTime(Planetarium.GetUniversalTime() + Time.fixedDeltaTime);
