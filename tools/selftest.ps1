@@ -12,6 +12,8 @@ param(
     [int] $TimeoutSeconds = 1200
 )
 $ErrorActionPreference = 'Stop'
+# pwsh -File passes dotnet,Host.dll,... as one string: split it into the program and its arguments.
+$GameCommand = $GameCommand -split ','
 
 $saves = Join-Path $GameDir 'saves'
 $source = Join-Path (Join-Path $saves $FromSave) 'persistent.sfs'

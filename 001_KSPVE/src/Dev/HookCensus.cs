@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using KSPVE.Core;
 using KSPVE.Pure;
@@ -75,7 +76,7 @@ namespace KSPVE.Dev
                 .Property("shadows", QualitySettings.shadows.ToString()).Property("shadowResolution", QualitySettings.shadowResolution.ToString())
                 .Property("shadowProjection", QualitySettings.shadowProjection.ToString()).Property("shadowCascades", QualitySettings.shadowCascades)
                 .Property("shadowDistance", QualitySettings.shadowDistance)
-                .Property("shadowCascade4Split", string.Format("{0},{1},{2}", cuts.x, cuts.y, cuts.z))
+                .Property("shadowCascade4Split", string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", cuts.x, cuts.y, cuts.z))
                 .Property("antiAliasing", QualitySettings.antiAliasing).Property("pixelLightCount", QualitySettings.pixelLightCount)
                 .Property("vSyncCount", QualitySettings.vSyncCount).Property("anisotropicFiltering", QualitySettings.anisotropicFiltering.ToString())
                 .Property("lodBias", QualitySettings.lodBias).Property("targetFrameRate", Application.targetFrameRate).EndObject();
