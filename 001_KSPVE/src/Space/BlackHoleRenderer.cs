@@ -795,7 +795,7 @@ namespace KSPVE.Space
         }
 
         // The enabled black hole on a body, or none.
-        private static BlackHoleDefinition HoleOn(CelestialBody body)
+        internal static BlackHoleDefinition HoleOn(CelestialBody body)
         {
             foreach (var hole in BlackHoles.Definitions)
                 if (hole.Enabled && hole.IsBlackHole && !hole.Pulsar && hole.Body == body) return hole;

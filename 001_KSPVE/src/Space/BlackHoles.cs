@@ -108,7 +108,7 @@ namespace KSPVE.Space
                 // be matched by body and slot, and ResetToConfig later resolves the same slot.
                 shipped.SetValue(BlackHoleSettings.Slot.Key, slot.ToString(CultureInfo.InvariantCulture));
                 CfgNode merged = BlackHoleSettings.ApplyUserOverrides(shipped, slot, user);
-                BlackHoleDefinition def = BlackHoleDefinition.From(BlackHoleSettings.ResolveWithKind(merged, issues));
+                BlackHoleDefinition def = Resolve(merged, issues);
                 def.ConfigNode = shipped;
                 def.Edited = !ReferenceEquals(merged, shipped);
                 Definitions.Add(def);
@@ -125,7 +125,7 @@ namespace KSPVE.Space
                     // that overlay a shipped one were merged above, and a repeated user entry
                     // keeps only its first copy.
                     if (!seen.Add(name + "#" + BlackHoleSettings.SlotOf(c))) continue;  // overlay of a shipped one
-                    BlackHoleDefinition def = BlackHoleDefinition.From(BlackHoleSettings.ResolveWithKind(c, issues));
+                    BlackHoleDefinition def = Resolve(c, issues);
                     def.AddedInGame = true;
                     def.Edited = true;
                     Definitions.Add(def);
@@ -137,6 +137,17 @@ namespace KSPVE.Space
                 Log.Info("Black holes and other objects configured: " +
                          string.Join(", ", Definitions.ConvertAll(d => d.Title).ToArray()) + ".");
             }
+        }
+
+        /// <summary>
+        /// A definition from a node over its kind's defaults, held in its ranges as the window
+        /// holds an edited one.
+        /// </summary>
+        private static BlackHoleDefinition Resolve(CfgNode node, List<ConfigIssue> issues)
+        {
+            BlackHoleDefinition def = BlackHoleDefinition.From(BlackHoleSettings.ResolveWithKind(node, issues));
+            def.KeepPhysical();
+            return def;
         }
 
         // === State the settings editor edits and persists ===
@@ -152,8 +163,7 @@ namespace KSPVE.Space
                 .Add(BlackHoleSettings.Body.Key, body)
                 .Add(BlackHoleSettings.Slot.Key, slot.ToString(CultureInfo.InvariantCulture))
                 .Add(BlackHoleSettings.Kind.Key, kind.ToString());
-            BlackHoleDefinition def = BlackHoleDefinition.From(
-                BlackHoleSettings.ResolveWithKind(seed, new List<ConfigIssue>()));
+            BlackHoleDefinition def = Resolve(seed, new List<ConfigIssue>());
             def.AddedInGame = true;
             def.Edited = true;
             Definitions.Add(def);
@@ -169,21 +179,24 @@ namespace KSPVE.Space
         public static void ChangeKind(int index, SpaceObjectKind kind)
         {
             BlackHoleDefinition old = Definitions[index];
-            // Only body, slot, kind and normal carry over; every other setting takes the new
-            // kind's defaults. "R" formatting lets the normal round-trip exactly.
+            // Only the place (body, slot, mass pick and normal) and the kind carry over; every
+            // other setting takes the new kind's defaults. "R" formatting lets numbers round-trip
+            // exactly.
             CfgNode seed = new CfgNode(BlackHoleSettings.Schema.NodeName)
                 .Add(BlackHoleSettings.Body.Key, old.BodyName)
                 .Add(BlackHoleSettings.Slot.Key, old.Slot.ToString(CultureInfo.InvariantCulture))
                 .Add(BlackHoleSettings.Kind.Key, kind.ToString())
+                .Add(BlackHoleSettings.FindByMass.Key, old.FindByMass.ToString())
+                .Add(BlackHoleSettings.MinMass.Key, old.MinMass.ToString("R", CultureInfo.InvariantCulture))
                 .Add(BlackHoleSettings.NormalX.Key, old.Normal.x.ToString("R", CultureInfo.InvariantCulture))
                 .Add(BlackHoleSettings.NormalY.Key, old.Normal.y.ToString("R", CultureInfo.InvariantCulture))
                 .Add(BlackHoleSettings.NormalZ.Key, old.Normal.z.ToString("R", CultureInfo.InvariantCulture));
-            BlackHoleDefinition def = BlackHoleDefinition.From(
-                BlackHoleSettings.ResolveWithKind(seed, new List<ConfigIssue>()));
+            BlackHoleDefinition def = Resolve(seed, new List<ConfigIssue>());
             // The shipped node is kept so ResetToConfig can still restore the config values after
             // a kind change.
             def.ConfigNode = old.ConfigNode;
-            def.AddedInGame = old.AddedInGame;
+            // A procedural object is kept by the change, as Keep would.
+            def.AddedInGame = old.AddedInGame || old.Procedural;
             def.Edited = true;
             Definitions[index] = def;
         }
@@ -274,7 +287,7 @@ namespace KSPVE.Space
                     if (d.BodyName == body) slot = Math.Max(slot, d.Slot + 1);
                 n.SetValue(BlackHoleSettings.Slot.Key, slot.ToString(CultureInfo.InvariantCulture));
                 var issues = new List<ConfigIssue>();
-                BlackHoleDefinition def = BlackHoleDefinition.From(BlackHoleSettings.ResolveWithKind(n, issues));
+                BlackHoleDefinition def = Resolve(n, issues);
                 def.Procedural = true;
                 Definitions.Add(def);
             }
@@ -338,8 +351,7 @@ namespace KSPVE.Space
             // A fresh definition has Edited and AddedInGame unset, so UserNode drops it from
             // user.cfg.
             if (d.ConfigNode == null) return;       // added in-game: remove it instead
-            BlackHoleDefinition fresh = BlackHoleDefinition.From(
-                BlackHoleSettings.ResolveWithKind(d.ConfigNode, new List<ConfigIssue>()));
+            BlackHoleDefinition fresh = Resolve(d.ConfigNode, new List<ConfigIssue>());
             fresh.ConfigNode = d.ConfigNode;
             Definitions[index] = fresh;
         }
@@ -438,7 +450,7 @@ namespace KSPVE.Space
                 for (int di = 0; di < defs.Count; di++)
                 {
                     BlackHoleDefinition hole = defs[di];
-                    if (!hole.DiskDrag || !hole.Enabled || !hole.IsBlackHole) continue;
+                    if (!hole.DiskDrag || !hole.Enabled || !hole.IsBlackHole || hole.Pulsar) continue;
                     CelestialBody body = hole.Body;
                     if (body == null) continue;
                     DiskState state = BlackHoles.StateOf(hole);
@@ -614,10 +626,7 @@ namespace KSPVE.Space
 
         private static BlackHoleDefinition HoleOf(CelestialBody body)
         {
-            if (body == null) return null;
-            foreach (BlackHoleDefinition d in BlackHoles.Definitions)
-                if (d.Enabled && d.IsBlackHole && d.Body == body) return d;
-            return null;
+            return body == null ? null : BlackHoleRenderer.HoleOn(body);
         }
 
         private static UnityEngine.Color DiskColor(BlackHoleDefinition hole, double kelvin)

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using KSPVE.Core;
+using KSPVE.Pure.Numerics;
+using KSPVE.Pure.Space;
+using KSPVE.Space;
+using UnityEngine;
+using Xunit;
+
+namespace KSPVE.Tests
+{
+    /// <summary>
+    /// Black holes and the other space objects in the plug-in started in-process: a star by its
+    /// sun shader, four planets, a vessel in flight, the engine as the game creates it.
+    /// </summary>
+    [Collection("Game state")]
+    public class SpaceObjectsTests : IDisposable
+    {
+        private readonly string _game = Directory.CreateTempSubdirectory("kspve-objects-").FullName;
+        private readonly CelestialBody _sun, _kerbin;
+        private readonly Vessel _ship;
+
+        public SpaceObjectsTests()
+        {
+            string shaders = Path.Combine(_game, "GameData", "KSPVE", "Shaders");
+            Directory.CreateDirectory(shaders);
+            File.WriteAllText(Path.Combine(shaders, "kspve.shaderbundle"), "Hidden/KSPVE/Space/BlackHole\n");
+            KSPUtil.ApplicationRootPath = _game;
+            GameDatabase.Instance = new GameDatabase();
+            _sun = Body("Sun", 261600000, 1.1723328e18, null, 0);
+            _sun.scaledBody.AddComponent<SunShaderController>();
+            Body("Eve", 700000, 8.17e12, _sun, 9.83e9);
+            _kerbin = Body("Kerbin", 600000, 3.5316e12, _sun, 1.36e10);
+            Body("Duna", 320000, 3.01e11, _sun, 2.07e10);
+            Body("Jool", 6000000, 2.83e14, _sun, 6.88e10);
+            FlightGlobals.fetch = new FlightGlobals();
+            Planetarium.fetch = new Planetarium { Sun = _sun, Home = _kerbin };
+            Planetarium.SetUniversalTime(0);
+            HighLogic.LoadedScene = GameScenes.FLIGHT;
+            _ship = new Vessel { vesselName = "Probe", mainBody = _kerbin, offset = new Vector3d(5e6, 0, 0) };
+            _ship.parts.Add(new Part { rb = new GameObject("pod").AddComponent<Rigidbody>() });
+            _ship.parts[0].rb.position = _ship.CoMD;
+            FlightGlobals.ActiveVessel = _ship;
+        }
+
+        public void Dispose()
+        {
+            StandIn.Quit();
+            FlightGlobals.Bodies.Clear();
+            FlightGlobals.fetch = null;
+            FlightGlobals.ActiveVessel = null;
+            Planetarium.fetch = null;
+            HighLogic.LoadedScene = GameScenes.MAINMENU;
+            BlackHoles.Definitions.Clear();
+            Directory.Delete(_game, true);
+        }
+
+        private static CelestialBody Body(string name, double radius, double mu, CelestialBody parent, double axis)
+        {
+            var body = new CelestialBody { bodyName = name, Radius = radius, gravParameter = mu, scaledBody = new GameObject(name) };
+            if (parent != null) body.orbit = new Orbit { referenceBody = parent, semiMajorAxis = axis };
+            FlightGlobals.Bodies.Add(body);
+            return body;
+        }
+
+        /// <summary>The configs and the player's user.cfg in place, then the engine as the game starts it.</summary>
+        private void Start(string configs, string user = null)
+        {
+            File.WriteAllText(Path.Combine(_game, "GameData", "objects.cfg"), configs);
+            if (user != null)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Paths.UserConfigPath));
+                File.WriteAllText(Paths.UserConfigPath, user);
+            }
+            GameDatabase.Instance.Load(Path.Combine(_game, "GameData"));
+            Engine.Create();
+        }
+
+        [Fact]
+        public void ObjectsLoadFromTheConfigsWithThePlayersEditsOnTheirBodyAndSlot()
+        {
+            Start("KSPVE_BLACKHOLE { body = Kerbin\n diskInner = 20\n diskOuter = 14\n jets = many }\n"
+                + "KSPVE_BLACKHOLE { body = Kerbin\n kind = nebula\n brightness = 5 }\n"
+                + "KSPVE_BLACKHOLE { kind = Comet }\nKSPVE_PROCEDURAL { seed = 7 }\nKSPVE_SPACE { blackHoleBrightness = 3 }\n",
+                "KSPVE_BLACKHOLES {\n KSPVE_BLACKHOLE { body = Kerbin\n slot = 1\n brightness = 2 }\n"
+                + " KSPVE_BLACKHOLE { body = Duna\n kind = Comet }\n KSPVE_PROCEDURAL { enabled = True }\n}\n"
+                + "KSPVE_SPACE { blackHoles = False }\n");
+
+            List<BlackHoleDefinition> defs = BlackHoles.Definitions;
+            Assert.Equal(new[] { "Kerbin", "Kerbin Nebula #2", "Duna Comet" }, defs.Select(d => d.Title));
+            // The inverted disk is held in its ranges as the window holds an edited one.
+            Assert.Equal((20, 20.1), (defs[0].DiskInner, defs[0].DiskOuter));
+            Assert.False(defs[0].Edited);
+            // The nebula's own defaults under the node's keys, the player's edit on top.
+            Assert.Equal((1000, 2, true), (defs[1].DiskOuter, defs[1].Brightness, defs[1].Edited));
+            Assert.True(defs[2].AddedInGame);
+            Assert.Contains(Engine.Instance.ConfigIssues, i => i.ToString().Contains("jets"));
+            Assert.Equal((7, true), (BlackHoles.ProceduralRules.Get(ProceduralObjects.Seed), BlackHoles.ProceduralRules.Get(ProceduralObjects.Enabled)));
+            Assert.Equal((3, false), (Engine.Instance.SpaceRender.BlackHoleBrightness, Engine.Instance.SpaceRender.BlackHoles));
+        }
+        private static Light Lit(string field) =>
+            (Light)typeof(DiskLight).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+
+        [Fact]
+        public void AVesselInADrawnDiskIsPushedByItsDragEachPhysicsStep()
+        {
+            Start("KSPVE_BLACKHOLE { body = Kerbin\n diskBuffeting = 0 }\n");
+            BlackHoleDefinition hole = BlackHoles.Definitions[0];
+            DiskDragResult drag = DiskDrag.Compute(new Double3(5e6, 0, 0), Double3.Zero, Double3.UnitY, 1,
+                _kerbin.gravParameter, 6e5, hole.DiskInner, hole.DiskOuter, hole.DiskThickness, hole.DiskDragTimescale, hole.DiskDragMaxAccel);
+
+            StandIn.RunFrame();
+            StandIn.RunFrame();
+            Vector3 pushed = _ship.parts[0].rb.velocity / (2 * Time.fixedDeltaTime);
+            Assert.True(drag.Weight > 0.5);
+            Assert.Equal((float)drag.Acceleration.Z, pushed.z, 2);
+            Assert.Equal(0f, pushed.x, 2);
+        }
+
+        [Fact]
+        public void TheActiveVesselNearABrightDiskGetsItsLightsFromTheDisk()
+        {
+            Start("KSPVE_BLACKHOLE { body = Kerbin\n peakTemperature = 4000\n diskLight = 2 }\n");
+            StandIn.RunFrame();
+            Light key = Lit("_key"), fill = Lit("_fill");
+            Assert.True(key.enabled && fill.enabled);
+            // Within twice the inner edge (8.3 horizons out against 2 x 3) the key is at its full 2 x 1.6.
+            Assert.Equal(2 * 1.6f * (float)Math.Pow(6 / 8.333, 2), key.intensity, 3);
+            // A 4000 K disk is orange: red at its peak, little blue.
+            Assert.Equal(1f, key.color.r);
+            Assert.True(key.color.b < 0.5f * key.color.g);
+            Assert.Equal(1f, key.transform.forward.x, 4);
+        }
+
+        [Fact]
+        public void APulsarHasNoDiskToDragOrLightAVessel()
+        {
+            Start("KSPVE_BLACKHOLE { body = Kerbin\n pulsar = True }\n");
+            StandIn.RunFrame();
+            Assert.Equal(Vector3.zero, _ship.parts[0].rb.velocity);
+            Light key = Lit("_key");
+            Assert.True(key == null || !key.enabled);
+        }
+    }
+}
