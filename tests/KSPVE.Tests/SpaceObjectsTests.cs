@@ -143,5 +143,32 @@ namespace KSPVE.Tests
             Light key = Lit("_key");
             Assert.True(key == null || !key.enabled);
         }
+        [Fact]
+        public void PlacingAgainReplacesTheLastPlanAroundTheObjectsAlreadyThere()
+        {
+            Start("KSPVE_BLACKHOLE { body = Sun\n kind = AsteroidBelt }\n"
+                + "KSPVE_PROCEDURAL { enabled = True\n outerDiskChance = 1\n cometMaxRadius = 400000\n cometMinEccentricity = 0 }\n");
+            BlackHoles.PlanProcedural();
+            // The star is known by its sun shader; it has a belt already, so the plan adds the rest
+            // in the slots after it.
+            Assert.Equal(new[] { "Sun Asteroid belt", "Sun Debris disk #2", "Duna Comet" }, BlackHoles.Definitions.Select(d => d.Title));
+
+            BlackHoles.SetProceduralRule(ProceduralObjects.OuterDisks.Key, "False");
+            BlackHoles.PlanProcedural();
+            Assert.Equal(new[] { "Sun Asteroid belt", "Duna Comet" }, BlackHoles.Definitions.Select(d => d.Title));
+        }
+
+        [Fact]
+        public void AKindChangeKeepsThePlaceAndMakesAPlacedObjectThePlayers()
+        {
+            Start("KSPVE_BLACKHOLE { body = Kerbin\n findByMass = True\n minMass = 1e28 }\nKSPVE_PROCEDURAL { enabled = True }\n");
+            BlackHoles.PlanProcedural();
+            BlackHoles.ChangeKind(0, SpaceObjectKind.Nebula);
+            Assert.Same(_sun, BlackHoles.Definitions[0].Body);
+
+            BlackHoles.ChangeKind(1, SpaceObjectKind.DebrisDisk);
+            BlackHoles.Remove(1);
+            Assert.Single(BlackHoles.Definitions);
+        }
     }
 }
