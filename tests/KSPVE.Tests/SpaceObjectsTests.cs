@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using KSPVE.Core;
@@ -11,11 +12,16 @@ using Xunit;
 
 namespace KSPVE.Tests
 {
+    /// <summary>Run alone: the engine's features set process-wide state (the space weather
+    /// source) that tests outside any collection read.</summary>
+    [CollectionDefinition("Engine in process", DisableParallelization = true)]
+    public class EngineInProcess { }
+
     /// <summary>
     /// Black holes and the other space objects in the plug-in started in-process: a star by its
     /// sun shader, four planets, a vessel in flight, the engine as the game creates it.
     /// </summary>
-    [Collection("Game state")]
+    [Collection("Engine in process")]
     public class SpaceObjectsTests : IDisposable
     {
         private readonly string _game = Directory.CreateTempSubdirectory("kspve-objects-").FullName;
@@ -24,6 +30,9 @@ namespace KSPVE.Tests
 
         public SpaceObjectsTests()
         {
+            // Whatever an earlier test left running in this process goes first.
+            StandIn.Quit();
+            FlightGlobals.Bodies.Clear();
             string shaders = Path.Combine(_game, "GameData", "KSPVE", "Shaders");
             Directory.CreateDirectory(shaders);
             File.WriteAllText(Path.Combine(shaders, "kspve.shaderbundle"), "Hidden/KSPVE/Space/BlackHole\n");
@@ -100,6 +109,7 @@ namespace KSPVE.Tests
             Assert.Equal((7, true), (BlackHoles.ProceduralRules.Get(ProceduralObjects.Seed), BlackHoles.ProceduralRules.Get(ProceduralObjects.Enabled)));
             Assert.Equal((3, false), (Engine.Instance.SpaceRender.BlackHoleBrightness, Engine.Instance.SpaceRender.BlackHoles));
         }
+
         private static Light Lit(string field) =>
             (Light)typeof(DiskLight).GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
 
@@ -143,6 +153,7 @@ namespace KSPVE.Tests
             Light key = Lit("_key");
             Assert.True(key == null || !key.enabled);
         }
+
         [Fact]
         public void PlacingAgainReplacesTheLastPlanAroundTheObjectsAlreadyThere()
         {
@@ -169,6 +180,79 @@ namespace KSPVE.Tests
             BlackHoles.ChangeKind(1, SpaceObjectKind.DebrisDisk);
             BlackHoles.Remove(1);
             Assert.Single(BlackHoles.Definitions);
+        }
+    }
+
+    /// <summary>Space objects in the plug-in run by the host, as the game does.</summary>
+    public class SpaceObjectsHostTests
+    {
+        private const string Open = "keys LeftControl+LeftAlt+V\nframes 1\n";
+
+        private static HostRun Game(string configs)
+        {
+            var run = new HostRun();
+            File.WriteAllText(run.Path("GameData/objects.cfg"), configs);
+            return run;
+        }
+
+        [Fact]
+        public void EachObjectIsDrawnOnTheScaledSpaceCameraUntilTheSpaceToggleIsOff()
+        {
+            using HostRun run = Game("KSPVE_BLACKHOLE { body = Kerbin\n diskOuter = 20 }\nKSPVE_BLACKHOLE { body = Jool\n kind = Nebula }\n");
+            Directory.CreateDirectory(run.Path("GameData/KSPVE/PluginData"));
+            File.WriteAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"), "KSPVE_BLACKHOLES { KSPVE_BLACKHOLE { body = Kerbin\n diskInner = 5 } }\n");
+            string[] log = run.Run("scene FLIGHT\n" + Open + "draws\nclick Black holes, neutron stars, disks, belts, nebulae & comets (2 configured)\nframes 2\ndraws")
+                .Split('\n');
+            string[] drawn = log.Where(l => l.StartsWith("Camera ScaledSpace AfterForwardAlpha KSPVE Black Holes: DrawProcedural")).ToArray();
+            // The hole first, then the nebula, then the two composited over the frame; nothing once
+            // the toggle is off.
+            Assert.Equal(3, drawn.Length);
+            Assert.Contains("pass 0 Triangles 6x1 ", drawn[0]);
+            Assert.Contains("_KSPVE_BHDisk=(5, 20, 0.12, 0.8)", drawn[0]);
+            Assert.Contains("_KSPVE_BHDisk=(3, 1000, 0.12, 0.8)", drawn[1]);
+            Assert.Contains("_KSPVE_ObjKind=(5, ", drawn[1]);
+            Assert.Contains("pass 1 ", drawn[2]);
+        }
+
+        [Fact]
+        public void ProceduralObjectsArePlacedByTheRulesAndAgainWhenTheyChange()
+        {
+            using HostRun run = Game("KSPVE_PROCEDURAL { enabled = True\n outerDiskChance = 1 }\n");
+            string log = run.Run("scene FLIGHT\n" + Open + "click Asteroid belts in the widest gap\nframes 20\nclick Place them again\nframes 1");
+            Assert.Contains("Procedural objects: 2 placed (Sun AsteroidBelt, Sun DebrisDisk).", log);
+            Assert.Equal(2, log.Split("Procedural objects: 1 placed (Sun DebrisDisk).").Length - 1);
+        }
+
+        [Fact]
+        public void ObjectsMadeInTheWindowAreSavedAndShownAtTheNextStart()
+        {
+            using HostRun run = Game("KSPVE_BLACKHOLE { body = Kerbin }\nKSPVE_PROCEDURAL { enabled = True }\n");
+            string[] steps =
+            {
+                "click Kerbin", "click Neutron star", "click Reset Kerbin Neutron star to its config",
+                "click Sun Asteroid belt (procedural)", "click Keep Sun Asteroid belt (save it, edit it)",
+                "click >", "click >", "click Add a Asteroid belt round Kerbin", "click Nebula", "type Brightness 3",
+                "click Add a Asteroid belt round Kerbin", "click Remove Kerbin Asteroid belt #3", "click Save",
+            };
+            run.Run("scene FLIGHT\n" + Open + string.Join("\nframes 1\n", steps) + "\nframes 1");
+            Assert.Contains("configured: Kerbin, Sun Asteroid belt, Kerbin Nebula #2.", run.Run("frames 1"));
+            string saved = File.ReadAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"));
+            Assert.Contains("kind = Nebula", saved);
+            Assert.Contains("brightness = 3", saved);
+        }
+
+        [Fact]
+        public void RocksAreAroundAVesselInABeltAndOneThatSweepsIntoItDestroysIt()
+        {
+            using HostRun run = Game("KSPVE_BLACKHOLE { body = Sun\n kind = AsteroidBelt\n diskInner = 1.2\n diskOuter = 2\n"
+                + " rockCollisions = AsDrawn\n rocks = 1\n solidRockSize = 1000\n rockSizeSpread = 0 }\n");
+            // Moving with the rocks first, then at rest as they sweep by at 54 km/s.
+            string log = run.Run("vessel Sun 400000000 0 0 0 0 -54000\nscene FLIGHT\nframes 2\ndraws\nvessel Sun 400000000 0 0\nframes 1");
+            string[] rocks = log.Split('\n').Where(l => l.StartsWith("MeshRenderer KSPVE rock at (")).ToArray();
+            Assert.Equal(600, rocks.Length);
+            Assert.All(rocks, r => Assert.InRange(double.Parse(r.Split('(', ',')[1], CultureInfo.InvariantCulture), 4e8 - 1e4, 4e8 + 1e4));
+            Assert.Single(log.Split('\n'), l => l.Contains("[KSPVE] Kerbal X hit a rock at 54,137 m/s (Sun's AsteroidBelt, rock radius 1,000 m)."));
+            Assert.Contains("[Part] explode", log);
         }
     }
 }
