@@ -19,8 +19,9 @@ namespace KSPVE.Tests
         /// <summary>Runs the script (commands a line) to its end, which quits; the host's standard output.</summary>
         public string Run(string script, params string[] options) => Start(script, null, options);
 
-        /// <summary>Kills the host at the first output line holding text: a run that ends without quitting.</summary>
-        public string Kill(string text, string script, params string[] options) => Start(script, text, options);
+        /// <summary>A run that ends without quitting: the script goes in on standard input, left open, and the host
+        /// is killed once it has run it all and waits for more (a click that meets no control marks that point).</summary>
+        public string Kill(string script, params string[] options) => Start(script + "\nclick end of script\nframes 1\n", "Missed: end of script", options);
 
         /// <summary>A file of the game folder, by a path relative to it.</summary>
         public string Path(string relative) => System.IO.Path.Combine(Game, relative);
@@ -28,10 +29,12 @@ namespace KSPVE.Tests
         private string Start(string script, string killAt, string[] options)
         {
             File.WriteAllText(Path("script.txt"), script);
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (string arg in new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--game", Game, "--script", Path("script.txt") }.Concat(options))
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = killAt != null };
+            string[] from = killAt != null ? new string[0] : new[] { "--script", Path("script.txt") };
+            foreach (string arg in new[] { System.IO.Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--game", Game }.Concat(from).Concat(options))
                 info.ArgumentList.Add(arg);
             using Process host = Process.Start(info);
+            if (killAt != null) host.StandardInput.Write(script);
             var output = new StringBuilder();
             for (string line; (line = host.StandardOutput.ReadLine()) != null;)
             {

@@ -49,7 +49,7 @@ namespace KSPVE.Tests
         public void SessionMarkerLastsWhileTheGameRuns()
         {
             using var run = new HostRun();
-            run.Kill("started", "frames 100000");
+            run.Kill("frames 1");
             Assert.Equal("0", File.ReadAllText(run.Path(Marker)));
             // Killed without errors: no safe mode.
             Assert.Contains("safe mode: None", run.Run("frames 1"));
@@ -62,7 +62,7 @@ namespace KSPVE.Tests
             using var run = new HostRun();
             string shaders = File.ReadAllText(run.Path(Bundle));
             File.WriteAllText(run.Path(Bundle), "");
-            Assert.Contains("Star shader missing", run.Kill("Loaded scene SPACECENTER", "frames 1\nscene SPACECENTER\nframes 100000"));
+            Assert.Contains("Star shader missing", run.Kill("frames 1\nscene SPACECENTER\nframes 1"));
             File.WriteAllText(run.Path(Bundle), shaders);
             string log = run.Run("scene FLIGHT\nframes 2\ndraws");
             Assert.Contains("safe mode: PreviousSessionCrashedWithErrors", log);
