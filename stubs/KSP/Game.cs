@@ -181,8 +181,18 @@ public static class InputLockManager
     /// <summary>The locks set, by id.</summary>
     public static readonly Dictionary<string, ControlTypes> Locks = new Dictionary<string, ControlTypes>();
 
-    public static ControlTypes SetControlLock(ControlTypes controlTypes, string lockID) => Locks[lockID] = controlTypes;
-    public static void RemoveControlLock(string lockID) { Locks.Remove(lockID); }
+    /// <summary>Logged when the lock is new.</summary>
+    public static ControlTypes SetControlLock(ControlTypes controlTypes, string lockID)
+    {
+        if (!Locks.ContainsKey(lockID)) Debug.Log("Input lock " + lockID + " set: " + controlTypes);
+        return Locks[lockID] = controlTypes;
+    }
+
+    /// <summary>Logged when there was such a lock.</summary>
+    public static void RemoveControlLock(string lockID)
+    {
+        if (Locks.Remove(lockID)) Debug.Log("Input lock " + lockID + " removed");
+    }
 }
 
 public class Game

@@ -8,7 +8,7 @@ namespace UnityEngine
 {
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, Repaint = 7, Layout = 8 }
 
-    /// <summary>One Repaint event a frame, with the mouse outside every window.</summary>
+    /// <summary>One Repaint event a frame, with the pointer at the screen's centre.</summary>
     public sealed class Event
     {
         public static Event current { get; internal set; }

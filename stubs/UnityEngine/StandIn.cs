@@ -145,12 +145,15 @@ namespace UnityEngine
                     r.GetComponent<MeshFilter>()?.sharedMesh, r.sharedMaterial, r.Properties));
         }
 
+        /// <summary>The pointer rests at the centre of a 1280 x 720 screen.</summary>
+        private static readonly Vector2 Pointer = new Vector2(640f, 360f);
+
         /// <summary>OnGUI once, as a Repaint event; then a click or typing that met no control
         /// goes to Missed.</summary>
         private static void Gui()
         {
             Controls.Clear();
-            Event.current = new Event { type = EventType.Repaint, mousePosition = new Vector2(-1f, -1f) };
+            Event.current = new Event { type = EventType.Repaint, mousePosition = Pointer };
             GUI.changed = false;
             Each("OnGUI");
             Missed = PendingClick ?? PendingLabel;

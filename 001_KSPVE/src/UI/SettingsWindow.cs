@@ -97,8 +97,8 @@ namespace KSPVE.UI
             GUI.skin = HighLogic.Skin;
             _rect = GUILayout.Window(WindowId, _rect, Draw, "KSPVE " + Engine.Version + "   (Ctrl+Alt+V)");
             // While the pointer is over the window, the editor lock keeps clicks from reaching the
-            // editor underneath. It is released as soon as the pointer leaves.
-            if (_rect.Contains(Event.current.mousePosition))
+            // editor underneath. It is released as soon as the pointer leaves, or Close hid it.
+            if (_visible && _rect.Contains(Event.current.mousePosition))
             {
                 InputLockManager.SetControlLock(ControlTypes.EDITOR_LOCK, LockId);
             }
