@@ -18,17 +18,20 @@ namespace KSPVE.Tests
 
         private static int Windows(string log) => Regex.Matches(log, "^Window KSPVE", RegexOptions.Multiline).Count;
 
-        private static string[] Locks(string log) =>
-            Regex.Matches(log, "Input lock KSPVE_SettingsWindow (set|removed)").Select(m => m.Groups[1].Value).ToArray();
-
-        [Fact]
-        public void CtrlAltVOpensAndClosesAndTheLockGoesWithIt()
+        /// <summary>Opened, shown, closed by these commands: one window printed, the editor lock
+        /// set while open and released on closing.</summary>
+        private static void ClosesWithTheLock(string closing)
         {
             using var run = new HostRun();
-            string log = Run(run, Open + "show\nframes 1\nkeys RightControl+RightAlt+V\nframes 1\nshow");
+            string log = Run(run, Open + "show\n" + closing + "\nshow");
             Assert.Equal(1, Windows(log));
-            Assert.Equal(new[] { "set", "removed" }, Locks(log));
+            Assert.Equal(new[] { "set", "removed" },
+                Regex.Matches(log, "Input lock KSPVE_SettingsWindow (set|removed)").Select(m => m.Groups[1].Value));
         }
+
+        [Fact]
+        public void CtrlAltVOpensAndClosesAndTheLockGoesWithIt() =>
+            ClosesWithTheLock("frames 1\nkeys RightControl+RightAlt+V\nframes 1");
 
         [Fact]
         public void WindowShowsEverySectionAndTakesTypedValues()
@@ -95,13 +98,7 @@ namespace KSPVE.Tests
         }
 
         [Fact]
-        public void CloseClosesAndReleasesTheLock()
-        {
-            using var run = new HostRun();
-            string log = Run(run, Open + "show\nclick Close\nframes 2\nshow");
-            Assert.Equal(1, Windows(log));
-            Assert.Equal(new[] { "set", "removed" }, Locks(log));
-        }
+        public void CloseClosesAndReleasesTheLock() => ClosesWithTheLock("click Close\nframes 2");
 
         [Fact]
         public void OnlyAFreshVWithACtrlAndAnAltToggles()
