@@ -25,8 +25,6 @@ namespace KSPVE.Space
         /// </summary>
         public static readonly List<StructureInstance> Instances = new List<StructureInstance>();
         public static bool Enabled = true;
-        // Set when an instance in the editor was created or deleted, so that UserNode() writes the list down.
-        public static bool ListEdited;
         private const float RefreshSeconds = 0.4f;
 
         /// <summary>
@@ -37,7 +35,6 @@ namespace KSPVE.Space
         {
             Instances.Clear();
             Enabled = true;
-            ListEdited = false;
 
             CfgNode user = null;
             try
@@ -129,11 +126,12 @@ namespace KSPVE.Space
             return null;
         }
 
+        /// <summary>
+        /// Always a node, so that it replaces the last one saved: the master switch has to survive
+        /// a restart just like an edited body, and a structure reset or removed must not come back.
+        /// </summary>
         public static CfgNode UserNode()
         {
-            // The master switch has to survive a restart just like an edited body, or the button lies.
-            if (!ListEdited && !Instances.Exists(i => i.Edited))
-                return null;
             // Only edited instances are written. Unedited ones come back from the configs on the
             // next Load.
             CfgNode root = new CfgNode("KSPVE_STRUCTURES").Add("enabled", Enabled ? "True" : "False");
@@ -164,7 +162,6 @@ namespace KSPVE.Space
 
             var instance = new StructureInstance { Config = config, AddedInGame = true, Edited = true };
             Instances.Add(instance);
-            ListEdited = true;
             return instance;
         }
 
@@ -174,7 +171,6 @@ namespace KSPVE.Space
             if (!instance.AddedInGame)
                 return;
             Instances.Remove(instance);
-            ListEdited = true;
         }
 
         public static void ResetToConfig(StructureInstance instance)
@@ -194,7 +190,6 @@ namespace KSPVE.Space
             foreach (StructureInstance i in Instances)
                 ResetToConfig(i);
             Enabled = true;
-            ListEdited = false;
         }
 
         /// <summary>
