@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using KSPVE.Core;
+using KSPVE.Pure.Config;
+using KSPVE.Pure.Space.Particles;
+using KSPVE.Space;
+using UnityEngine;
+using Xunit;
+
+namespace KSPVE.Tests
+{
+    /// <summary>Particle structures and orbit paths in the running game: config, drawing, the Structures section, orbit lines.</summary>
+    [Collection("Game state")]
+    public class StructuresFeatureTests : IDisposable
+    {
+        private const string Window = "keys LeftControl+LeftAlt+V\nframes 1\n";
+        private const string Configs = "KSPVE_STRUCTURE\n{\n body = Kerbin\n kind = EvaporatingPlanet\n preset = Hot Jupiter evaporating\n count = 2000\n}\n"
+            + "KSPVE_STRUCTURE\n{\n body = Duna\n kind = ImpactDebris\n count = 500\n}\n";
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "kspve-structs-" + Guid.NewGuid().ToString("N"));
+        private readonly CelestialBody _sun, _kerbin, _mun;
+
+        public StructuresFeatureTests()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "GameData"));
+            KSPUtil.ApplicationRootPath = _root;
+            _sun = new CelestialBody { bodyName = "Sun", isStar = true, Radius = 2.616e8, gravParameter = 1.1723328e18 };
+            _kerbin = Orbiting("Kerbin", _sun, 1.36e10, 6e5, 3.5316e12);
+            _mun = Orbiting("Mun", _kerbin, 1.2e7, 2e5, 6.5e10);
+            FlightGlobals.Bodies = new List<CelestialBody> { _sun, _kerbin, _mun };
+            FlightGlobals.fetch = new FlightGlobals();
+            Planetarium.fetch = new Planetarium { Sun = _sun, Home = _kerbin };
+        }
+
+        public void Dispose()
+        {
+            StandIn.Quit();
+            FlightGlobals.Bodies = new List<CelestialBody>();
+            FlightGlobals.fetch = null;
+            Planetarium.fetch = null;
+            GameDatabase.Instance = new GameDatabase();
+            StructureWorld.Load(null);
+            Directory.Delete(_root, true);
+        }
+
+        private static CelestialBody Orbiting(string name, CelestialBody parent, double sma, double radius, double mu) =>
+            new CelestialBody { bodyName = name, Radius = radius, gravParameter = mu, orbit = new Orbit { referenceBody = parent, semiMajorAxis = sma } };
+
+        /// <summary>The configs under GameData and the player's user.cfg, read by the feature as Features.Create finds it.</summary>
+        private List<ConfigIssue> Load(string configs, string user = "")
+        {
+            File.WriteAllText(Path.Combine(_root, "GameData", "s.cfg"), configs);
+            Directory.CreateDirectory(Path.GetDirectoryName(Paths.UserConfigPath));
+            File.WriteAllText(Paths.UserConfigPath, user);
+            GameDatabase.Instance = new GameDatabase();
+            GameDatabase.Instance.Load(Path.Combine(_root, "GameData"));
+            var issues = new List<ConfigIssue>();
+            Features.Create(new List<ConfigIssue>());
+            Features.Get<StructuresFeature>().Load(issues);
+            return issues;
+        }
+
+        /// <summary>The structure draws of the host's output, one a structure a `draws`.</summary>
+        private static string[] Draws(string log) =>
+            Regex.Matches(log, "Camera ScaledSpace AfterForwardAlpha KSPVE Structures: DrawProcedural shader Hidden/KSPVE/Space/Structures .*").Select(m => m.Value).ToArray();
+
+        private static string Property(string draw, string name) => Regex.Match(draw, name + @"=(\S+( \S+)*?)( _|$)").Groups[1].Value;
+
+        [Fact]
+        public void ConfigLaysTheNodesKeysOverItsPresetAndTheUserCfgOnTopAndReportsBadValues()
+        {
+            var issues = Load("KSPVE_STRUCTURE\n{\n body = Kerbin\n preset = Chthonian core\n coreDensity = 7000\n brightness = banana\n}\n"
+                + "KSPVE_STRUCTURE\n{\n body = Kerbin\n kind = synestia\n preset = nosuch\n}\nKSPVE_STRUCTURE\n{\n kind = RubblePile\n}\n",
+                "KSPVE_STRUCTURES\n{\n enabled = False\n KSPVE_STRUCTURE\n {\n body = Kerbin\n slot = 1\n kind = Synestia\n count = 123\n }\n"
+                + " KSPVE_STRUCTURE\n {\n body = Mun\n kind = RubblePile\n }\n KSPVE_STRUCTURE\n {\n body = Mun\n kind = SuperPuff\n }\n}\n");
+
+            List<StructureInstance> all = StructureWorld.Instances;
+            Assert.Equal(new[] { "Kerbin Evaporating planet", "Kerbin Synestia #2", "Mun Rubble pile breaking apart" }, all.Select(i => i.Title));
+            Assert.Equal((0, 0.3, 7000, false), (all[0].Config.N("atmosphereLeft"), all[0].Config.N("coreMassFraction"), all[0].Config.N("coreDensity"), all[0].Edited));
+            Assert.Equal((123, 8000, true), (all[1].Config.N("count"), all[1].FromConfig.N("count"), all[1].Edited));
+            Assert.True(all[2].AddedInGame);
+            Assert.False(StructureWorld.Enabled);
+            Assert.Equal(new[] { "Warning KSPVE_STRUCTURE/brightness: 'banana' is not a number", "Warning KSPVE_STRUCTURE/preset: No preset called 'nosuch'; using the defaults" },
+                issues.Select(i => i.ToString()));
+        }
+
+        [Fact]
+        public void EachStructureIsDrawnOnTheScaledCameraWithItsParticlesAndRegeneratedAsTimePasses()
+        {
+            using var run = new HostRun();
+            File.WriteAllText(run.Path("GameData/structures.cfg"), Configs);
+            string[] draws = Draws(run.Run("scene TRACKSTATION\nframes 30\ndraws\nframes 30\ndraws"));
+
+            Assert.Equal(4, draws.Length);
+            Assert.Contains("Triangles 12000x1", draws[0]);
+            Assert.StartsWith("(0.0010691672, 1, 2000, 0)", Property(draws[0], "_KSPVE_St_Look"));
+            Assert.Equal("buffer 2000x48", Property(draws[0], "_KSPVE_St_Particles"));
+            // Duna's debris (radius 320 km) sits at its own scaled size; some blobs have fallen back.
+            Assert.EndsWith(", 53.333332)", Property(draws[1], "_KSPVE_St_Center"));
+            Assert.InRange(int.Parse(Regex.Match(draws[1], @"Triangles (\d+)x1").Groups[1].Value), 6, 500 * 6);
+            // Rebuilt at a later time: Kerbin has turned about the Sun.
+            Assert.NotEqual(Property(draws[0], "_KSPVE_St_Sun"), Property(draws[2], "_KSPVE_St_Sun"));
+        }
+
+        [Fact]
+        public void TheWindowEditsAddsRemovesResetsAndSavesStructuresForTheNextStart()
+        {
+            using var run = new HostRun();
+            File.WriteAllText(run.Path("GameData/structures.cfg"), Configs);
+            string first = run.Run("scene TRACKSTATION\n" + Window + "type Body: Mun\nframes 1\nclick Synestia\nframes 1\nclick Add\nframes 1\nclick Add\nframes 1\n"
+                + "click Remove Mun Synestia #2\nframes 1\nclick Kerbin Evaporating planet\nframes 1\nshow\n"
+                + "type Particles 3000\nframes 1\nclick Save\nframes 1");
+            Assert.Contains("Label Atmosphere left 100%; mass 5.291e+22 kg, radius 612 km, 13.6 million km from its star", first);
+            Assert.Contains("Label Loss: energy-limited 9.151e+2 kg/s (Erkaev K 0.99); Roche overflow 0e+0 kg/s;", first);
+
+            string second = run.Run("scene TRACKSTATION\n" + Window + "frames 20\ndraws\nshow\nclick Kerbin Evaporating planet (edited)\nframes 1\n"
+                + "click Reset Kerbin Evaporating planet to its config\nframes 1\nclick Particle structures (3 configured)\nframes 1\nclick Save\nframes 1");
+            Assert.Equal(new[] { "Kerbin Evaporating planet (edited)", "Duna Impact debris cloud", "Mun Synestia (edited)" },
+                Regex.Matches(second, @"Toggle ((Kerbin|Duna|Mun) [^=]*?) = off").Select(m => m.Groups[1].Value));
+            Assert.Equal(new[] { "3000", "500", "20000" }, Draws(second).Select(d => Property(d, "_KSPVE_St_Particles").Split(' ', 'x')[1]));
+
+            string saved = File.ReadAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"));
+            Assert.Contains("body = Mun", saved);
+            Assert.DoesNotContain("body = Kerbin", saved);
+
+            string third = run.Run("scene TRACKSTATION\n" + Window + "frames 1\ndraws\nshow\nclick Defaults\nframes 1\nclick Save\nframes 1");
+            Assert.Contains("Toggle Particle structures (3 configured) = off", third);
+            Assert.Empty(Draws(third));
+
+            string fourth = run.Run(Window + "show");
+            Assert.Contains("Toggle Particle structures (2 configured) = on", fourth);
+            Assert.DoesNotContain("edited", fourth);
+        }
+
+        [Fact]
+        public void OrbitPathsDrawEveryBodysNextLapOnThePlanetariumCameraOnlyInTheMapWithTheToggleOn()
+        {
+            using var run = new HostRun();
+            string log = run.Run("scene FLIGHT\n" + Window + "click Orbit paths in the map (every body's next lap)\nframes 2\ndraws\n"
+                + "map on\nframes 2000\ndraws\nmap off\nframes 1\ndraws\nmap on\nclick Orbit paths in the map (every body's next lap)\nframes 2\ndraws");
+            MatchCollection meshes = Regex.Matches(log, @"Camera ScaledSpace: DrawMesh  \((\d+) vertices, (\d+) Lines indices\) shader KSP/Particles/Additive layer 9");
+
+            // Six bodies orbit in the stand-in's system: six lines, each of n points n - 1 segments.
+            Match mesh = Assert.Single(meshes);
+            Assert.Equal(6, int.Parse(mesh.Groups[1].Value) - int.Parse(mesh.Groups[2].Value) / 2);
+        }
+    }
+}
