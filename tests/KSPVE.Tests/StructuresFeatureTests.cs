@@ -146,5 +146,94 @@ namespace KSPVE.Tests
             Match mesh = Assert.Single(meshes);
             Assert.Equal(6, int.Parse(mesh.Groups[1].Value) - int.Parse(mesh.Groups[2].Value) / 2);
         }
+
+        [Fact]
+        public void AddedStructuresTakeTheSlotAfterTheBodysHighestAndOnlyTheyCanBeRemoved()
+        {
+            Load("KSPVE_STRUCTURE\n{\n body = Kerbin\n}\n", "KSPVE_STRUCTURES\n{\n KSPVE_STRUCTURE\n {\n body = Kerbin\n slot = 2\n kind = SuperPuff\n }\n}\n");
+            StructureInstance configured = StructureWorld.Instances[0];
+
+            StructureInstance added = StructureWorld.Add("Kerbin", StructureKind.RingingMoon);
+            StructureWorld.Remove(configured);
+            Assert.Equal((3, 0.7), (added.Config.Slot, added.Config.N("moonDistanceRoche")));
+            Assert.Equal(new[] { "Kerbin Evaporating planet", "Kerbin Super-puff planet #3", "Kerbin Moon torn into a ring #4" }, StructureWorld.Instances.Select(i => i.Title));
+            StructureWorld.Remove(added);
+            Assert.Equal(new[] { "2" }, StructureWorld.UserNode().Children.Select(c => c.GetLast("slot")));
+        }
+
+        [Fact]
+        public void TheContextLightsAStructureByTheStarAboveItsBodyOrItsNamedLightSource()
+        {
+            Load("KSPVE_STRUCTURE\n{\n body = Mun\n normalX = 2\n normalY = 0\n}\nKSPVE_STRUCTURE\n{\n body = Mun\n lightSource = Kerbin\n}\n"
+                + "KSPVE_STRUCTURE\n{\n body = Sun\n normalY = 0\n}\n");
+            Planetarium.SetUniversalTime(1000);
+
+            StructureContext mun = StructureWorld.ContextFor(StructureWorld.Instances[0], 1000);
+            Vector3d fromSun = _mun.position - _sun.position;
+            Assert.Equal((true, _sun.gravParameter, fromSun.x), (mun.HasStar, mun.StarMu, mun.BodyFromStar.X));
+            // Kerbin's speed about the Sun, give or take the Mun's about Kerbin.
+            Assert.InRange(mun.BodyVelocity.Length, 9285 - 543, 9285 + 543);
+            Assert.Equal((1.0, 0.0), (mun.Axis.X, mun.Axis.Y));
+            Assert.Equal(_kerbin.gravParameter, StructureWorld.ContextFor(StructureWorld.Instances[1], 1000).StarMu);
+            StructureContext sun = StructureWorld.ContextFor(StructureWorld.Instances[2], 1000);
+            Assert.Equal((false, 1.0), (sun.HasStar, sun.Axis.Y));
+        }
+
+        [Fact]
+        public void StructuresRebuildWhenTimeMovesOrTheyAreEditedAndAreDrawnOnlyWhenAllowed()
+        {
+            Load("KSPVE_STRUCTURE\n{\n body = Kerbin\n count = 100\n}\n");
+            var camera = new GameObject("Camera ScaledSpace").AddComponent<Camera>();
+            var feature = Features.Get<StructuresFeature>();
+            StructureInstance kerbin = StructureWorld.Instances[0];
+            Planetarium.SetUniversalTime(10);
+
+            feature.Update(true);
+            Assert.Equal((10.0, 100), (kerbin.GeneratedUt, kerbin.Set.Count));
+            Assert.True(camera.GetComponent<StructureRenderer>().enabled);
+            Planetarium.SetUniversalTime(20);
+            feature.Update(true);
+            Assert.Equal(10.0, kerbin.GeneratedUt);
+            kerbin.Changed();
+            feature.Update(false);
+            Assert.Equal(20.0, kerbin.GeneratedUt);
+            Assert.False(camera.GetComponent<StructureRenderer>().enabled);
+            // A paused game never rebuilds, however long it waits.
+            for (int i = 0; i < 30; i++) StandIn.RunFrame();
+            kerbin.Set.Clear();
+            feature.Update(true);
+            Assert.Equal(0, kerbin.Set.Count);
+        }
+
+        [Fact]
+        public void OrbitLinesRunAlongEachBodysOrbitAboutItsParentInScaledSpace()
+        {
+            _kerbin.orbitDriver = new OrbitDriver();
+            _mun.orbitDriver = new OrbitDriver();
+            Planetarium.SetUniversalTime(0);
+            MapView.MapIsEnabled = true;
+            PlanetariumCamera.Camera = new GameObject("Camera ScaledSpace").AddComponent<Camera>();
+            try
+            {
+                for (int i = 0; i < 500 && !StandIn.Draws.Any(d => d.Contains("DrawMesh")); i++)
+                {
+                    System.Threading.Thread.Sleep(10);
+                    OrbitPathOverlay.Update(true);
+                }
+                var mesh = (Mesh)typeof(OrbitPathOverlay).GetField("_mesh", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+                Vector3 kerbin = (Vector3)ScaledSpace.LocalToScaledSpace(_kerbin.position);
+                // Each point lies on the Mun's orbit about Kerbin (1) or on Kerbin's about the Sun (0).
+                int[] about = mesh.vertices.Select(v => Math.Abs((v - kerbin).magnitude / 2000f - 1) < 0.05f ? 1 : Math.Abs(v.magnitude / 2266667f - 1) < 0.01f ? 0 : 2).ToArray();
+                Assert.Equal(new[] { 0, 1 }, about.Distinct().OrderBy(a => a));
+                StandIn.Draws.Clear();
+                OrbitPathOverlay.Update(false);
+                Assert.Empty(StandIn.Draws);
+            }
+            finally
+            {
+                MapView.MapIsEnabled = false;
+                PlanetariumCamera.Camera = null;
+            }
+        }
     }
 }
