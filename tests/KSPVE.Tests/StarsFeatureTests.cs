@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using KSPVE.Core;
 using KSPVE.Pure.Config;
 using KSPVE.Pure.Numerics;
@@ -15,6 +17,8 @@ namespace KSPVE.Tests
     [Collection("Game state")]
     public class StarsFeatureTests : IDisposable
     {
+        private const string Window = "keys LeftControl+LeftAlt+V\nframes 1\n";
+        private const string Launch = "click Launch a CME now (towards Kerbin)\nframes 30\n";
         private readonly string _root = Path.Combine(Path.GetTempPath(), "kspve-stars-" + Guid.NewGuid().ToString("N"));
         private readonly CelestialBody _sun, _kerbin, _mun;
 
@@ -22,7 +26,7 @@ namespace KSPVE.Tests
         {
             Directory.CreateDirectory(Path.Combine(_root, "GameData"));
             KSPUtil.ApplicationRootPath = _root;
-            _sun = new CelestialBody { bodyName = "Sun", isStar = true, Radius = 2.616e8, gravParameter = 1.17e18, rotates = true, rotationPeriod = 432000 };
+            _sun = new CelestialBody { bodyName = "Sun", isStar = true, rotates = true, rotationPeriod = 432000 };
             _kerbin = Orbiting("Kerbin", _sun, 1.36e10);
             _mun = Orbiting("Mun", _kerbin, 1.2e7);
             FlightGlobals.Bodies = new List<CelestialBody> { _sun, _kerbin, _mun };
@@ -41,9 +45,9 @@ namespace KSPVE.Tests
         }
 
         private static CelestialBody Orbiting(string name, CelestialBody parent, double sma) =>
-            new CelestialBody { bodyName = name, Radius = 6e5, gravParameter = 3.5e12, orbit = new Orbit { referenceBody = parent, semiMajorAxis = sma } };
+            new CelestialBody { bodyName = name, orbit = new Orbit { referenceBody = parent, semiMajorAxis = sma } };
 
-        /// <summary>The configs given as files under GameData, read by the feature as Features.Create finds it.</summary>
+        /// <summary>The configs as files under GameData, read by the feature as Features.Create finds it.</summary>
         private List<ConfigIssue> Load(params string[] configs)
         {
             for (int i = 0; i < configs.Length; i++) File.WriteAllText(Path.Combine(_root, "GameData", i + ".cfg"), configs[i]);
@@ -55,6 +59,10 @@ namespace KSPVE.Tests
             return issues;
         }
 
+        /// <summary>The star draws of the host's output, one a `draws`.</summary>
+        private static string[] StarDraws(string log) =>
+            Regex.Matches(log, "KSPVE Stars: DrawProcedural.*").Select(m => m.Value).ToArray();
+
         [Fact]
         public void ConfigLaysDefaultThenStarOverTheBuiltInProfileAndReportsAStarWithoutBody()
         {
@@ -63,12 +71,58 @@ namespace KSPVE.Tests
 
             Assert.Equal("Error KSPVE_STARS/STAR: a STAR needs a body", Assert.Single(issues).ToString());
             StarProfile p = StarWorld.Entry(_sun).Profile;
-            Assert.Equal(6000, p.Temperature);
-            Assert.Equal(2, p.Activity);
-            Assert.Equal(3e-11, p.Drag);
-            Assert.Equal(42UL, p.Seed);
-            Assert.Equal(432000, p.EquatorialRotationPeriod);
+            Assert.Equal((6000, 2, 3e-11, 42UL), (p.Temperature, p.Activity, p.Drag, p.Seed));
             Assert.Equal(StarView.Euv, StarSettings.View);
+        }
+
+        [Fact]
+        public void EnabledStarsSeenByTheScaledCameraAreDrawnInTheChosenViewWithTheVeilWhenCovered()
+        {
+            using var run = new HostRun();
+            string[] draws = StarDraws(run.Run("scene FLIGHT\n" + Window + Launch + "draws\nclick Extreme UV\nvessel Kerbin -700000 0 0\nframes 2\ndraws\n"
+                + "click Prominences and loops\nframes 2\ndraws"));
+            Assert.Equal(2, draws.Length);
+            // H-alpha; loops (opacity 0.6) and the test CME's eruption arch (0.8); the disc in full view.
+            Assert.Contains("_KSPVE_StarLook=(5772, 1, 1, 1)", draws[0]);
+            Assert.Matches("_KSPVE_StarEclipseVeil=0\\.000\\d+ ", draws[0]);
+            Assert.Contains("_KSPVE_StarStrD=[(0.8, ", draws[0]);
+            Assert.Contains("(0.6, 0, ", draws[0]);
+            // Extreme UV from Kerbin's night side: the planet covers the disc, the corona shows whole.
+            Assert.Contains("_KSPVE_StarLook=(5772, 1, 2, 1)", draws[1]);
+            Assert.Contains("_KSPVE_StarEclipseVeil=1 ", draws[1]);
+            Assert.Contains("_KSPVE_StarOcc=[(116.5, 0, 0, 100) ", draws[1]);
+
+            Assert.Empty(StarDraws(run.Run("scene FLIGHT\nframes 2\ndraws", "-kspve-safe-mode")));
+        }
+        [Fact]
+        public void SpaceWeatherNearTheHomePlanetIsItsStarsWindScaledToTheHomeOrbit()
+        {
+            using var run = new HostRun();
+            File.WriteAllText(run.Path("GameData/Stars.cfg"), "KSPVE_STARS\n{\n DEFAULT\n {\n windSpeed = 500000\n }\n}\n");
+            string log = run.Run("scene FLIGHT\nvessel Mun 0 300000 0\n" + Window + "show");
+            // The star's wind (the quiet fallback blows at 400 km/s), with the quiet density and field
+            // of the reference distance there: Kerbin's orbit, not 1 AU (where 0.09 AU gives 600 /cm3).
+            Assert.Contains("Solar wind at Mun (0.09 AU): 500 km/s, 5.0 /cm3, B 5.0 nT (north +0.0 nT), particles x1", log);
+        }
+
+        [Fact]
+        public void StarsSectionSetsTheLookReadsTheStarLaunchesAndClearsATestCmeSavesAndResets()
+        {
+            using var run = new HostRun();
+            File.WriteAllText(run.Path("GameData/Stars.cfg"), "KSPVE_STARS\n{\n visibility = 3\n}\n");
+            string[] shows = run.Run("scene FLIGHT\n" + Window + "click Extreme UV\ntype Magnetic structures visibility 2\nframes 1\n" + Launch
+                + "show\nclick Clear test CMEs\nframes 30\nshow\nclick Save\nframes 1").Split("Window KSPVE").Skip(1).ToArray();
+            Assert.Matches(@"Label Sun: 5772 K, cycle \d+ at \d+% \([a-z ]+\) of 11 years, activity \d\.\d\d\n", shows[0]);
+            Assert.Matches(@"Label \d+ active regions, \d+ flares in the last day \(biggest [ABCMX]\d+\.\d\)\n", shows[0]);
+            Assert.Matches(@"Label CME heading for Kerbin: Test launch launched 0 min ago at 1500 km/s, 70 deg wide, arrives in 2 h \d+ min \(1\d\d\d km/s at the shock; expected storm: G\d\)\n", shows[0]);
+            Assert.Contains("Label No CME on its way to Kerbin within 30 days.", shows[1]);
+            Assert.Contains("KSPVE_STARS_USER", File.ReadAllText(run.Path("GameData/KSPVE/PluginData/user.cfg")));
+
+            shows = run.Run(Window + "show\nclick Defaults\nframes 2\nshow").Split("Window KSPVE").Skip(1).ToArray();
+            Assert.Contains("[Extreme UV]\n  Label <i>An extreme-ultraviolet telescope's view (17.1 nm, shown in gold): hot loops appear in gold.</i>\n"
+                + "  Label Magnetic structures visibility\n  Slider = 2\n", shows[0]);
+            Assert.Contains("[H-alpha telescope] | Extreme UV\n", shows[1]);
+            Assert.Contains("Label Magnetic structures visibility\n  Slider = 3\n", shows[1]);
         }
     }
 }
