@@ -41,6 +41,8 @@ namespace KSPVE.Tests
             Planetarium.fetch = null;
             GameDatabase.Instance = new GameDatabase();
             StarWorld.Load(null);
+            StarWorld.SetReference(1.495978707e11);
+            SpaceWeather.Source = null;
             Directory.Delete(_root, true);
         }
 
@@ -123,6 +125,82 @@ namespace KSPVE.Tests
                 + "  Label Magnetic structures visibility\n  Slider = 2\n", shows[0]);
             Assert.Contains("[H-alpha telescope] | Extreme UV\n", shows[1]);
             Assert.Contains("Label Magnetic structures visibility\n  Slider = 3\n", shows[1]);
+        }
+        [Fact]
+        public void EachStarGetsAnEntrySeededFromItsNameUnlessConfigured()
+        {
+            var kerbol = new CelestialBody { bodyName = "Kerbol", isStar = true, rotates = true, rotationPeriod = -50000 };
+            FlightGlobals.Bodies.Add(kerbol);
+            Load("KSPVE_STARS\n{\n STAR\n {\n body = Kerbol\n rotationPeriodDays = 10\n }\n}\n");
+            StarProfile sun = StarWorld.Entry(_sun).Profile, other = StarWorld.Entry(kerbol).Profile;
+            Assert.Null(StarWorld.Entry(_kerbin));
+            Assert.NotEqual(sun.Seed, other.Seed);
+            // Without a STAR node the phase comes from the name too; a STAR keeps the default's.
+            Assert.Equal((0.509, 432000.0), (sun.CyclePhase, sun.EquatorialRotationPeriod));
+            Assert.Equal((0.0, 864000.0), (other.CyclePhase, other.EquatorialRotationPeriod));
+
+            Load();
+            Assert.Equal(sun.Seed, StarWorld.Entry(_sun).Profile.Seed);
+        }
+
+        [Fact]
+        public void SettingsKeepWhatDoesNotParseClampNegativesAndComeBackFromTheirNode()
+        {
+            StarSettings.Reset();
+            StarSettings.Read(new CfgNode("KSPVE_STARS").Add("view", "h alpha").Add("view", "euv").Add("visibility", "-2").Add("loopSize", "big").Add("enabled", "0"));
+            StarSettings.Read(new CfgNode("KSPVE_STARS").Add("view", "telescope").Add("prominences", "maybe"));
+            Assert.Equal((StarView.Euv, 0.0, 2.5, false, true),
+                (StarSettings.View, StarSettings.Visibility, StarSettings.LoopSize, StarSettings.Enabled, StarSettings.Prominences));
+
+            StarSettings.LoopSize = 1.25;
+            CfgNode saved = StarSettings.ToNode();
+            StarSettings.Reset();
+            StarSettings.Read(saved);
+            Assert.Equal((StarView.Euv, 1.25, false), (StarSettings.View, StarSettings.LoopSize, StarSettings.Enabled));
+        }
+
+        [Fact]
+        public void ReferenceIsTheHomeOrbitRoundItsStarAndRebuildsTheWinds()
+        {
+            Load();
+            StarWorld.Entry(_sun);
+            StarWorld.SetReference(2e10);
+            Planetarium.fetch.Home = _mun;
+            StarWorld.UpdateReference();
+            StarWorld.SetReference(1e6);
+            StarWorld.SetReference(double.NaN);
+            Assert.Equal(1.36e10, SpaceWeather.ReferenceDistance);
+            Assert.Equal(5e6, SpaceWeather.At("Sun", new Double3(1.36e10, 0, 0), 0).Density, 1.0);
+        }
+
+        [Fact]
+        public void StarOfABodyIsTheNearestStarAboveAndItsFramePutsThePoleOnY()
+        {
+            var kerbol = new CelestialBody { bodyName = "Kerbol", isStar = true };
+            Assert.Same(_sun, StarWorld.StarOf(_mun));
+            Assert.Same(kerbol, StarWorld.StarOf(Orbiting("Eeloo", kerbol, 1e11)));
+            Assert.Same(_sun, StarWorld.StarOf(new CelestialBody { bodyName = "Rogue" }));
+
+            _sun.RotationAxis = Vector3d.forward;
+            Assert.Equal(new Double3(0, 5, 0), StarWorld.ToModel(_sun, new Vector3d(0, 0, 5)));
+            Double3 east = StarWorld.ToModel(_sun, Vector3d.up);
+            _sun.rotationPeriod = -_sun.rotationPeriod;
+            Assert.Equal(-east, StarWorld.ToModel(_sun, Vector3d.up));
+        }
+
+        [Fact]
+        public void AStarClaimedByABlackHoleOrNeutronStarOrSwitchedOffIsNotDrawnOneWithABeltIs()
+        {
+            using var run = new HostRun();
+            string Draws(string config)
+            {
+                File.WriteAllText(run.Path("GameData/Claim.cfg"), config);
+                return run.Run("scene FLIGHT\nframes 2\ndraws");
+            }
+            Assert.Empty(StarDraws(Draws("KSPVE_BLACKHOLE\n{\n body = Sun\n kind = BlackHole\n}\n")));
+            Assert.Empty(StarDraws(Draws("KSPVE_BLACKHOLE\n{\n body = Sun\n kind = NeutronStar\n}\n")));
+            Assert.Empty(StarDraws(Draws("KSPVE_STARS\n{\n STAR\n {\n body = Sun\n enabled = False\n }\n}\n")));
+            Assert.Single(StarDraws(Draws("KSPVE_BLACKHOLE\n{\n body = Sun\n kind = AsteroidBelt\n}\n")));
         }
     }
 }
