@@ -96,6 +96,7 @@ namespace KSPVE.Tests
 
             Assert.Empty(StarDraws(run.Run("scene FLIGHT\nframes 2\ndraws", "-kspve-safe-mode")));
         }
+
         [Fact]
         public void SpaceWeatherNearTheHomePlanetIsItsStarsWindScaledToTheHomeOrbit()
         {

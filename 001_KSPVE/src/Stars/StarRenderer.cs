@@ -267,7 +267,7 @@ namespace KSPVE.Stars
             {
                 foreach (StarStructure structure in snapshot.Structures)
                 {
-                    // continue rather than break: non-spot structures are skipped, and filling
+                    // continue rather than break: non-arch structures are skipped, and filling
                     // stops at StructureMax.
                     if (structure.Kind != StructureKind.Arch || count >= StructureMax) continue;
                     StarStructure drawn = structure;
