@@ -9,6 +9,7 @@ using Xunit;
 namespace KSPVE.Tests
 {
     /// <summary>Engine-free calls no part of the plug-in makes yet, each as a caller would.</summary>
+    [Collection("Game state")] // SpaceWeather.Source is shared with the star tests
     public class PureLibraryTests
     {
         [Fact]

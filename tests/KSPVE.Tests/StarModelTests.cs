@@ -8,6 +8,7 @@ using Xunit;
 
 namespace KSPVE.Tests
 {
+    [Collection("Game state")] // sets SpaceWeather.Source
     public class StarModelTests
     {
         const double Day = 86400.0;
