@@ -1,4 +1,5 @@
 using System;
+using KSPVE.Pure.Space;
 
 namespace KSPVE.Pure.Stars
 {
@@ -17,11 +18,13 @@ namespace KSPVE.Pure.Stars
             _state = Mix(Mix(Mix(seed + ((ulong)stream * Golden)) ^ (ulong)a) ^ (ulong)b);
         }
 
-        /// <summary>Uniform in [0, 1), 53 bits.</summary>
+        /// <summary>Uniform in [0, 1), 53 bits: Rng.U of the state before the step, which is
+        /// SplitMix64's output for the stepped state.</summary>
         public double Next()
         {
+            double u = Rng.U(_state, 0);
             _state += Golden;
-            return (Mix(_state) >> 11) * (1.0 / 9007199254740992.0);
+            return u;
         }
 
         /// <summary>Standard normal by Box-Muller; always two draws.</summary>
@@ -62,11 +65,10 @@ namespace KSPVE.Pure.Stars
             return new StarRandom(seed, a, b, stream).Next();
         }
 
+        /// <summary>SplitMix64's finaliser alone: Rng.Mix takes the step first.</summary>
         static ulong Mix(ulong z)
         {
-            z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
-            z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
-            return z ^ (z >> 31);
+            return Rng.Mix(z - Golden);
         }
     }
 }
