@@ -693,6 +693,8 @@ namespace KSPVE.Pure.Space.Particles
                 Double3 centre = (u * (distance * Math.Cos(phase))) + (v * (distance * Math.Sin(phase)));
 
                 double moonTemp = 1800.0 * fade;
+                // Every moon dot has the same temperature, so its glow is worked out once.
+                Double3 moonGlow = StructureLight.Glow(moonTemp, emissivity, flux, cap, c.N("glowGain"));
                 for (int i = 0; i < moonDots; i++)
                 {
                     ulong k = Rng.Key(key, bodyDots + i, 0L);
@@ -705,7 +707,7 @@ namespace KSPVE.Pure.Space.Particles
                     // one radius once full.
                     double sunken = 1.0 + (3.0 * (1.0 - filled));
                     Double3 position = centre + (Rng.Direction(k, 1) * (moonRadius * sunken * Math.Pow(Rng.U(k, 3), 1.0 / 3.0)));
-                    set.Add(position, moonRadius * 0.22 * blob + 1.0, color * albedo, StructureLight.Glow(moonTemp, emissivity, flux, cap, c.N("glowGain")), 1.0, 0.1f);
+                    set.Add(position, moonRadius * 0.22 * blob + 1.0, color * albedo, moonGlow, 1.0, 0.1f);
                 }
             }
         }
