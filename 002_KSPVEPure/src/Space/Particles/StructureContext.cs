@@ -1,4 +1,4 @@
-using System;
+using KSPVE.Pure.Lighting;
 using KSPVE.Pure.Numerics;
 
 namespace KSPVE.Pure.Space.Particles
@@ -33,6 +33,6 @@ namespace KSPVE.Pure.Space.Particles
         public double StarLuminosity => HasStar ? Evaporation.Luminosity(StarRadius, StarTemperature) : 0.0;
 
         /// <summary>Starlight at the body (W/m²); the Sun's at the Earth, 1361, when no star is known.</summary>
-        public double LocalFlux => HasStar && StarDistance > 0.0 ? StarLuminosity / (4.0 * Math.PI * StarDistance * StarDistance) : 1361.0;
+        public double LocalFlux => HasStar && StarDistance > 0.0 ? Photometry.FluxAtDistance(StarLuminosity, StarDistance) : 1361.0;
     }
 }
