@@ -8,7 +8,7 @@ namespace KSPVE.Pure.Space.Particles
     /// </summary>
     public static class Evaporation
     {
-        private const double Sigma = 5.670374e-8;
+        internal const double Sigma = 5.670374e-8;
         private const double Boltzmann = 1.380649e-23;
         private const double AtomicMass = 1.66053907e-27;
         private const double LightSpeed = 2.99792458e8;

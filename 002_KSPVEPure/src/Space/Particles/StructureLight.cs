@@ -22,7 +22,7 @@ namespace KSPVE.Pure.Space.Particles
         /// </summary>
         public static Double3 Glow(double kelvin, double emissivity, double flux, double cap, double gain)
         {
-            double ratio = gain * emissivity * 5.670374e-8 * Math.Pow(kelvin, 4.0) / flux;
+            double ratio = gain * emissivity * Evaporation.Sigma * Math.Pow(kelvin, 4.0) / flux;
             return Blackbody(kelvin) * Math.Min(ratio, cap);
         }
 
