@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -15,51 +14,19 @@ namespace KSPVE.Tests
 {
     /// <summary>The Stars feature in the running game: config, drawing, space weather, the settings section.</summary>
     [Collection("Game state")]
-    public class StarsFeatureTests : IDisposable
+    public class StarsFeatureTests : SmallSolarSystem
     {
         private const string Window = "keys LeftControl+LeftAlt+V\nframes 1\n";
         private const string Launch = "click Launch a CME now (towards Kerbin)\nframes 30\n";
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "kspve-stars-" + Guid.NewGuid().ToString("N"));
-        private readonly CelestialBody _sun, _kerbin, _mun;
 
-        public StarsFeatureTests()
+        protected override void ResetFeature()
         {
-            Directory.CreateDirectory(Path.Combine(_root, "GameData"));
-            KSPUtil.ApplicationRootPath = _root;
-            _sun = new CelestialBody { bodyName = "Sun", isStar = true, rotates = true, rotationPeriod = 432000 };
-            _kerbin = Orbiting("Kerbin", _sun, 1.36e10);
-            _mun = Orbiting("Mun", _kerbin, 1.2e7);
-            FlightGlobals.Bodies = new List<CelestialBody> { _sun, _kerbin, _mun };
-            FlightGlobals.fetch = new FlightGlobals();
-            Planetarium.fetch = new Planetarium { Sun = _sun, Home = _kerbin };
-        }
-
-        public void Dispose()
-        {
-            FlightGlobals.Bodies = new List<CelestialBody>();
-            FlightGlobals.fetch = null;
-            Planetarium.fetch = null;
-            GameDatabase.Instance = new GameDatabase();
             StarWorld.Load(null);
             StarWorld.SetReference(1.495978707e11);
             SpaceWeather.Source = null;
-            Directory.Delete(_root, true);
         }
 
-        private static CelestialBody Orbiting(string name, CelestialBody parent, double sma) =>
-            new CelestialBody { bodyName = name, orbit = new Orbit { referenceBody = parent, semiMajorAxis = sma } };
-
-        /// <summary>The configs as files under GameData, read by the feature as Features.Create finds it.</summary>
-        private List<ConfigIssue> Load(params string[] configs)
-        {
-            for (int i = 0; i < configs.Length; i++) File.WriteAllText(Path.Combine(_root, "GameData", i + ".cfg"), configs[i]);
-            GameDatabase.Instance = new GameDatabase();
-            GameDatabase.Instance.Load(Path.Combine(_root, "GameData"));
-            var issues = new List<ConfigIssue>();
-            Features.Create(new List<ConfigIssue>());
-            Features.Get<StarsFeature>().Load(issues);
-            return issues;
-        }
+        private List<ConfigIssue> Load(params string[] configs) => Load<StarsFeature>(configs);
 
         /// <summary>The star draws of the host's output, one a `draws`.</summary>
         private static string[] StarDraws(string log) =>

@@ -14,52 +14,24 @@ namespace KSPVE.Tests
 {
     /// <summary>Particle structures and orbit paths in the running game: config, drawing, the Structures section, orbit lines.</summary>
     [Collection("Game state")]
-    public class StructuresFeatureTests : IDisposable
+    public class StructuresFeatureTests : SmallSolarSystem
     {
         private const string Window = "keys LeftControl+LeftAlt+V\nframes 1\n";
         private const string Configs = "KSPVE_STRUCTURE\n{\n body = Kerbin\n kind = EvaporatingPlanet\n preset = Hot Jupiter evaporating\n count = 2000\n}\n"
             + "KSPVE_STRUCTURE\n{\n body = Duna\n kind = ImpactDebris\n count = 500\n}\n";
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "kspve-structs-" + Guid.NewGuid().ToString("N"));
-        private readonly CelestialBody _sun, _kerbin, _mun;
 
-        public StructuresFeatureTests()
-        {
-            Directory.CreateDirectory(Path.Combine(_root, "GameData"));
-            KSPUtil.ApplicationRootPath = _root;
-            _sun = new CelestialBody { bodyName = "Sun", isStar = true, Radius = 2.616e8, gravParameter = 1.1723328e18 };
-            _kerbin = Orbiting("Kerbin", _sun, 1.36e10, 6e5, 3.5316e12);
-            _mun = Orbiting("Mun", _kerbin, 1.2e7, 2e5, 6.5e10);
-            FlightGlobals.Bodies = new List<CelestialBody> { _sun, _kerbin, _mun };
-            FlightGlobals.fetch = new FlightGlobals();
-            Planetarium.fetch = new Planetarium { Sun = _sun, Home = _kerbin };
-        }
-
-        public void Dispose()
+        protected override void ResetFeature()
         {
             StandIn.Quit();
-            FlightGlobals.Bodies = new List<CelestialBody>();
-            FlightGlobals.fetch = null;
-            Planetarium.fetch = null;
-            GameDatabase.Instance = new GameDatabase();
             StructureWorld.Load(null);
-            Directory.Delete(_root, true);
         }
-
-        private static CelestialBody Orbiting(string name, CelestialBody parent, double sma, double radius, double mu) =>
-            new CelestialBody { bodyName = name, Radius = radius, gravParameter = mu, orbit = new Orbit { referenceBody = parent, semiMajorAxis = sma } };
 
         /// <summary>The configs under GameData and the player's user.cfg, read by the feature as Features.Create finds it.</summary>
         private List<ConfigIssue> Load(string configs, string user = "")
         {
-            File.WriteAllText(Path.Combine(_root, "GameData", "s.cfg"), configs);
             Directory.CreateDirectory(Path.GetDirectoryName(Paths.UserConfigPath));
             File.WriteAllText(Paths.UserConfigPath, user);
-            GameDatabase.Instance = new GameDatabase();
-            GameDatabase.Instance.Load(Path.Combine(_root, "GameData"));
-            var issues = new List<ConfigIssue>();
-            Features.Create(new List<ConfigIssue>());
-            Features.Get<StructuresFeature>().Load(issues);
-            return issues;
+            return Load<StructuresFeature>(configs);
         }
 
         /// <summary>The structure draws of the host's output, one a structure a `draws`.</summary>
