@@ -16,7 +16,8 @@ namespace KSPVE.Tests
         /// <summary>The game folder: write cfgs here before a run, read what the plug-in wrote after.</summary>
         public string Game { get; } = Host.NewGame();
 
-        /// <summary>Runs the script (commands a line) to its end, which quits; the host's standard output.</summary>
+        /// <summary>Runs the script (commands a line) to its end, which quits; the host's standard output, its lines
+        /// ended by '\n' on every system.</summary>
         public string Run(string script, params string[] options) => Start(script, null, options);
 
         /// <summary>A run that ends without quitting: the script goes in on standard input, left open, and the host
@@ -38,7 +39,7 @@ namespace KSPVE.Tests
             var output = new StringBuilder();
             for (string line; (line = host.StandardOutput.ReadLine()) != null;)
             {
-                output.AppendLine(line);
+                output.Append(line).Append('\n');
                 if (killAt == null || !line.Contains(killAt)) continue;
                 host.Kill();
                 break;

@@ -41,7 +41,7 @@ namespace KSPVE.Tests
             string log = run.Run("keys LeftControl+LeftAlt+V\nframes 1\nshow");
             Assert.Contains("[Warning] [KSPVE] Config Warning KSPVE_SETTINGS/enabled: 'maybe' is not True or False; using True", log);
             Assert.DoesNotContain("started", log);
-            Assert.Contains("Label Brightness (all of them)\n  Slider = 5\n", log.Replace("\r", ""));
+            Assert.Contains("Label Brightness (all of them)\n  Slider = 5\n", log);
             Assert.Contains("Toggle Orbit paths in the map (every body's next lap) = on", log);
         }
 

@@ -14,8 +14,6 @@ namespace KSPVE.Tests
         private const string Scale = "Label Render scale (lower = faster, above 1 supersampled)\n  Slider = ";
         private const string Orbits = "Toggle Orbit paths in the map (every body's next lap) = ";
 
-        private static string Run(HostRun run, string script) => run.Run(script).Replace("\r", "");
-
         private static int Windows(string log) => Regex.Matches(log, "^Window KSPVE", RegexOptions.Multiline).Count;
 
         /// <summary>Opened, shown, closed by these commands: one window printed, the editor lock
@@ -23,7 +21,7 @@ namespace KSPVE.Tests
         private static void ClosesWithTheLock(string closing)
         {
             using var run = new HostRun();
-            string log = Run(run, Open + "show\n" + closing + "\nshow");
+            string log = run.Run(Open + "show\n" + closing + "\nshow");
             Assert.Equal(1, Windows(log));
             Assert.Equal(new[] { "set", "removed" },
                 Regex.Matches(log, "Input lock KSPVE_SettingsWindow (set|removed)").Select(m => m.Groups[1].Value));
@@ -37,7 +35,7 @@ namespace KSPVE.Tests
         public void WindowShowsEverySectionAndTakesTypedValues()
         {
             using var run = new HostRun();
-            string log = Run(run, Open + "click Add a Asteroid belt round Sun\nframes 1\n"
+            string log = run.Run(Open + "click Add a Asteroid belt round Sun\nframes 1\n"
                 + "type Brightness (all of them) 3.5\nframes 1\ntype Render scale (lower = faster, above 1 supersampled) abc\nframes 1\nshow");
             Assert.Contains("Label <b>Space</b>\n  Toggle Black holes, neutron stars, disks, belts, nebulae & comets (1 configured) = on", log);
             Assert.Contains(Brightness + "3.5\n", log);
@@ -56,7 +54,7 @@ namespace KSPVE.Tests
             using var run = new HostRun();
             Directory.CreateDirectory(run.Path("GameData/KSPVE/PluginData"));
             File.WriteAllText(run.Path(UserCfg), "KSPVE_OTHER\n{\n\tkeep = yes\n}\n");
-            string log = Run(run, Open + "type Brightness (all of them) 3.5\nframes 1\nclick Orbit paths in the map (every body's next lap)\n"
+            string log = run.Run(Open + "type Brightness (all of them) 3.5\nframes 1\nclick Orbit paths in the map (every body's next lap)\n"
                 + "frames 1\nclick Add\nframes 1\nclick Save\nframes 1\nshow");
             Assert.Contains("[KSPVE] Saved settings to " + run.Path(UserCfg), log);
             Assert.Contains("Label Saved to GameData/KSPVE/PluginData/user.cfg", log);
@@ -65,7 +63,7 @@ namespace KSPVE.Tests
                 Regex.Matches(cfg, "^(\\w+)$", RegexOptions.Multiline).Select(m => m.Value).ToArray());
             Assert.Contains("keep = yes", cfg);
 
-            log = Run(run, Open + "show");
+            log = run.Run(Open + "show");
             Assert.Contains(Brightness + "3.5\n", log);
             Assert.Contains(Orbits + "on", log);
             Assert.Contains("Toggle Particle structures (1 configured) = on", log);
@@ -75,7 +73,7 @@ namespace KSPVE.Tests
         public void DefaultsRestoreSpaceAndFeatureSettingsUnsaved()
         {
             using var run = new HostRun();
-            string log = Run(run, Open + "type Brightness (all of them) 3.5\nframes 1\ntype Magnetic structures visibility 0.5\nframes 1\n"
+            string log = run.Run(Open + "type Brightness (all of them) 3.5\nframes 1\ntype Magnetic structures visibility 0.5\nframes 1\n"
                 + "click Defaults\nframes 2\nshow");
             Assert.Contains(Brightness + "1\n", log);
             Assert.Contains("Label Magnetic structures visibility\n  Slider = 1\n", log);
@@ -87,7 +85,7 @@ namespace KSPVE.Tests
         public void ScreenshotHidesTheWindowForTheCapturedFrame()
         {
             using var run = new HostRun();
-            string log = Run(run, Open + "click Screenshot 2x\nframes 2\nshow\nframes 2\nshow");
+            string log = run.Run(Open + "click Screenshot 2x\nframes 2\nshow\nframes 2\nshow");
             string shot = Assert.Single(Directory.GetFiles(run.Path("Screenshots")));
             Assert.Matches("KSPVE_\\d{8}_\\d{6}\\.png$", shot);
             Assert.Equal(0x89, File.ReadAllBytes(shot)[0]);
@@ -104,7 +102,7 @@ namespace KSPVE.Tests
         public void OnlyAFreshVWithACtrlAndAnAltToggles()
         {
             using var run = new HostRun();
-            string log = Run(run, "keys LeftControl+V\nframes 2\nshow\nkeys RightAlt+V\nframes 2\nshow\n"
+            string log = run.Run("keys LeftControl+V\nframes 2\nshow\nkeys RightAlt+V\nframes 2\nshow\n"
                 + Open + "keys LeftControl+LeftAlt+V\nframes 1\nshow");
             Assert.Equal(1, Windows(log));
         }
@@ -113,7 +111,7 @@ namespace KSPVE.Tests
         public void TypedValuesAreHeldToTheirRangesAndNaNIsIgnored()
         {
             using var run = new HostRun();
-            string log = Run(run, Open + "type Brightness (all of them) -2\nframes 1\ntype Render scale (lower = faster, above 1 supersampled) 9\nframes 1\n"
+            string log = run.Run(Open + "type Brightness (all of them) -2\nframes 1\ntype Render scale (lower = faster, above 1 supersampled) 9\nframes 1\n"
                 + "type Brightness (all of them) NaN\nframes 1\nshow");
             Assert.Contains(Brightness + "0\n  TextField = NaN", log);
             Assert.Contains(Scale + "4\n  TextField = 4.00", log);
@@ -124,7 +122,7 @@ namespace KSPVE.Tests
         {
             using var run = new HostRun();
             Directory.CreateDirectory(run.Path(UserCfg));
-            string log = Run(run, Open + "click Save\nframes 1\nshow");
+            string log = run.Run(Open + "click Save\nframes 1\nshow");
             Assert.Contains("[KSPVE] Saving settings failed", log);
             Assert.Contains("Label Save failed; see KSP.log", log);
         }
