@@ -13,6 +13,11 @@ namespace KSPVE.Tests
     /// </summary>
     internal sealed class HostRun : IDisposable
     {
+        /// <summary>Script lines that open the settings window: Ctrl+Alt+V and a frame.</summary>
+        public const string Open = "keys LeftControl+LeftAlt+V\nframes 1\n";
+        /// <summary>The player's user.cfg, relative to the game folder.</summary>
+        public const string UserCfg = "GameData/KSPVE/PluginData/user.cfg";
+
         /// <summary>The game folder: write cfgs here before a run, read what the plug-in wrote after.</summary>
         public string Game { get; } = Host.NewGame();
 
@@ -26,6 +31,13 @@ namespace KSPVE.Tests
 
         /// <summary>A file of the game folder, by a path relative to it.</summary>
         public string Path(string relative) => System.IO.Path.Combine(Game, relative);
+
+        /// <summary>Writes the player's user.cfg, as a settings window's Save leaves it.</summary>
+        public void WriteUserCfg(string text)
+        {
+            Directory.CreateDirectory(Path("GameData/KSPVE/PluginData"));
+            File.WriteAllText(Path(UserCfg), text);
+        }
 
         private string Start(string script, string killAt, string[] options)
         {

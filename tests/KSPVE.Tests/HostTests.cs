@@ -35,10 +35,8 @@ namespace KSPVE.Tests
             using var run = new HostRun();
             File.WriteAllText(run.Path("GameData/KSPVE/Settings.cfg"),
                 "KSPVE_SETTINGS\n{\n minLogLevel = Warning\n}\nKSPVE_SPACE\n{\n orbitPaths = True\n blackHoleBrightness = 3\n}\n");
-            Directory.CreateDirectory(run.Path("GameData/KSPVE/PluginData"));
-            File.WriteAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"),
-                "KSPVE_SETTINGS\n{\n enabled = maybe\n}\nKSPVE_SPACE\n{\n blackHoleBrightness = 5\n}\n");
-            string log = run.Run("keys LeftControl+LeftAlt+V\nframes 1\nshow");
+            run.WriteUserCfg("KSPVE_SETTINGS\n{\n enabled = maybe\n}\nKSPVE_SPACE\n{\n blackHoleBrightness = 5\n}\n");
+            string log = run.Run(HostRun.Open + "show");
             Assert.Contains("[Warning] [KSPVE] Config Warning KSPVE_SETTINGS/enabled: 'maybe' is not True or False; using True", log);
             Assert.DoesNotContain("started", log);
             Assert.Contains("Label Brightness (all of them)\n  Slider = 5\n", log);
@@ -86,8 +84,7 @@ namespace KSPVE.Tests
         public void RenderersAttachToTheScaledSpaceCameraEachFrame()
         {
             using var run = new HostRun();
-            Directory.CreateDirectory(run.Path("GameData/KSPVE/PluginData"));
-            File.WriteAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"), "KSPVE_SPACE\n{\n orbitPaths = True\n}\n");
+            run.WriteUserCfg("KSPVE_SPACE\n{\n orbitPaths = True\n}\n");
             File.WriteAllText(run.Path("GameData/KSPVE/Objects.cfg"),
                 "KSPVE_BLACKHOLE\n{\n body = Jool\n kind = BlackHole\n}\nKSPVE_STRUCTURE\n{\n body = Duna\n}\n");
             string log = run.Run("scene FLIGHT\nmap on\nframes 30\ndraws");

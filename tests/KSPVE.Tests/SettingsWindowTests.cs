@@ -8,8 +8,6 @@ namespace KSPVE.Tests
     /// <summary>The settings window as the host draws it: keys, clicks, typing and show.</summary>
     public class SettingsWindowTests
     {
-        private const string Open = "keys LeftControl+LeftAlt+V\nframes 1\n";
-        private const string UserCfg = "GameData/KSPVE/PluginData/user.cfg";
         private const string Brightness = "Label Brightness (all of them)\n  Slider = ";
         private const string Scale = "Label Render scale (lower = faster, above 1 supersampled)\n  Slider = ";
         private const string Orbits = "Toggle Orbit paths in the map (every body's next lap) = ";
@@ -21,7 +19,7 @@ namespace KSPVE.Tests
         private static void ClosesWithTheLock(string closing)
         {
             using var run = new HostRun();
-            string log = run.Run(Open + "show\n" + closing + "\nshow");
+            string log = run.Run(HostRun.Open + "show\n" + closing + "\nshow");
             Assert.Equal(1, Windows(log));
             Assert.Equal(new[] { "set", "removed" },
                 Regex.Matches(log, "Input lock KSPVE_SettingsWindow (set|removed)").Select(m => m.Groups[1].Value));
@@ -35,7 +33,7 @@ namespace KSPVE.Tests
         public void WindowShowsEverySectionAndTakesTypedValues()
         {
             using var run = new HostRun();
-            string log = run.Run(Open + "click Add a Asteroid belt round Sun\nframes 1\n"
+            string log = run.Run(HostRun.Open + "click Add a Asteroid belt round Sun\nframes 1\n"
                 + "type Brightness (all of them) 3.5\nframes 1\ntype Render scale (lower = faster, above 1 supersampled) abc\nframes 1\nshow");
             Assert.Contains("Label <b>Space</b>\n  Toggle Black holes, neutron stars, disks, belts, nebulae & comets (1 configured) = on", log);
             Assert.Contains(Brightness + "3.5\n", log);
@@ -52,18 +50,17 @@ namespace KSPVE.Tests
         public void SaveWritesUserCfgAndTheNextStartReadsItBack()
         {
             using var run = new HostRun();
-            Directory.CreateDirectory(run.Path("GameData/KSPVE/PluginData"));
-            File.WriteAllText(run.Path(UserCfg), "KSPVE_OTHER\n{\n\tkeep = yes\n}\n");
-            string log = run.Run(Open + "type Brightness (all of them) 3.5\nframes 1\nclick Orbit paths in the map (every body's next lap)\n"
+            run.WriteUserCfg("KSPVE_OTHER\n{\n\tkeep = yes\n}\n");
+            string log = run.Run(HostRun.Open + "type Brightness (all of them) 3.5\nframes 1\nclick Orbit paths in the map (every body's next lap)\n"
                 + "frames 1\nclick Add\nframes 1\nclick Save\nframes 1\nshow");
-            Assert.Contains("[KSPVE] Saved settings to " + run.Path(UserCfg), log);
+            Assert.Contains("[KSPVE] Saved settings to " + run.Path(HostRun.UserCfg), log);
             Assert.Contains("Label Saved to GameData/KSPVE/PluginData/user.cfg", log);
-            string cfg = File.ReadAllText(run.Path(UserCfg));
+            string cfg = File.ReadAllText(run.Path(HostRun.UserCfg));
             Assert.Equal(new[] { "KSPVE_OTHER", "KSPVE_SPACE", "KSPVE_BLACKHOLES", "KSPVE_STARS_USER", "KSPVE_STRUCTURES" },
                 Regex.Matches(cfg, "^(\\w+)$", RegexOptions.Multiline).Select(m => m.Value).ToArray());
             Assert.Contains("keep = yes", cfg);
 
-            log = run.Run(Open + "show");
+            log = run.Run(HostRun.Open + "show");
             Assert.Contains(Brightness + "3.5\n", log);
             Assert.Contains(Orbits + "on", log);
             Assert.Contains("Toggle Particle structures (1 configured) = on", log);
@@ -73,19 +70,19 @@ namespace KSPVE.Tests
         public void DefaultsRestoreSpaceAndFeatureSettingsUnsaved()
         {
             using var run = new HostRun();
-            string log = run.Run(Open + "type Brightness (all of them) 3.5\nframes 1\ntype Magnetic structures visibility 0.5\nframes 1\n"
+            string log = run.Run(HostRun.Open + "type Brightness (all of them) 3.5\nframes 1\ntype Magnetic structures visibility 0.5\nframes 1\n"
                 + "click Defaults\nframes 2\nshow");
             Assert.Contains(Brightness + "1\n", log);
             Assert.Contains("Label Magnetic structures visibility\n  Slider = 1\n", log);
             Assert.Contains("Label Defaults restored (not saved yet)", log);
-            Assert.False(File.Exists(run.Path(UserCfg)));
+            Assert.False(File.Exists(run.Path(HostRun.UserCfg)));
         }
 
         [Fact]
         public void ScreenshotHidesTheWindowForTheCapturedFrame()
         {
             using var run = new HostRun();
-            string log = run.Run(Open + "click Screenshot 2x\nframes 2\nshow\nframes 2\nshow");
+            string log = run.Run(HostRun.Open + "click Screenshot 2x\nframes 2\nshow\nframes 2\nshow");
             string shot = Assert.Single(Directory.GetFiles(run.Path("Screenshots")));
             Assert.Matches("KSPVE_\\d{8}_\\d{6}\\.png$", shot);
             Assert.Equal(0x89, File.ReadAllBytes(shot)[0]);
@@ -103,7 +100,7 @@ namespace KSPVE.Tests
         {
             using var run = new HostRun();
             string log = run.Run("keys LeftControl+V\nframes 2\nshow\nkeys RightAlt+V\nframes 2\nshow\n"
-                + Open + "keys LeftControl+LeftAlt+V\nframes 1\nshow");
+                + HostRun.Open + "keys LeftControl+LeftAlt+V\nframes 1\nshow");
             Assert.Equal(1, Windows(log));
         }
 
@@ -111,7 +108,7 @@ namespace KSPVE.Tests
         public void TypedValuesAreHeldToTheirRangesAndNaNIsIgnored()
         {
             using var run = new HostRun();
-            string log = run.Run(Open + "type Brightness (all of them) -2\nframes 1\ntype Render scale (lower = faster, above 1 supersampled) 9\nframes 1\n"
+            string log = run.Run(HostRun.Open + "type Brightness (all of them) -2\nframes 1\ntype Render scale (lower = faster, above 1 supersampled) 9\nframes 1\n"
                 + "type Brightness (all of them) NaN\nframes 1\nshow");
             Assert.Contains(Brightness + "0\n  TextField = NaN", log);
             Assert.Contains(Scale + "4\n  TextField = 4.00", log);
@@ -121,8 +118,8 @@ namespace KSPVE.Tests
         public void AFailedSaveSaysSo()
         {
             using var run = new HostRun();
-            Directory.CreateDirectory(run.Path(UserCfg));
-            string log = run.Run(Open + "click Save\nframes 1\nshow");
+            Directory.CreateDirectory(run.Path(HostRun.UserCfg));
+            string log = run.Run(HostRun.Open + "click Save\nframes 1\nshow");
             Assert.Contains("[KSPVE] Saving settings failed", log);
             Assert.Contains("Label Save failed; see KSP.log", log);
         }

@@ -186,8 +186,6 @@ namespace KSPVE.Tests
     /// <summary>Space objects in the plug-in run by the host, as the game does.</summary>
     public class SpaceObjectsHostTests
     {
-        private const string Open = "keys LeftControl+LeftAlt+V\nframes 1\n";
-
         private static HostRun Game(string configs)
         {
             var run = new HostRun();
@@ -199,9 +197,8 @@ namespace KSPVE.Tests
         public void EachObjectIsDrawnOnTheScaledSpaceCameraUntilTheSpaceToggleIsOff()
         {
             using HostRun run = Game("KSPVE_BLACKHOLE { body = Kerbin\n diskOuter = 20 }\nKSPVE_BLACKHOLE { body = Jool\n kind = Nebula }\n");
-            Directory.CreateDirectory(run.Path("GameData/KSPVE/PluginData"));
-            File.WriteAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"), "KSPVE_BLACKHOLES { KSPVE_BLACKHOLE { body = Kerbin\n diskInner = 5 } }\n");
-            string[] log = run.Run("scene FLIGHT\n" + Open + "draws\nclick Black holes, neutron stars, disks, belts, nebulae & comets (2 configured)\nframes 2\ndraws")
+            run.WriteUserCfg("KSPVE_BLACKHOLES { KSPVE_BLACKHOLE { body = Kerbin\n diskInner = 5 } }\n");
+            string[] log = run.Run("scene FLIGHT\n" + HostRun.Open + "draws\nclick Black holes, neutron stars, disks, belts, nebulae & comets (2 configured)\nframes 2\ndraws")
                 .Split('\n');
             string[] drawn = log.Where(l => l.StartsWith("Camera ScaledSpace AfterForwardAlpha KSPVE Black Holes: DrawProcedural")).ToArray();
             // The hole first, then the nebula, then the two composited over the frame; nothing once
@@ -218,7 +215,7 @@ namespace KSPVE.Tests
         public void ProceduralObjectsArePlacedByTheRulesAndAgainWhenTheyChange()
         {
             using HostRun run = Game("KSPVE_PROCEDURAL { enabled = True\n outerDiskChance = 1 }\n");
-            string log = run.Run("scene FLIGHT\n" + Open + "click Asteroid belts in the widest gap\nframes 20\nclick Place them again\nframes 1");
+            string log = run.Run("scene FLIGHT\n" + HostRun.Open + "click Asteroid belts in the widest gap\nframes 20\nclick Place them again\nframes 1");
             Assert.Contains("Procedural objects: 2 placed (Sun AsteroidBelt, Sun DebrisDisk).", log);
             Assert.Equal(2, log.Split("Procedural objects: 1 placed (Sun DebrisDisk).").Length - 1);
         }
@@ -234,9 +231,9 @@ namespace KSPVE.Tests
                 "click >", "click >", "click Add a Asteroid belt round Kerbin", "click Nebula", "type Brightness 3",
                 "click Add a Asteroid belt round Kerbin", "click Remove Kerbin Asteroid belt #3", "click Save",
             };
-            run.Run("scene FLIGHT\n" + Open + string.Join("\nframes 1\n", steps) + "\nframes 1");
+            run.Run("scene FLIGHT\n" + HostRun.Open + string.Join("\nframes 1\n", steps) + "\nframes 1");
             Assert.Contains("configured: Kerbin, Sun Asteroid belt, Kerbin Nebula #2.", run.Run("frames 1"));
-            string saved = File.ReadAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"));
+            string saved = File.ReadAllText(run.Path(HostRun.UserCfg));
             Assert.Contains("kind = Nebula", saved);
             Assert.Contains("brightness = 3", saved);
         }

@@ -16,7 +16,6 @@ namespace KSPVE.Tests
     [Collection("Game state")]
     public class StarsFeatureTests : SmallSolarSystem
     {
-        private const string Window = "keys LeftControl+LeftAlt+V\nframes 1\n";
         private const string Launch = "click Launch a CME now (towards Kerbin)\nframes 30\n";
 
         protected override void ResetFeature()
@@ -48,7 +47,7 @@ namespace KSPVE.Tests
         public void EnabledStarsSeenByTheScaledCameraAreDrawnInTheChosenViewWithTheVeilWhenCovered()
         {
             using var run = new HostRun();
-            string[] draws = StarDraws(run.Run("scene FLIGHT\n" + Window + Launch + "draws\nclick Extreme UV\nvessel Kerbin -700000 0 0\nframes 2\ndraws\n"
+            string[] draws = StarDraws(run.Run("scene FLIGHT\n" + HostRun.Open + Launch + "draws\nclick Extreme UV\nvessel Kerbin -700000 0 0\nframes 2\ndraws\n"
                 + "click Prominences and loops\nframes 2\ndraws"));
             Assert.Equal(2, draws.Length);
             // H-alpha; loops (opacity 0.6) and the test CME's eruption arch (0.8); the disc in full view.
@@ -69,7 +68,7 @@ namespace KSPVE.Tests
         {
             using var run = new HostRun();
             File.WriteAllText(run.Path("GameData/Stars.cfg"), "KSPVE_STARS\n{\n DEFAULT\n {\n windSpeed = 500000\n }\n}\n");
-            string log = run.Run("scene FLIGHT\nvessel Mun 0 300000 0\n" + Window + "show");
+            string log = run.Run("scene FLIGHT\nvessel Mun 0 300000 0\n" + HostRun.Open + "show");
             // The star's wind (the quiet fallback blows at 400 km/s), with the quiet density and field
             // of the reference distance there: Kerbin's orbit, not 1 AU (where 0.09 AU gives 600 /cm3).
             Assert.Contains("Solar wind at Mun (0.09 AU): 500 km/s, 5.0 /cm3, B 5.0 nT (north +0.0 nT), particles x1", log);
@@ -80,15 +79,15 @@ namespace KSPVE.Tests
         {
             using var run = new HostRun();
             File.WriteAllText(run.Path("GameData/Stars.cfg"), "KSPVE_STARS\n{\n visibility = 3\n}\n");
-            string[] shows = run.Run("scene FLIGHT\n" + Window + "click Extreme UV\ntype Magnetic structures visibility 2\nframes 1\n" + Launch
+            string[] shows = run.Run("scene FLIGHT\n" + HostRun.Open + "click Extreme UV\ntype Magnetic structures visibility 2\nframes 1\n" + Launch
                 + "show\nclick Clear test CMEs\nframes 30\nshow\nclick Save\nframes 1").Split("Window KSPVE").Skip(1).ToArray();
             Assert.Matches(@"Label Sun: 5772 K, cycle \d+ at \d+% \([a-z ]+\) of 11 years, activity \d\.\d\d\n", shows[0]);
             Assert.Matches(@"Label \d+ active regions, \d+ flares in the last day \(biggest [ABCMX]\d+\.\d\)\n", shows[0]);
             Assert.Matches(@"Label CME heading for Kerbin: Test launch launched 0 min ago at 1500 km/s, 70 deg wide, arrives in 2 h \d+ min \(1\d\d\d km/s at the shock; expected storm: G\d\)\n", shows[0]);
             Assert.Contains("Label No CME on its way to Kerbin within 30 days.", shows[1]);
-            Assert.Contains("KSPVE_STARS_USER", File.ReadAllText(run.Path("GameData/KSPVE/PluginData/user.cfg")));
+            Assert.Contains("KSPVE_STARS_USER", File.ReadAllText(run.Path(HostRun.UserCfg)));
 
-            shows = run.Run(Window + "show\nclick Defaults\nframes 2\nshow").Split("Window KSPVE").Skip(1).ToArray();
+            shows = run.Run(HostRun.Open + "show\nclick Defaults\nframes 2\nshow").Split("Window KSPVE").Skip(1).ToArray();
             Assert.Contains("[Extreme UV]\n  Label <i>An extreme-ultraviolet telescope's view (17.1 nm, shown in gold): hot loops appear in gold.</i>\n"
                 + "  Label Magnetic structures visibility\n  Slider = 2\n", shows[0]);
             Assert.Contains("[H-alpha telescope] | Extreme UV\n", shows[1]);

@@ -16,7 +16,6 @@ namespace KSPVE.Tests
     [Collection("Game state")]
     public class StructuresFeatureTests : SmallSolarSystem
     {
-        private const string Window = "keys LeftControl+LeftAlt+V\nframes 1\n";
         private const string Configs = "KSPVE_STRUCTURE\n{\n body = Kerbin\n kind = EvaporatingPlanet\n preset = Hot Jupiter evaporating\n count = 2000\n}\n"
             + "KSPVE_STRUCTURE\n{\n body = Duna\n kind = ImpactDebris\n count = 500\n}\n";
 
@@ -81,27 +80,27 @@ namespace KSPVE.Tests
         {
             using var run = new HostRun();
             File.WriteAllText(run.Path("GameData/structures.cfg"), Configs);
-            string first = run.Run("scene TRACKSTATION\n" + Window + "type Body: Mun\nframes 1\nclick Synestia\nframes 1\nclick Add\nframes 1\nclick Add\nframes 1\n"
+            string first = run.Run("scene TRACKSTATION\n" + HostRun.Open + "type Body: Mun\nframes 1\nclick Synestia\nframes 1\nclick Add\nframes 1\nclick Add\nframes 1\n"
                 + "click Remove Mun Synestia #2\nframes 1\nclick Kerbin Evaporating planet\nframes 1\nshow\n"
                 + "type Particles 3000\nframes 1\nclick Save\nframes 1");
             Assert.Contains("Label Atmosphere left 100%; mass 5.291e+22 kg, radius 612 km, 13.6 million km from its star", first);
             Assert.Contains("Label Loss: energy-limited 9.151e+2 kg/s (Erkaev K 0.99); Roche overflow 0e+0 kg/s;", first);
 
-            string second = run.Run("scene TRACKSTATION\n" + Window + "frames 20\ndraws\nshow\nclick Kerbin Evaporating planet (edited)\nframes 1\n"
+            string second = run.Run("scene TRACKSTATION\n" + HostRun.Open + "frames 20\ndraws\nshow\nclick Kerbin Evaporating planet (edited)\nframes 1\n"
                 + "click Reset Kerbin Evaporating planet to its config\nframes 1\nclick Particle structures (3 configured)\nframes 1\nclick Save\nframes 1");
             Assert.Equal(new[] { "Kerbin Evaporating planet (edited)", "Duna Impact debris cloud", "Mun Synestia (edited)" },
                 Regex.Matches(second, @"Toggle ((Kerbin|Duna|Mun) [^=]*?) = off").Select(m => m.Groups[1].Value));
             Assert.Equal(new[] { "3000", "500", "20000" }, Draws(second).Select(d => Property(d, "_KSPVE_St_Particles").Split(' ', 'x')[1]));
 
-            string saved = File.ReadAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"));
+            string saved = File.ReadAllText(run.Path(HostRun.UserCfg));
             Assert.Contains("body = Mun", saved);
             Assert.DoesNotContain("body = Kerbin", saved);
 
-            string third = run.Run("scene TRACKSTATION\n" + Window + "frames 1\ndraws\nshow\nclick Defaults\nframes 1\nclick Save\nframes 1");
+            string third = run.Run("scene TRACKSTATION\n" + HostRun.Open + "frames 1\ndraws\nshow\nclick Defaults\nframes 1\nclick Save\nframes 1");
             Assert.Contains("Toggle Particle structures (3 configured) = off", third);
             Assert.Empty(Draws(third));
 
-            string fourth = run.Run(Window + "show");
+            string fourth = run.Run(HostRun.Open + "show");
             Assert.Contains("Toggle Particle structures (2 configured) = on", fourth);
             Assert.DoesNotContain("edited", fourth);
         }
@@ -110,7 +109,7 @@ namespace KSPVE.Tests
         public void OrbitPathsDrawEveryBodysNextLapOnThePlanetariumCameraOnlyInTheMapWithTheToggleOn()
         {
             using var run = new HostRun();
-            string log = run.Run("scene FLIGHT\n" + Window + "click Orbit paths in the map (every body's next lap)\nframes 2\ndraws\n"
+            string log = run.Run("scene FLIGHT\n" + HostRun.Open + "click Orbit paths in the map (every body's next lap)\nframes 2\ndraws\n"
                 + "map on\nframes 2000\ndraws\nmap off\nframes 1\ndraws\nmap on\nclick Orbit paths in the map (every body's next lap)\nframes 2\ndraws");
             MatchCollection meshes = Regex.Matches(log, @"Camera ScaledSpace: DrawMesh  \((\d+) vertices, (\d+) Lines indices\) shader KSP/Particles/Additive layer 9");
 
