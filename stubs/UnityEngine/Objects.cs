@@ -216,8 +216,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
-        public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Vector3 position
