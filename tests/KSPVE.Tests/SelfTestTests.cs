@@ -14,6 +14,13 @@ namespace KSPVE.Tests
         /// <summary>More frames than the run needs; a command after them shows whether the game quit first.</summary>
         private const string Script = "frames 50000\nscene TRACKSTATION\n";
 
+        /// <summary>A run with the self-test launch option, which quits the game before the script's end; its report.</summary>
+        private static JsonElement SelfTest(HostRun run)
+        {
+            Assert.DoesNotContain("Loaded scene TRACKSTATION", run.Run(Script, "-kspve-selftest"));
+            return JsonDocument.Parse(File.ReadAllText(run.Path(Report))).RootElement;
+        }
+
         [Fact]
         public void SelfTestFromTheScriptAndTheLaunchOptionPasses()
         {
@@ -33,8 +40,7 @@ namespace KSPVE.Tests
 
             // The bench save the script made is there for a run with the launch option alone.
             File.Delete(run.Path(Report));
-            Assert.DoesNotContain("Loaded scene TRACKSTATION", run.Run(Script, "-kspve-selftest"));
-            JsonElement report = JsonDocument.Parse(File.ReadAllText(run.Path(Report))).RootElement;
+            JsonElement report = SelfTest(run);
             Assert.True(report.GetProperty("passed").GetBoolean());
             Assert.Equal(new[] { "MAINMENU", "SPACECENTER", "FLIGHT" }, report.GetProperty("stages").EnumerateArray().Select(s => s.GetProperty("stage").GetString()));
             Assert.Equal(3, report.GetProperty("screenshots").EnumerateArray().Count(s => File.Exists(s.GetString())));
@@ -47,8 +53,7 @@ namespace KSPVE.Tests
         public void WithoutTheBenchSaveTheReportFailsAndTheGameQuits()
         {
             using var run = new HostRun();
-            Assert.DoesNotContain("Loaded scene TRACKSTATION", run.Run(Script, "-kspve-selftest"));
-            JsonElement report = JsonDocument.Parse(File.ReadAllText(run.Path(Report))).RootElement;
+            JsonElement report = SelfTest(run);
             Assert.False(report.GetProperty("passed").GetBoolean());
             Assert.StartsWith("benchmark save missing: ", report.GetProperty("failures")[0].GetString());
         }
