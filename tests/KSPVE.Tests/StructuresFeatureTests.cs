@@ -14,52 +14,23 @@ namespace KSPVE.Tests
 {
     /// <summary>Particle structures and orbit paths in the running game: config, drawing, the Structures section, orbit lines.</summary>
     [Collection("Game state")]
-    public class StructuresFeatureTests : IDisposable
+    public class StructuresFeatureTests : SmallSolarSystem
     {
-        private const string Window = "keys LeftControl+LeftAlt+V\nframes 1\n";
         private const string Configs = "KSPVE_STRUCTURE\n{\n body = Kerbin\n kind = EvaporatingPlanet\n preset = Hot Jupiter evaporating\n count = 2000\n}\n"
             + "KSPVE_STRUCTURE\n{\n body = Duna\n kind = ImpactDebris\n count = 500\n}\n";
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "kspve-structs-" + Guid.NewGuid().ToString("N"));
-        private readonly CelestialBody _sun, _kerbin, _mun;
 
-        public StructuresFeatureTests()
-        {
-            Directory.CreateDirectory(Path.Combine(_root, "GameData"));
-            KSPUtil.ApplicationRootPath = _root;
-            _sun = new CelestialBody { bodyName = "Sun", isStar = true, Radius = 2.616e8, gravParameter = 1.1723328e18 };
-            _kerbin = Orbiting("Kerbin", _sun, 1.36e10, 6e5, 3.5316e12);
-            _mun = Orbiting("Mun", _kerbin, 1.2e7, 2e5, 6.5e10);
-            FlightGlobals.Bodies = new List<CelestialBody> { _sun, _kerbin, _mun };
-            FlightGlobals.fetch = new FlightGlobals();
-            Planetarium.fetch = new Planetarium { Sun = _sun, Home = _kerbin };
-        }
-
-        public void Dispose()
+        protected override void ResetFeature()
         {
             StandIn.Quit();
-            FlightGlobals.Bodies = new List<CelestialBody>();
-            FlightGlobals.fetch = null;
-            Planetarium.fetch = null;
-            GameDatabase.Instance = new GameDatabase();
             StructureWorld.Load(null);
-            Directory.Delete(_root, true);
         }
-
-        private static CelestialBody Orbiting(string name, CelestialBody parent, double sma, double radius, double mu) =>
-            new CelestialBody { bodyName = name, Radius = radius, gravParameter = mu, orbit = new Orbit { referenceBody = parent, semiMajorAxis = sma } };
 
         /// <summary>The configs under GameData and the player's user.cfg, read by the feature as Features.Create finds it.</summary>
         private List<ConfigIssue> Load(string configs, string user = "")
         {
-            File.WriteAllText(Path.Combine(_root, "GameData", "s.cfg"), configs);
             Directory.CreateDirectory(Path.GetDirectoryName(Paths.UserConfigPath));
             File.WriteAllText(Paths.UserConfigPath, user);
-            GameDatabase.Instance = new GameDatabase();
-            GameDatabase.Instance.Load(Path.Combine(_root, "GameData"));
-            var issues = new List<ConfigIssue>();
-            Features.Create(new List<ConfigIssue>());
-            Features.Get<StructuresFeature>().Load(issues);
-            return issues;
+            return Load<StructuresFeature>(configs);
         }
 
         /// <summary>The structure draws of the host's output, one a structure a `draws`.</summary>
@@ -109,27 +80,27 @@ namespace KSPVE.Tests
         {
             using var run = new HostRun();
             File.WriteAllText(run.Path("GameData/structures.cfg"), Configs);
-            string first = run.Run("scene TRACKSTATION\n" + Window + "type Body: Mun\nframes 1\nclick Synestia\nframes 1\nclick Add\nframes 1\nclick Add\nframes 1\n"
+            string first = run.Run("scene TRACKSTATION\n" + HostRun.Open + "type Body: Mun\nframes 1\nclick Synestia\nframes 1\nclick Add\nframes 1\nclick Add\nframes 1\n"
                 + "click Remove Mun Synestia #2\nframes 1\nclick Kerbin Evaporating planet\nframes 1\nshow\n"
                 + "type Particles 3000\nframes 1\nclick Save\nframes 1");
             Assert.Contains("Label Atmosphere left 100%; mass 5.291e+22 kg, radius 612 km, 13.6 million km from its star", first);
             Assert.Contains("Label Loss: energy-limited 9.151e+2 kg/s (Erkaev K 0.99); Roche overflow 0e+0 kg/s;", first);
 
-            string second = run.Run("scene TRACKSTATION\n" + Window + "frames 20\ndraws\nshow\nclick Kerbin Evaporating planet (edited)\nframes 1\n"
+            string second = run.Run("scene TRACKSTATION\n" + HostRun.Open + "frames 20\ndraws\nshow\nclick Kerbin Evaporating planet (edited)\nframes 1\n"
                 + "click Reset Kerbin Evaporating planet to its config\nframes 1\nclick Particle structures (3 configured)\nframes 1\nclick Save\nframes 1");
             Assert.Equal(new[] { "Kerbin Evaporating planet (edited)", "Duna Impact debris cloud", "Mun Synestia (edited)" },
                 Regex.Matches(second, @"Toggle ((Kerbin|Duna|Mun) [^=]*?) = off").Select(m => m.Groups[1].Value));
             Assert.Equal(new[] { "3000", "500", "20000" }, Draws(second).Select(d => Property(d, "_KSPVE_St_Particles").Split(' ', 'x')[1]));
 
-            string saved = File.ReadAllText(run.Path("GameData/KSPVE/PluginData/user.cfg"));
+            string saved = File.ReadAllText(run.Path(HostRun.UserCfg));
             Assert.Contains("body = Mun", saved);
             Assert.DoesNotContain("body = Kerbin", saved);
 
-            string third = run.Run("scene TRACKSTATION\n" + Window + "frames 1\ndraws\nshow\nclick Defaults\nframes 1\nclick Save\nframes 1");
+            string third = run.Run("scene TRACKSTATION\n" + HostRun.Open + "frames 1\ndraws\nshow\nclick Defaults\nframes 1\nclick Save\nframes 1");
             Assert.Contains("Toggle Particle structures (3 configured) = off", third);
             Assert.Empty(Draws(third));
 
-            string fourth = run.Run(Window + "show");
+            string fourth = run.Run(HostRun.Open + "show");
             Assert.Contains("Toggle Particle structures (2 configured) = on", fourth);
             Assert.DoesNotContain("edited", fourth);
         }
@@ -138,7 +109,7 @@ namespace KSPVE.Tests
         public void OrbitPathsDrawEveryBodysNextLapOnThePlanetariumCameraOnlyInTheMapWithTheToggleOn()
         {
             using var run = new HostRun();
-            string log = run.Run("scene FLIGHT\n" + Window + "click Orbit paths in the map (every body's next lap)\nframes 2\ndraws\n"
+            string log = run.Run("scene FLIGHT\n" + HostRun.Open + "click Orbit paths in the map (every body's next lap)\nframes 2\ndraws\n"
                 + "map on\nframes 2000\ndraws\nmap off\nframes 1\ndraws\nmap on\nclick Orbit paths in the map (every body's next lap)\nframes 2\ndraws");
             MatchCollection meshes = Regex.Matches(log, @"Camera ScaledSpace: DrawMesh  \((\d+) vertices, (\d+) Lines indices\) shader KSP/Particles/Additive layer 9");
 
