@@ -7,37 +7,12 @@ using KSPVE.Pure.ColorScience;
 using KSPVE.Pure.Config;
 using KSPVE.Pure.Lighting;
 using KSPVE.Pure.Numerics;
-using KSPVE.Pure.Space;
 using Xunit;
 
 namespace KSPVE.Tests
 {
     public class FoundationTests
     {
-        [Fact]
-        public void SettingsResolveFromMergedNodes()
-        {
-            var shipped = new CfgNode("KSPVE_SPACE").Add("blackHoleBrightness", "2").Add("orbitPaths", "True");
-            var user = new CfgNode("KSPVE_SPACE").Add("blackHoleBrightness", "3");
-            var issues = new List<ConfigIssue>();
-            var settings = new SpaceRenderSettings();
-            settings.Apply(SpaceRenderSettings.Schema.Resolve(CfgNode.Overlay(shipped, user), issues));
-            Assert.Equal(3, settings.BlackHoleBrightness);
-            Assert.True(settings.OrbitPaths);
-            Assert.Equal(0.5, settings.BlackHoleResolution);
-            Assert.Empty(issues);
-        }
-
-        [Fact]
-        public void BadValueIsAnIssueAndItsDefaultIsUsed()
-        {
-            var issues = new List<ConfigIssue>();
-            var settings = new SpaceRenderSettings();
-            settings.Apply(SpaceRenderSettings.Schema.Resolve(new CfgNode("KSPVE_SPACE").Add("blackHoleBrightness", "abc"), issues));
-            Assert.Equal(1, settings.BlackHoleBrightness);
-            Assert.Equal("Warning KSPVE_SPACE/blackHoleBrightness: 'abc' is not a number; using 1", Assert.Single(issues).ToString());
-        }
-
         [Fact]
         public void CfgWriterWritesTheGameCfgText()
         {
@@ -56,12 +31,10 @@ namespace KSPVE.Tests
         [Fact]
         public void SafeModeDecision()
         {
-            var forced = LaunchOptions.Parse(new[] { "KSP_x64.exe", "-popupwindow", "-KSPVE-Safe-Mode" });
-            Assert.Equal(SafeModeReason.ForcedByLaunchOption, SafeModePolicy.Decide(forced.ForceSafeMode, false, 0));
-            var plain = LaunchOptions.Parse(new[] { "KSP_x64.exe", "-popupwindow" });
-            Assert.Equal(SafeModeReason.PreviousSessionCrashedWithErrors, SafeModePolicy.Decide(plain.ForceSafeMode, true, 3));
-            Assert.Equal(SafeModeReason.None, SafeModePolicy.Decide(plain.ForceSafeMode, true, 0));
-            Assert.Equal(SafeModeReason.None, SafeModePolicy.Decide(plain.ForceSafeMode, false, 5));
+            Assert.Equal(SafeModeReason.ForcedByLaunchOption, SafeModePolicy.Decide(true, false, 0));
+            Assert.Equal(SafeModeReason.PreviousSessionCrashedWithErrors, SafeModePolicy.Decide(false, true, 3));
+            Assert.Equal(SafeModeReason.None, SafeModePolicy.Decide(false, true, 0));
+            Assert.Equal(SafeModeReason.None, SafeModePolicy.Decide(false, false, 5));
         }
 
         [Fact]

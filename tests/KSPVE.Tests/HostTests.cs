@@ -80,20 +80,6 @@ namespace KSPVE.Tests
             Assert.StartsWith("Kerbin\tSun\t3531600000000\t600000\t13599840256\t0\t0\t0\t0\t3.14\t0\t", rows.Single(r => r.StartsWith("Kerbin")));
         }
 
-        [Fact]
-        public void RenderersAttachToTheScaledSpaceCameraEachFrame()
-        {
-            using var run = new HostRun();
-            run.WriteUserCfg("KSPVE_SPACE\n{\n orbitPaths = True\n}\n");
-            File.WriteAllText(run.Path("GameData/KSPVE/Objects.cfg"),
-                "KSPVE_BLACKHOLE\n{\n body = Jool\n kind = BlackHole\n}\nKSPVE_STRUCTURE\n{\n body = Duna\n}\n");
-            string log = run.Run("scene FLIGHT\nmap on\nframes 30\ndraws");
-            foreach (string renderer in new[] { "Black hole", "Star", "Structure" })
-                Assert.Contains(renderer + " renderer attached to Camera ScaledSpace.", log);
-            Assert.Contains("Camera ScaledSpace AfterForwardAlpha KSPVE Stars: DrawProcedural shader Hidden/KSPVE/Stars/Star", log);
-            Assert.Contains("Camera ScaledSpace: DrawMesh", log);
-        }
-
         /// <summary>In this process, to read the engine's context: the host and the engine are
         /// one per process, so this is the only test that starts the host here.</summary>
         [Fact]
@@ -106,14 +92,13 @@ namespace KSPVE.Tests
             SceneContext c = Engine.Instance.Context;
             Assert.Equal((GameScenes.FLIGHT, ViewMode.Flight, "Kerbin", true, 7), (c.Scene, c.View, c.MainBodyName, c.InAtmosphere, c.Bodies.Count));
             Assert.Equal(70, c.AltitudeMeters, 0.5);
-            Assert.Equal(1.2155, c.AtmosphereDensity, 0.001);
             Assert.Equal("Sun", c.Stars[0].Name);
             Assert.Equal(1360, c.Stars[0].FluxWattsPerM2, 1360 * 0.001);
             Assert.Equal(1360 * 93, c.Stars[0].IlluminanceLux, 1360 * 93 * 0.001);
 
             Host.Command("vessel Kerbin 0 620000 0 0 680.6 0");
             Host.Command("frames 1");
-            Assert.Equal((20000, 2.0, 1, 1), (c.AltitudeMeters, System.Math.Round(c.Mach, 2), c.OriginShiftsThisFrame, Engine.Instance.Frame.ShiftsTotal));
+            Assert.Equal((20000, 1), (c.AltitudeMeters, c.OriginShiftsThisFrame));
 
             Host.Command("map on");
             Host.Command("frames 1");

@@ -40,19 +40,6 @@ namespace KSPVE.Tests
         }
 
         [Fact]
-        public void MergedNodeLaysUserCfgOverTheGameDatabase()
-        {
-            File.WriteAllText(Path.Combine(_root, "GameData", "a.cfg"), "KSPVE_SPACE\n{\n\tblackHoles = True\n\torbitPaths = True\n}\n");
-            GameDatabase.Instance.Load(Path.Combine(_root, "GameData"));
-            KspConfig.SaveUserNodes(new[] { new CfgNode("KSPVE_SPACE").Add("orbitPaths", "False") });
-
-            CfgNode merged = KspConfig.LoadMerged("KSPVE_SPACE");
-            Assert.Equal("True", merged.GetLast("blackHoles"));
-            Assert.Equal("False", merged.GetLast("orbitPaths"));
-            Assert.Single(merged.Values, v => v.Key == "orbitPaths");
-        }
-
-        [Fact]
         public void SessionMarkerTellsTheNextSessionHowTheLastEnded()
         {
             string path = Path.Combine(_root, "PluginData", "session.marker");

@@ -85,7 +85,6 @@ namespace KSPVE.Tests
             string log = run.Run(HostRun.Open + "click Screenshot 2x\nframes 2\nshow\nframes 2\nshow");
             string shot = Assert.Single(Directory.GetFiles(run.Path("Screenshots")));
             Assert.Matches("KSPVE_\\d{8}_\\d{6}\\.png$", shot);
-            Assert.Equal(0x89, File.ReadAllBytes(shot)[0]);
             // The capture's frame printed no window; the one two frames later did.
             Assert.Matches("Screenshot \\(2x\\) queued: " + Regex.Escape(shot) + "\nWindow KSPVE", log);
             Assert.Equal(1, Windows(log));

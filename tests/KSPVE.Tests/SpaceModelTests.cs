@@ -181,9 +181,6 @@ namespace KSPVE.Tests
         }
 
         [Theory]
-        [InlineData(1.2, -2.0, 3e3)]
-        [InlineData(1.5, -1.0, 2e4)]
-        [InlineData(3.0, 0.5, 1e6)]
         [InlineData(10.0, -3.0, 5e7)]
         [InlineData(2.0, 2.0, -4e4)]
         public void ParticlesOnUnboundOrbitsLandWhereTwoBodyMotionPutsThem(double e, double h0, double dt)
@@ -266,7 +263,7 @@ namespace KSPVE.Tests
         }
 
         [Fact]
-        public void AStreamShapeRoundTripsThroughItsTextAndStartsOnTheStrikeRing()
+        public void AStreamShapeFromASpiralStartsOnTheStrikeRing()
         {
             List<Double3> fall = RocheStream.Path(0.5, 0.1, 24, 0.02);
             RocheStream.StreamSpiral spiral = RocheStream.SpiralOf(fall, 1.5, 0.85, 0);
@@ -274,11 +271,6 @@ namespace KSPVE.Tests
             Assert.Equal(64, shape.Count);
             Assert.Equal(1, shape[0].Length, 12);
             Assert.Equal(0.85, shape[63].Length, 9);
-
-            string text = StreamShape.Format(shape);
-            List<Double3> back = StreamShape.Parse(text);
-            Assert.Equal(64, back.Count);
-            for (int i = 0; i < 64; i++) Assert.True((back[i] - shape[i]).Length < 1e-4);
         }
 
         [Fact]

@@ -997,7 +997,7 @@ namespace KSPVE.UI
                     GUI.changed = true;
                 }
 
-                // Spacing and largest size apply only to SolidRocks. The range below applies to
+                // Spacing and largest size apply only to AsDrawn. The range below applies to
                 // every setting but Off.
                 if (h.RockCollisions == RockCollisions.AsDrawn)
                 {
