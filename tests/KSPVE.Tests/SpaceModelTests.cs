@@ -361,6 +361,18 @@ namespace KSPVE.Tests
             }
             Assert.Equal(new[] { 1 }, paths.Single(p => p.Body == 2).CentreBodies);
             Assert.Empty(OrbitPaths.Compute(new PathBody[0]));
+            // A root whose parent index lies past the list is a root all the same.
+            bodies[0] = new PathBody(bodies.Length, SunMu, Double3.Zero, Double3.Zero);
+            Assert.Equal(paths.Length, OrbitPaths.Compute(bodies).Length);
+        }
+
+        [Fact]
+        public void ShardsOfARubblePileSpunPastBreakUpFlyOffBeforeTheyFallBack()
+        {
+            // An hour after the spin passed break-up, with re-accretion on, many failed surface blocks are off the body.
+            var set = new ParticleSet();
+            Structures.Generate(Config(StructureKind.RubblePile, ("spinFraction", 1.2), ("startAgeHours", 1)), HotJupiter(0), set);
+            Assert.InRange(Enumerable.Range(0, set.Count).Count(i => set.Items[i].Position.Length > 7.1492e7), set.Count / 10, set.Count);
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using KSPVE.Core;
+using KSPVE.Pure.Config;
 using KSPVE.Pure.Numerics;
 using KSPVE.Pure.Space;
 using KSPVE.Space;
@@ -176,6 +177,9 @@ namespace KSPVE.Tests
             BlackHoles.PlanProcedural();
             BlackHoles.ChangeKind(0, SpaceObjectKind.Nebula);
             Assert.Same(_sun, BlackHoles.Definitions[0].Body);
+            // Saved, the place reads back as it was: found by mass, with its floor.
+            BlackHoleDefinition saved = BlackHoleDefinition.From(BlackHoleSettings.ResolveWithKind(BlackHoles.UserNode().Children[0], new List<ConfigIssue>()));
+            Assert.Equal((true, 1e28), (saved.FindByMass, saved.MinMass));
 
             BlackHoles.ChangeKind(1, SpaceObjectKind.DebrisDisk);
             BlackHoles.Remove(1);

@@ -43,15 +43,17 @@ namespace KSPVE.Tests
         public void ConfigLaysTheNodesKeysOverItsPresetAndTheUserCfgOnTopAndReportsBadValues()
         {
             var issues = Load("KSPVE_STRUCTURE\n{\n body = Kerbin\n preset = Chthonian core\n coreDensity = 7000\n brightness = banana\n}\n"
-                + "KSPVE_STRUCTURE\n{\n body = Kerbin\n kind = synestia\n preset = nosuch\n}\nKSPVE_STRUCTURE\n{\n kind = RubblePile\n}\n",
+                + "KSPVE_STRUCTURE\n{\n body = Kerbin\n kind = synestia\n preset = nosuch\n}\nKSPVE_STRUCTURE\n{\n kind = RubblePile\n}\n"
+                + "KSPVE_STRUCTURE\n{\n body = Duna\n preset = Synestia (Lock and Stewart)\n}\n",
                 "KSPVE_STRUCTURES\n{\n enabled = False\n KSPVE_STRUCTURE\n {\n body = Kerbin\n slot = 1\n kind = Synestia\n count = 123\n }\n"
                 + " KSPVE_STRUCTURE\n {\n body = Mun\n kind = RubblePile\n }\n KSPVE_STRUCTURE\n {\n body = Mun\n kind = SuperPuff\n }\n}\n");
 
             List<StructureInstance> all = StructureWorld.Instances;
-            Assert.Equal(new[] { "Kerbin Evaporating planet", "Kerbin Synestia #2", "Mun Rubble pile breaking apart" }, all.Select(i => i.Title));
+            // A preset without a kind of the node's own brings its kind.
+            Assert.Equal(new[] { "Kerbin Evaporating planet", "Kerbin Synestia #2", "Duna Synestia", "Mun Rubble pile breaking apart" }, all.Select(i => i.Title));
             Assert.Equal((0, 0.3, 7000, false), (all[0].Config.N("atmosphereLeft"), all[0].Config.N("coreMassFraction"), all[0].Config.N("coreDensity"), all[0].Edited));
             Assert.Equal((123, 8000, true), (all[1].Config.N("count"), all[1].FromConfig.N("count"), all[1].Edited));
-            Assert.True(all[2].AddedInGame);
+            Assert.True(all[3].AddedInGame);
             Assert.False(StructureWorld.Enabled);
             Assert.Equal(new[] { "Warning KSPVE_STRUCTURE/brightness: 'banana' is not a number", "Warning KSPVE_STRUCTURE/preset: No preset called 'nosuch'; using the defaults" },
                 issues.Select(i => i.ToString()));

@@ -491,6 +491,8 @@ namespace KSPVE.Space
             // Normal is split into three keys, one per component.
             return new CfgNode(BlackHoleSettings.Schema.NodeName)
                 .Add(BlackHoleSettings.Body.Key, BodyName)
+                .Add(BlackHoleSettings.FindByMass.Key, Bool(FindByMass))
+                .Add(BlackHoleSettings.MinMass.Key, Num(MinMass))
                 .Add(BlackHoleSettings.Slot.Key, Slot.ToString(CultureInfo.InvariantCulture))
                 .Add(BlackHoleSettings.Kind.Key, Kind.ToString())
                 .Add(BlackHoleSettings.Enabled.Key, Bool(Enabled))

@@ -84,6 +84,15 @@ namespace KSPVE.Space
             // buffer, even if the last frame's post-render detach did not run.
             Detach();
 
+            // A structure removed from the world, or replaced by a reload, gives back its slot and
+            // GPU buffer here rather than only when this component is destroyed.
+            foreach (var gone in new List<StructureInstance>(_slots.Keys))
+            {
+                if (StructureWorld.Instances.Contains(gone)) continue;
+                _slots[gone].Buffer?.Release();
+                _slots.Remove(gone);
+            }
+
             if (!StructureWorld.Enabled || StructureWorld.Instances.Count == 0 ||
                 FlightGlobals.fetch == null)
             {

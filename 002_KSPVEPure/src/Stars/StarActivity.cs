@@ -275,9 +275,10 @@ namespace KSPVE.Pure.Stars
                     eruptiveness *= _profile.CmeRate;
                     // This draw is made for every flare, even when eruptiveness is zero. That
                     // keeps the number of draws per flare fixed, so changing CmeRate never shifts
-                    // the later flares of the region.
+                    // the later flares of the region. The region's Id above bit 32 and the
+                    // flare's index below it give each CME an Id of its own.
                     if (rng.Next() < eruptiveness)
-                        result.Cmes.Add(MakeCme((r.Id * 64) + i, launch, r.Latitude, longitude, flux, "Active region", r.Cycle));
+                        result.Cmes.Add(MakeCme((r.Id << 32) + i, launch, r.Latitude, longitude, flux, "Active region", r.Cycle));
                 }
                 result.Flares.Sort((a, b) => a.Time.CompareTo(b.Time));
 

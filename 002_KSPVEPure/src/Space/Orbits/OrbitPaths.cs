@@ -149,9 +149,9 @@ public static class OrbitPaths {
         foreach (int c in kids[node]) { order.Add(c); isSelf.Add(true); }
         int siblingBodies = kids[node].Count;
         // Climbs to the top of the tree, adding each ancestor alone and its other children as
-        // whole systems, so outside perturbers act on the level. A negative parent, or a body that
-        // is its own parent, ends the walk.
-        for (int k = node, p = bodies[node].Parent; p >= 0 && p != k; k = p, p = bodies[p].Parent) {
+        // whole systems, so outside perturbers act on the level. A parent outside the list, or a
+        // body that is its own parent, ends the walk.
+        for (int k = node, p = bodies[node].Parent; p >= 0 && p < bodies.Count && p != k; k = p, p = bodies[p].Parent) {
             order.Add(p); isSelf.Add(false);
             foreach (int c in kids[p]) if (c != k) { order.Add(c); isSelf.Add(true); }
             if (bodies[p].Parent == p) break;

@@ -468,9 +468,8 @@ namespace KSPVE.Pure.Space.Particles
         public static StructureConfig Parse(CfgNode node, List<ConfigIssue> issues = null)
         {
             StructureConfig config = new StructureConfig();
-            // The kind comes only from this node's own kind line. A preset's kind line is never
-            // read, because Read skips every key that is not a parameter or a colour. So a node
-            // naming a synestia preset without a kind of its own stays an evaporating planet.
+            // The kind comes from this node's own kind line, else from its preset's (below). Read
+            // skips every key that is not a parameter or a colour, so it never reads a kind.
             config.Kind = KindOf(node);
             // A null node yields a fresh config with the default kind and no preset applied.
             if (node == null)
@@ -509,6 +508,8 @@ namespace KSPVE.Pure.Space.Particles
                 CfgNode preset = PresetNode(presetName);
                 if (preset != null)
                 {
+                    // A node without a kind line takes its preset's kind, as Apply does.
+                    if (node.GetLast("kind") == null) config.Kind = KindOf(preset);
                     Read(preset, config, issues);
                 }
                 else if (issues != null)
@@ -666,8 +667,8 @@ namespace KSPVE.Pure.Space.Particles
         static CfgNode P(StructureKind kind, params string[] pairs)
         {
             CfgNode node = new CfgNode(NodeName);
-            // Read skips this line. Parse takes the kind from the user's node, and Apply takes it
-            // from Preset.Kind.
+            // Read skips this line. Parse takes the kind from the user's node, or from this line
+            // when the node has none; Apply takes it from Preset.Kind.
             node.Add("kind", kind.ToString());
             // Arguments are name then value. An odd last element has no value and is ignored.
             for (int i = 0; i + 1 < pairs.Length; i += 2)

@@ -738,7 +738,7 @@ namespace KSPVE.Pure.Space.Particles
 
             // The envelope that produced the radius in the mass, so the shell is where the gas is.
             double lambda = EnvelopeLambda(x.BodyMass, radius, c.N("atmTemperature"), c.N("envelopeMu"));
-            double outer = c.N("puffRadius") * radius * 1.5;
+            double outer = c.N("puffRadius") * radius;
 
             ulong key = (ulong)c.N("seed") * 11400714819323198485UL + 99UL;
             double albedo = c.N("albedo");
@@ -1005,9 +1005,9 @@ namespace KSPVE.Pure.Space.Particles
                 // Rigid-rotation velocity at failure plus a small outward push of 2% of the
                 // surface circular speed.
                 Double3 launch = Double3.Cross(axis * omegaEnd, at) + (at.Normalized() * (0.02 * Math.Sqrt(mu / radius)));
-                // The slightly smaller radius keeps a block at the full surface radius from
-                // counting as already landed.
-                if ((reaccrete ? HitTime(mu, radius * 0.999, at, launch) : double.PositiveInfinity) <= spinAge - failure)
+                // The shard lands when it falls back to the height it left from; the slightly
+                // smaller radius keeps it from counting as already landed at launch.
+                if ((reaccrete ? HitTime(mu, size2 * 0.999, at, launch) : double.PositiveInfinity) <= spinAge - failure)
                 {
                     // A shard that has landed is drawn back at its spot on the spinning body.
                     set.Add(Rotate(p, axis, Phase(spinAge)), size, core * albedo, Double3.Zero, 1.0, 0.1f);
