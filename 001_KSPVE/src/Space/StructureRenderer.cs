@@ -86,11 +86,19 @@ namespace KSPVE.Space
 
             // A structure removed from the world, or replaced by a reload, gives back its slot and
             // GPU buffer here rather than only when this component is destroyed.
-            foreach (var gone in new List<StructureInstance>(_slots.Keys))
+            // The list is made only when one has gone, so an ordinary frame allocates nothing.
+            List<StructureInstance> gone = null;
+            foreach (var instance in _slots.Keys)
             {
-                if (StructureWorld.Instances.Contains(gone)) continue;
-                _slots[gone].Buffer?.Release();
-                _slots.Remove(gone);
+                if (!StructureWorld.Instances.Contains(instance))
+                {
+                    (gone = gone ?? new List<StructureInstance>()).Add(instance);
+                }
+            }
+            for (var i = 0; gone != null && i < gone.Count; i++)
+            {
+                _slots[gone[i]].Buffer?.Release();
+                _slots.Remove(gone[i]);
             }
 
             if (!StructureWorld.Enabled || StructureWorld.Instances.Count == 0 ||
