@@ -128,19 +128,19 @@ namespace KSPVE.Core {
         private void LoadSettings() {
             // The issue list is rebuilt on every load.
             _configIssues.Clear();
-            CfgNode shipped = null;
-            CfgNode userOverride = null;
+            CfgNode coreNode = null;
+            CfgNode spaceRenderNode = null;
             try {
                 // Both come from LoadMerged, database nodes with user.cfg on top: the first is the
                 // core node, the second the space-render node. On a throw the unread node stays
                 // null and is resolved as null.
-                shipped = KspConfig.LoadMerged(CoreSettings.Schema.NodeName);
-                userOverride = KspConfig.LoadMerged(SpaceRenderSettings.Schema.NodeName);
+                coreNode = KspConfig.LoadMerged(CoreSettings.Schema.NodeName);
+                spaceRenderNode = KspConfig.LoadMerged(SpaceRenderSettings.Schema.NodeName);
             } catch (Exception ex) {
                 Log.Exception("Reading KSPVE config failed; using defaults", ex);
             }
-            Settings = CoreSettings.Schema.Resolve(shipped, _configIssues);
-            SpaceRender.Apply(SpaceRenderSettings.Schema.Resolve(userOverride, _configIssues));
+            Settings = CoreSettings.Schema.Resolve(coreNode, _configIssues);
+            SpaceRender.Apply(SpaceRenderSettings.Schema.Resolve(spaceRenderNode, _configIssues));
             // Messages logged before this line are filtered at the default Info level.
             Log.MinLevel = Settings.Get(CoreSettings.MinLogLevel);
             foreach (ConfigIssue issue in _configIssues) Log.Warning("Config " + issue);

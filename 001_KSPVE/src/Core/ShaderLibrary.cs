@@ -69,12 +69,11 @@ namespace KSPVE.Core
         {
             Shader shader = Find(name);
             if (shader == null) return null;
-            var material = new Material(shader)
+            return new Material(shader)
             {
                 hideFlags = HideFlags.HideAndDontSave,
                 name      = name,
             };
-            return material;
         }
     }
 }

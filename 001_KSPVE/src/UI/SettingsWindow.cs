@@ -33,7 +33,7 @@ namespace KSPVE.UI
         /// <summary>
         /// An index into SpaceObjects.KindNames.
         /// </summary>
-        private int _addKind = 4;
+        private int _addKind = (int)SpaceObjectKind.AsteroidBelt;
         /// <summary>
         /// Static, so opening the advanced gas controls opens them for every object.
         /// </summary>
@@ -679,7 +679,7 @@ namespace KSPVE.UI
         /// <summary>
         /// How many units from the centre to the pad's edge.
         /// </summary>
-        private const float PadReach = 1.4f * 1f;
+        private const float PadReach = 1.4f;
 
         private static void DrawStreamPad(BlackHoleDefinition h)
         {
