@@ -230,7 +230,7 @@ namespace KSPVE.Space
                 Vector2 margin = new Vector2(4f / Mathf.Max(bufferWidth, 1), 4f / Mathf.Max(bufferHeight, 1));
 
                 int drawn = 0;
-                bool pinched = false;
+                bool anyShadowed = false;
                 // The footprint of everything we draw, in screen space: when drawn into our own
                 // buffer, only this part of it is composited on top of the frame.
                 Vector4 footprint = new Vector4(1, 1, -1, -1);
@@ -277,7 +277,7 @@ namespace KSPVE.Space
                     // hosted hole is drawn inside the body.
                     bool shadowed = Occluders(body, center, radius * scaleFactor, view.position, inverseScale, scaleFactor, SpaceObjects.BodyHidesObject(definition.Kind) && hosting == null) > 0;
                     // Only a shadow needs the camera's depth texture
-                    pinched |= shadowed;
+                    anyShadowed |= shadowed;
                     footprint = new Vector4(Mathf.Min(footprint.x, rect.x), Mathf.Min(footprint.y, rect.y),
                                             Mathf.Max(footprint.z, rect.z), Mathf.Max(footprint.w, rect.w));
 
@@ -371,7 +371,7 @@ namespace KSPVE.Space
                     block.SetVector(ForwardId, view.forward);
                     drawn++;
                 }
-                SetDepthTexture(pinched);
+                SetDepthTexture(anyShadowed);
                 if (drawn == 0) return;
 
                 if (scaled)
@@ -444,10 +444,10 @@ namespace KSPVE.Space
         // The parameters of an object that is not a black hole, including the hole it may host.
         private void SetObject(MaterialPropertyBlock block, BlackHoleDefinition h, CelestialBody body, double starUnits, double shaderMeters, double holeUnits, double holeReach)
         {
-            int steps = SetGaps(block, h);
+            int gapCount = SetGaps(block, h);
             block.SetVector(ObjKindId, new Vector4((float)(int)h.Kind, (float)starUnits,
                                                    (float)h.StarTemperature, (float)h.SurfaceTemperature));
-            block.SetVector(ObjShapeId, new Vector4((float)h.Flaring, steps, 0, 0));
+            block.SetVector(ObjShapeId, new Vector4((float)h.Flaring, gapCount, 0, 0));
             block.SetVector(ObjOuterDustId, Rgb(h.OuterDustColor));
             block.SetVector(ObjRockColorId, Rgb(h.RockColor));
             block.SetVector(ObjDustId, new Vector4((float)h.Dust, (float)h.LightFalloff, (float)h.StarGlow,
@@ -479,19 +479,19 @@ namespace KSPVE.Space
             var light = BlackHoles.LightSourceOf(h, body);
             Vector3d sun = light != null && light != body ? light.position - body.position : Vector3d.up;
             Vector3d u = sun.normalized;
-            Vector3d anywhere = Vector3d.zero;
+            Vector3d motion = Vector3d.zero;
             if (light != null && light != body)
             {
                 double when = Planetarium.GetUniversalTime();
                 // The body's motion relative to the light source, from positions CometVelocityStep
                 // seconds apart.
-                anywhere = (body.getTruePositionAtUT(when + CometVelocityStep) - body.getTruePositionAtUT(when))
+                motion = (body.getTruePositionAtUT(when + CometVelocityStep) - body.getTruePositionAtUT(when))
                          - (light.getTruePositionAtUT(when + CometVelocityStep) - light.getTruePositionAtUT(when));
             }
             // Only the part across the sun direction is kept. When it vanishes (no light source,
             // or purely radial motion) any perpendicular is used. The reference axis switches to
             // right when u lies near y, so the cross product is not near zero.
-            Vector3d tangent = anywhere - Vector3d.Dot(anywhere, u) * u;
+            Vector3d tangent = motion - Vector3d.Dot(motion, u) * u;
             if (tangent.sqrMagnitude < 1e-12) tangent = Vector3d.Cross(u, Math.Abs(u.y) < 0.9 ? Vector3d.up : Vector3d.right);
             Vector3d v = tangent.normalized;
             block.SetVector(ObjSunId, new Vector4((float)u.x, (float)u.y, (float)u.z, 0));
@@ -523,10 +523,10 @@ namespace KSPVE.Space
                 q = companion.gravParameter / body.gravParameter;
                 distance = d / shaderMeters;
                 double when = Planetarium.GetUniversalTime();
-                Vector3d along = companion.getTruePositionAtUT(when) - body.getTruePositionAtUT(when);
-                Vector3d flight = companion.getTruePositionAtUT(when + CometVelocityStep) - body.getTruePositionAtUT(when + CometVelocityStep);
+                Vector3d separation = companion.getTruePositionAtUT(when) - body.getTruePositionAtUT(when);
+                Vector3d laterSeparation = companion.getTruePositionAtUT(when + CometVelocityStep) - body.getTruePositionAtUT(when + CometVelocityStep);
                 dir = toward / d;
-                Vector3d motion = flight - along;
+                Vector3d motion = laterSeparation - separation;
                 // The companion's relative motion, less its part along the line between them,
                 // gives the stream's sideways direction.
                 across = motion - Vector3d.Dot(motion, dir) * dir;
@@ -549,15 +549,15 @@ namespace KSPVE.Space
                 dir = (anywhere * Math.Cos(angle) + east * Math.Sin(angle)) * Math.Cos(tilt) + normal * Math.Sin(tilt);
                 across = Vector3d.Cross(normal, dir) * sense;
                 // With no radius of its own the companion fills its Roche lobe
-                bool rolling = h.CompanionRadius <= 0;
-                double radius = rolling
+                bool fillsLobe = h.CompanionRadius <= 0;
+                double radius = fillsLobe
                     ? RocheStream.LobeRadius(q) * distance
                     : h.CompanionRadius * h.HorizonMeters(body) / shaderMeters;
                 double l1 = RocheStream.L1FromCompact(q);
                 _companion = new Vector4((float)(dir.x * distance), (float)(dir.y * distance),
-                    (float)(dir.z * distance), (float)(rolling ? Math.Max((1 - l1) * distance, radius) : radius));
-                _companionLobe = new Vector4(rolling ? (float)q : 0f, (float)l1,
-                    rolling ? (float)RocheStream.LobePotential(q) : 0f, (float)radius);
+                    (float)(dir.z * distance), (float)(fillsLobe ? Math.Max((1 - l1) * distance, radius) : radius));
+                _companionLobe = new Vector4(fillsLobe ? (float)q : 0f, (float)l1,
+                    fillsLobe ? (float)RocheStream.LobePotential(q) : 0f, (float)radius);
             }
             else return 0;
             // A frame for the stream: along the line to the companion, across it, and its normal
@@ -606,13 +606,13 @@ namespace KSPVE.Space
             _streamImpact = count - 1;
 
             // The width of the stream's source
-            bool rolling2 = _companionLobe.x > 0;
-            double radius2 = rolling2 ? _companionLobe.w
+            bool sourceFillsLobe = _companionLobe.x > 0;
+            double sourceRadius = sourceFillsLobe ? _companionLobe.w
                 : _companion.w > 0 ? _companion.w
                 : companion != null && companion != body ? companion.Radius / shaderMeters : 0;
             // A star that does not fill its lobe is made no wider than the gap between it and the
             // path's first point.
-            double width = rolling2 ? radius2 : Math.Min(radius2, (1 - cache.Path[0].X) * distance);
+            double width = sourceFillsLobe ? sourceRadius : Math.Min(sourceRadius, (1 - cache.Path[0].X) * distance);
             double column = h.StreamBridge * width;
 
             // Reach starts at the far side of a placed companion, widened by 20% of its radius.
@@ -630,11 +630,11 @@ namespace KSPVE.Space
                 reach = Mathf.Max(reach, (float)world.magnitude + 3 * size);
             }
             // The stream's mouth at the source
-            Vector3d impact = dir * (distance - 0.6 * width);
+            Vector3d mouth = dir * (distance - 0.6 * width);
             // The mouth sits 0.6 widths in from the companion's centre and is at least as wide as
             // the first path point.
-            _stream[0] = new Vector4((float)impact.x, (float)impact.y, (float)impact.z, Mathf.Max((float)(0.5 * width), _stream[1].w));
-            reach = Mathf.Max(reach, (float)impact.magnitude + 3 * _stream[0].w);
+            _stream[0] = new Vector4((float)mouth.x, (float)mouth.y, (float)mouth.z, Mathf.Max((float)(0.5 * width), _stream[1].w));
+            reach = Mathf.Max(reach, (float)mouth.magnitude + 3 * _stream[0].w);
 
             // The length of the whole path
             float run = 0;
