@@ -779,7 +779,7 @@ namespace KSPVE.Space
             AccretionColumns = Math.Max(AccretionColumns, 0);
             Beams = Math.Max(Beams, 0);
             Flaring = Math.Max(Flaring, 0);
-            Rings = Math.Min(Math.Max(Rings, 0), 16);       // GPU ring buffer is fixed-size
+            Rings = Math.Min(Math.Max(Rings, 0), DiskGaps.Max);       // GPU ring buffer is fixed-size
             RingDepth = Math.Min(Math.Max(RingDepth, 0), 1);
             RingWidth = Math.Max(RingWidth, 0.0001);
             StarGlow = Math.Max(StarGlow, 0);

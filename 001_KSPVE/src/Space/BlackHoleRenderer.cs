@@ -130,7 +130,7 @@ namespace KSPVE.Space
             public double Inner, Outer, Rings, Depth, Width;
             public string Radii, Widths, Depths;
             public int Count = -1;
-            public readonly DiskGap[] Gaps = new DiskGap[16];
+            public readonly DiskGap[] Gaps = new DiskGap[DiskGaps.Max];
         }
 
         /// <summary>
@@ -144,7 +144,7 @@ namespace KSPVE.Space
             public double Stop = -1;
         }
 
-        private readonly Vector4[] _gapVectors = new Vector4[16];
+        private readonly Vector4[] _gapVectors = new Vector4[DiskGaps.Max];
         private readonly Dictionary<BlackHoleDefinition, GapCache> _gapCache = new Dictionary<BlackHoleDefinition, GapCache>();
 
         // Seconds between the two positions a body's motion is measured from.
@@ -173,8 +173,8 @@ namespace KSPVE.Space
         /// <summary>
         /// Eight slots, the size of the shader's occluder array.
         /// </summary>
-        private readonly Vector4[] _occluders = new Vector4[8];
-        private readonly float[] _occluderDistance = new float[8];
+        private readonly Vector4[] _occluders = new Vector4[MaxOccluders];
+        private readonly float[] _occluderDistance = new float[MaxOccluders];
 
         // Kept per hole, so a frame allocates nothing for us.
         private readonly List<MaterialPropertyBlock> _blocks = new List<MaterialPropertyBlock>();
@@ -433,7 +433,7 @@ namespace KSPVE.Space
             int count = cache.Count;
             // All 16 slots are written so gaps left over in the shared array from a previous
             // object are zeroed.
-            for (int k = 0; k < 16; k++)
+            for (int k = 0; k < DiskGaps.Max; k++)
                 _gapVectors[k] = k < count
                     ? new Vector4((float)cache.Gaps[k].Radius, (float)cache.Gaps[k].Width, (float)cache.Gaps[k].Depth, 0f)
                     : Vector4.zero;
@@ -596,7 +596,7 @@ namespace KSPVE.Space
             {
                 // The ease-in point is an eighth of a turn into the spiral, 1/(8·Turns) of it.
                 // Example: 2 turns give 1/16, capped at half for fewer than a quarter turn.
-                double into = Math.Min(Math.PI / 4 / (2 * Math.PI * spiralPath.Turns), 0.5);
+                double into = Math.Min(RocheStream.EaseAngle / (2 * Math.PI * spiralPath.Turns), 0.5);
                 path = RocheStream.EaseInto(cache.Path, StreamEaseKeep, spiralPath.At(into), spiralPath.DirectionAt(into), 8);
                 spiralPath = spiralPath.From(into);
             }
@@ -895,8 +895,8 @@ namespace KSPVE.Space
                 while (slot > 0 && _occluderDistance[slot - 1] > distance) slot--;
                 // With eight kept, a body farther than all of them is dropped; a nearer one pushes
                 // the farthest out.
-                if (slot >= 8) continue;
-                for (int j = System.Math.Min(count, 7); j > slot; j--)
+                if (slot >= MaxOccluders) continue;
+                for (int j = System.Math.Min(count, MaxOccluders - 1); j > slot; j--)
                 {
                     _occluders[j] = _occluders[j - 1];
                     _occluderDistance[j] = _occluderDistance[j - 1];
@@ -905,10 +905,10 @@ namespace KSPVE.Space
                 _occluders[slot] = new Vector4(center.x / horizon, center.y / horizon,
                                                center.z / horizon, (float)(body.Radius * inverseScale) / horizon);
                 _occluderDistance[slot] = distance;
-                if (count < 8) count++;
+                if (count < MaxOccluders) count++;
             }
             // Unused slots are zeroed so bodies from a previous object are not left in the array.
-            for (int i = count; i < 8; i++) _occluders[i] = Vector4.zero;
+            for (int i = count; i < MaxOccluders; i++) _occluders[i] = Vector4.zero;
             return count;
         }
 

@@ -72,7 +72,7 @@ namespace KSPVE.Space
             {
                 // If reading user.cfg throws, user stays null and only the shipped configs load.
                 List<CfgNode> saved = KspConfig.LoadUserNodes();
-                user = saved.Find(n => n.Name == "KSPVE_BLACKHOLES");
+                user = saved.Find(n => n.Name == BlackHoleSettings.UserNodeName);
             }
             catch (Exception ex)
             {
@@ -207,7 +207,7 @@ namespace KSPVE.Space
         /// </summary>
         public static CfgNode UserNode()
         {
-            CfgNode node = new CfgNode("KSPVE_BLACKHOLES");
+            CfgNode node = new CfgNode(BlackHoleSettings.UserNodeName);
             foreach (BlackHoleDefinition d in Definitions)
                 if (d.Edited && !d.Procedural) node.AddChild(d.ToUserCfg());
             // Cloned so later SetProceduralRule edits do not change a node already handed out.
@@ -293,7 +293,7 @@ namespace KSPVE.Space
             }
 
             Log.Info(string.Format("Procedural objects: {0} placed ({1}).", placed.Count,
-                string.Join(", ", placed.ConvertAll(n => n.GetLast("body") + " " + n.GetLast("kind")).ToArray())));
+                string.Join(", ", placed.ConvertAll(n => n.GetLast(BlackHoleSettings.Body.Key) + " " + n.GetLast(BlackHoleSettings.Kind.Key)).ToArray())));
         }
 
         /// <summary>
