@@ -269,7 +269,7 @@ namespace KSPVE.Space
         {
             // Normal is assembled from three separate settings, one per axis, and is not
             // normalized here.
-            BlackHoleDefinition d = new BlackHoleDefinition
+            return new BlackHoleDefinition
             {
                 BodyName = v.Get(BlackHoleSettings.Body),
                 Kind = v.Get(BlackHoleSettings.Kind),
@@ -451,7 +451,6 @@ namespace KSPVE.Space
                 BeamPeriod = v.Get(BlackHoleSettings.BeamPeriod),
                 BeamTilt = v.Get(BlackHoleSettings.BeamTilt)
             };
-            return d;
         }
 
         /// <summary>

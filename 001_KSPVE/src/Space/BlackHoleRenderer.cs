@@ -445,7 +445,7 @@ namespace KSPVE.Space
         private void SetObject(MaterialPropertyBlock block, BlackHoleDefinition h, CelestialBody body, double starUnits, double shaderMeters, double holeUnits, double holeReach)
         {
             int gapCount = SetGaps(block, h);
-            block.SetVector(ObjKindId, new Vector4((float)(int)h.Kind, (float)starUnits,
+            block.SetVector(ObjKindId, new Vector4((float)h.Kind, (float)starUnits,
                                                    (float)h.StarTemperature, (float)h.SurfaceTemperature));
             block.SetVector(ObjShapeId, new Vector4((float)h.Flaring, gapCount, 0, 0));
             block.SetVector(ObjOuterDustId, Rgb(h.OuterDustColor));

@@ -286,8 +286,7 @@ namespace KSPVE.Space
                 foreach (BlackHoleDefinition d in Definitions)
                     if (d.BodyName == body) slot = Math.Max(slot, d.Slot + 1);
                 n.SetValue(BlackHoleSettings.Slot.Key, slot.ToString(CultureInfo.InvariantCulture));
-                var issues = new List<ConfigIssue>();
-                BlackHoleDefinition def = Resolve(n, issues);
+                BlackHoleDefinition def = Resolve(n, new List<ConfigIssue>());
                 def.Procedural = true;
                 Definitions.Add(def);
             }
@@ -341,7 +340,7 @@ namespace KSPVE.Space
 
         public static bool ProceduralEdited;
         private static bool _proceduralPlanned;
-        public static SettingsValues ProceduralRules = ProceduralObjects.Schema.Resolve((CfgNode)null, new List<ConfigIssue>());
+        public static SettingsValues ProceduralRules = ProceduralObjects.Schema.Resolve(null, new List<ConfigIssue>());
         public static CfgNode ProceduralNode = new CfgNode(ProceduralObjects.Schema.NodeName);
         private static float _proceduralChanged = -1f;
 
