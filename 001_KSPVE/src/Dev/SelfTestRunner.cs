@@ -189,7 +189,7 @@ namespace KSPVE.Dev {
                 JsonWriter j = new JsonWriter();
                 j.BeginObject()
                     .Property("stage", label)
-                    .Property("elapsedSeconds", (double)(Time.realtimeSinceStartup - _startTime));
+                    .Property("elapsedSeconds", Time.realtimeSinceStartup - _startTime);
                 j.Name("census");
                 HookCensus.Write(j, label);
                 j.Name("sceneContext");

@@ -201,14 +201,14 @@ namespace KSPVE.Stars
             Vector3 offset = body.scaledBody.transform.position - view.position;
             float distance = offset.magnitude;
 
-            StarView view2 = StarSettings.View;
+            StarView starView = StarSettings.View;
             bool prominences = profile.Prominences && StarSettings.Prominences;
 
-            Vector3 direction, across, north;
-            StarWorld.Basis(body, out direction, out across, out north);
+            Vector3 axisX, axisY, axisZ;
+            StarWorld.Basis(body, out axisX, out axisY, out axisZ);
             Vector3 viewDir = -offset.normalized;
             // The direction to the camera, given as components along the star's own basis.
-            Double3 model = new Double3(Vector3.Dot(viewDir, direction), Vector3.Dot(viewDir, across), Vector3.Dot(viewDir, north));
+            Double3 model = new Double3(Vector3.Dot(viewDir, axisX), Vector3.Dot(viewDir, axisY), Vector3.Dot(viewDir, axisZ));
 
             // Cached against realtime and game time: the scene changes slowly, and rebuilding it every
             // frame is costly. It is rebuilt after a quarter of a second, or after six hours of game time.
@@ -225,7 +225,7 @@ namespace KSPVE.Stars
             StarScene snapshot = scene.Scene;
             // The draw extent in star radii: CenterId carries the radius, and ScreenRect is given
             // maximum × radius.
-            float maximum = view2 == StarView.Eye ? 3.5f : 5f;
+            float maximum = starView == StarView.Eye ? 3.5f : 5f;
             float reach = 0f;
             foreach (StarStructure u in snapshot.Structures)
             {
@@ -251,14 +251,14 @@ namespace KSPVE.Stars
             block.SetVector(RightId, view.right);
             block.SetVector(UpId, view.up);
             block.SetVector(ForwardId, view.forward);
-            block.SetVector(MXId, direction);
-            block.SetVector(MYId, across);
-            block.SetVector(MZId, north);
+            block.SetVector(MXId, axisX);
+            block.SetVector(MYId, axisY);
+            block.SetVector(MZId, axisZ);
             // Unscaled time is wrapped at 100000 s so the float stays small enough to keep its
             // fractional part.
             block.SetVector(RayId, new Vector4(tanX, tanY, maximum, (float)(Time.unscaledTime % 100000d)));
             block.SetVector(LookId, new Vector4((float)profile.Temperature, (float)profile.DiscRadiance,
-                (float)(int)view2, (float)StarSettings.Visibility));
+                (float)(int)starView, (float)StarSettings.Visibility));
             block.SetFloat(EclipseVeilId, veil);
 
             // The magnetic structures from the scene solver, scaled by the user's loop size.
@@ -330,19 +330,19 @@ namespace KSPVE.Stars
                 // none behind the camera.
                 if (distance >= starDistance) continue;
                 if (Vector3.Dot(position, starCenter) <= 0f) continue;
-                double min = Math.Asin(Math.Min(1.0, occluderRadius / distance));
+                double occluderAngularRadius = Math.Asin(Math.Min(1.0, occluderRadius / distance));
                 // Clamped because rounding can push the cosine just past ±1.
                 double angle = Math.Acos(Math.Max(-1.0, Math.Min(1.0,
                     (double)Vector3.Dot(position, starCenter) / (distance * starDistance))));
                 // Cut-off example: a star of 0.01 rad and a body of 0.005 rad are kept up to 0.05
                 // rad apart.
-                if (angle > sunRadius * 4.5 + min) continue;
+                if (angle > sunRadius * 4.5 + occluderAngularRadius) continue;
                 candidates.Add(new KeyValuePair<float, Vector4>(distance,
                     new Vector4(position.x, position.y, position.z, occluderRadius)));
                 // The disc is covered only when the separation is below the sum of the angular
                 // radii. The lowest fraction wins, and overlapping bodies are not combined.
-                if (angle < sunRadius + min)
-                    visibleFraction = Math.Min(visibleFraction, KSPVE.Pure.Stars.StarOptics.DiscVisibleFraction(sunRadius, min, angle, temperature));
+                if (angle < sunRadius + occluderAngularRadius)
+                    visibleFraction = Math.Min(visibleFraction, KSPVE.Pure.Stars.StarOptics.DiscVisibleFraction(sunRadius, occluderAngularRadius, angle, temperature));
             }
             // Nearest first, so with more than OccluderMax candidates the closest are kept.
             candidates.Sort((a, b) => a.Key.CompareTo(b.Key));

@@ -77,7 +77,7 @@ namespace KSPVE.Stars
             {
                 // After the reset, every KSPVE_STARS node in the game database is read in turn on
                 // top of the defaults.
-                foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("KSPVE_STARS"))
+                foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes(StarWorld.NodeName))
                     StarSettings.Read(KspConfig.ToCfg(node));
             }
         }
@@ -247,7 +247,7 @@ namespace KSPVE.Stars
                 StarRadius = star.Radius > 1.0e6 ? Math.Min(star.Radius, 5.0e10) : 6.957e8,
                 FlareFlux = 2e-4,
                 Helicity = 1.0,
-                AxisAngle = -80.0 * 6.28318530717958647692 / 360.0,
+                AxisAngle = -80.0 * 2.0 * Math.PI / 360.0,
                 Impact = 0.10,
                 CloudField = 2e-8,
                 Source = "Test launch",
