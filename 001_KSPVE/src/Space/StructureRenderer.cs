@@ -258,7 +258,7 @@ namespace KSPVE.Space
             block.SetVector(StarColorId, new Vector4((float)sunColor.X, (float)sunColor.Y,
                 (float)sunColor.Z, (float)starIntensity));
             block.SetVector(LookId, new Vector4(pixelAngle, (float)config.N("minPixels"),
-                (float)count, 0.0f));
+                count, 0.0f));
 
             // Six vertices per point make one two-triangle quad for each sprite.
             _buffer.DrawProcedural(Matrix4x4.identity, _material, 0, MeshTopology.Triangles, count * 6, 1, block);

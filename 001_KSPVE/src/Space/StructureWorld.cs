@@ -39,7 +39,7 @@ namespace KSPVE.Space
             CfgNode user = null;
             try
             {
-                user = KspConfig.LoadUserNodes().Find(n => n.Name == "KSPVE_STRUCTURES");
+                user = KspConfig.LoadUserNodes().Find(n => n.Name == StructureSettings.UserNodeName);
             }
             catch (Exception ex)
             {
@@ -134,7 +134,7 @@ namespace KSPVE.Space
         {
             // Only edited instances are written. Unedited ones come back from the configs on the
             // next Load.
-            CfgNode root = new CfgNode("KSPVE_STRUCTURES").Add("enabled", Enabled ? "True" : "False");
+            CfgNode root = new CfgNode(StructureSettings.UserNodeName).Add("enabled", Enabled ? "True" : "False");
             foreach (StructureInstance i in Instances)
                 if (i.Edited)
                     root.AddChild(StructureSettings.ToNode(i.Config));

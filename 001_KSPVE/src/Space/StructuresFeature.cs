@@ -270,19 +270,19 @@ namespace KSPVE.Space
                 }
             }
 
-            foreach (var column in StructureSettings.Colors)
+            foreach (var colorKnob in StructureSettings.Colors)
             {
-                if (!column.UsedBy(config.Kind))
+                if (!colorKnob.UsedBy(config.Kind))
                 {
                     continue;
                 }
 
-                var color = config.C(column.Key);
-                var next = ColorSliders("    " + column.Label, color);
+                var color = config.C(colorKnob.Key);
+                var next = ColorSliders("    " + colorKnob.Label, color);
 
                 if (next != color)
                 {
-                    config.Set(column.Key, next);
+                    config.Set(colorKnob.Key, next);
                     instance.Changed();
                 }
             }
