@@ -30,7 +30,7 @@ namespace KSPVE.Space
         private static readonly List<long> Gone =
             new List<long>();
 
-        private static readonly DiskGap[] GapBuffer = new DiskGap[16];
+        private static readonly DiskGap[] GapBuffer = new DiskGap[DiskGaps.Max];
 
         private static Mesh[] _shapes;
         private static Material _material;
@@ -205,8 +205,8 @@ namespace KSPVE.Space
         {
             // The root part's rigidbody gives the vessel's velocity in the scene; without one,
             // nothing is moved.
-            Rigidbody vessel = active.rootPart != null ? active.rootPart.rb : null;
-            if (vessel == null)
+            Rigidbody rootRigidbody = active.rootPart != null ? active.rootPart.rb : null;
+            if (rootRigidbody == null)
             {
                 return;
             }
@@ -247,7 +247,7 @@ namespace KSPVE.Space
                 Vector3 relative = (Vector3)(frame.T * velocity.X
                     + frame.B * velocity.Y
                     + frame.N * velocity.Z - vessel_velocity);
-                Vector3 motion = vessel.velocity + relative;
+                Vector3 motion = rootRigidbody.velocity + relative;
 
                 // Grows out from nothing near the edge of the range instead of appearing and
                 // vanishing there.
@@ -418,7 +418,7 @@ namespace KSPVE.Space
 
         // MARK: objects
 
-        private static SolidRockDriver.Instance Create(SolidRock rock, BlackHoleDefinition hole)
+        private static Instance Create(SolidRock rock, BlackHoleDefinition hole)
         {
             EnsureAssets();
 
