@@ -179,7 +179,7 @@ namespace KSPVE.Space
 
             // One vertex buffer for all lines, each pair of neighbouring points one segment.
             var colors = new Color[_vertices.Length];
-            var triangles = new List<int>(2 * total);
+            var indices = new List<int>(2 * total);
             int first = 0;
             foreach (OrbitPath path in paths)
             {
@@ -215,8 +215,8 @@ namespace KSPVE.Space
                         // Pairs start at a line's second point, so no segment joins one line's end
                         // to the next line's start. Example: 3 points from vertex 10 give 10-11
                         // and 11-12.
-                        triangles.Add(first - 1);
-                        triangles.Add(first);
+                        indices.Add(first - 1);
+                        indices.Add(first);
                     }
                     first++;
                 }
@@ -234,7 +234,7 @@ namespace KSPVE.Space
             // before the mesh is drawn.
             _mesh.vertices = _vertices;
             _mesh.colors = colors;
-            _mesh.SetIndices(triangles.ToArray(), MeshTopology.Lines, 0);
+            _mesh.SetIndices(indices.ToArray(), MeshTopology.Lines, 0);
             // Large enough that the mesh is never culled, since Draw moves the vertices every
             // frame without recalculating bounds.
             _mesh.bounds = new Bounds(Vector3.zero, new Vector3(1e18f, 1e18f, 1e18f));
