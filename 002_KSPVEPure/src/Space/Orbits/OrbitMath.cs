@@ -30,8 +30,8 @@ public static class OrbitMath {
         double r     = a * (1.0 - e * cosE);
         // The two perifocal coordinates: along periapsis, and 90 degrees ahead of it in the orbit
         // plane.
-        double nu    = a * (cosE - e);
-        double nuV   = a * sqrt1 * sinE;
+        double x_pf  = a * (cosE - e);
+        double y_pf  = a * sqrt1 * sinE;
 
         double vx_pf = -Math.Sqrt(muM3PerS2 * a) / r * sinE;
         double vy_pf =  Math.Sqrt(muM3PerS2 * a) / r * sqrt1 * cosE;
@@ -44,18 +44,18 @@ public static class OrbitMath {
         double sinw = Math.Sin(el.ArgumentOfPeriapsisRadians);
 
         // Unit vector toward periapsis, rotated by node, inclination and argument of periapsis.
-        var rVec = new Double3(
+        var pHat = new Double3(
             cosO * cosw - sinO * sinw * cosi,
             sinO * cosw + cosO * sinw * cosi,
             sinw * sini);
         // Unit vector 90 degrees ahead of periapsis in the orbit plane; the perifocal y-axis.
-        var eVec = new Double3(
+        var qHat = new Double3(
             -cosO * sinw - sinO * cosw * cosi,
             -sinO * sinw + cosO * cosw * cosi,
             cosw * sini);
 
-        var position = rVec * nu + eVec * nuV;
-        var velocity = rVec * vx_pf + eVec * vy_pf;
+        var position = pHat * x_pf + qHat * y_pf;
+        var velocity = pHat * vx_pf + qHat * vy_pf;
         return (position, velocity);
     }
 }

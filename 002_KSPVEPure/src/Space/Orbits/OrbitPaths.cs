@@ -145,15 +145,15 @@ public static class OrbitPaths {
         double[] sysMu, Double3[] sysPos, Double3[] sysVel,
         List<OrbitPath> paths) {
         var order = new List<int> { node };
-        var isSelf = new List<bool> { false };      // true where the entry stands for a whole subsystem
-        foreach (int c in kids[node]) { order.Add(c); isSelf.Add(true); }
+        var isWholeSystem = new List<bool> { false };      // true where the entry stands for a whole subsystem
+        foreach (int c in kids[node]) { order.Add(c); isWholeSystem.Add(true); }
         int siblingBodies = kids[node].Count;
         // Climbs to the top of the tree, adding each ancestor alone and its other children as
         // whole systems, so outside perturbers act on the level. A parent outside the list, or a
         // body that is its own parent, ends the walk.
         for (int k = node, p = bodies[node].Parent; p >= 0 && p < bodies.Count && p != k; k = p, p = bodies[p].Parent) {
-            order.Add(p); isSelf.Add(false);
-            foreach (int c in kids[p]) if (c != k) { order.Add(c); isSelf.Add(true); }
+            order.Add(p); isWholeSystem.Add(false);
+            foreach (int c in kids[p]) if (c != k) { order.Add(c); isWholeSystem.Add(true); }
             if (bodies[p].Parent == p) break;
         }
         int n = order.Count;
@@ -161,9 +161,9 @@ public static class OrbitPaths {
         for (int i = 0; i < n; i++) {
             // Children and uncles stand for their subtree's barycentre. The node and its ancestors
             // stand for the body alone, because their children are listed separately.
-            x0[i] = isSelf[i] ? sysPos[order[i]] : pos[order[i]];
-            v0[i] = isSelf[i] ? sysVel[order[i]] : vel[order[i]];
-            gm[i] = isSelf[i] ? sysMu[order[i]] : mu[order[i]];
+            x0[i] = isWholeSystem[i] ? sysPos[order[i]] : pos[order[i]];
+            v0[i] = isWholeSystem[i] ? sysVel[order[i]] : vel[order[i]];
+            gm[i] = isWholeSystem[i] ? sysMu[order[i]] : mu[order[i]];
         }
 
         // Each child is drawn about the node together with every heavy sibling that lies
@@ -194,16 +194,16 @@ public static class OrbitPaths {
 
         // One integration per stretch of periods within TierPeriodRatio of the shortest; bodies
         // already traced in a faster tier are merged into the centre for the slower ones.
-        var several = new bool[n];
+        var merged = new bool[n];
         int t = 0;
         while (t < tracked.Count) {
             double period = tracked[t].Period;
             int last = t;
             while (last + 1 < tracked.Count && tracked[last + 1].Period <= TierPeriodRatio * period) last++;
-            Integrate(tracked, t, last, x0, v0, gm, several, period / StepsPerLap);
+            Integrate(tracked, t, last, x0, v0, gm, merged, period / StepsPerLap);
             // Local 0 is the node itself, which is already the merge target, so it is never
             // flagged.
-            for (int i = t; i <= last; i++) if (tracked[i].Local > 0) several[tracked[i].Local] = true;
+            for (int i = t; i <= last; i++) if (tracked[i].Local > 0) merged[tracked[i].Local] = true;
             t = last + 1;
         }
 
@@ -211,7 +211,7 @@ public static class OrbitPaths {
             var cb = new int[p.Centre.Length];
             var cw = new bool[p.Centre.Length];
             // Local indices are mapped back to caller body indices.
-            for (int i = 0; i < p.Centre.Length; i++) { cb[i] = order[p.Centre[i]]; cw[i] = isSelf[p.Centre[i]]; }
+            for (int i = 0; i < p.Centre.Length; i++) { cb[i] = order[p.Centre[i]]; cw[i] = isWholeSystem[p.Centre[i]]; }
             paths.Add(new OrbitPath { Body = p.Body, CentreBodies = cb, CentreWholeSystems = cw,
                 Points = p.Points.ToArray(), Seconds = p.Seconds, FullLap = p.FullLap });
         }

@@ -32,9 +32,9 @@ public static class UniversalKepler
         v = v0;
         if (dt == 0d) return;
 
-        double a = r0.Length;
+        double r0Length = r0.Length;
         // A body at the centre has no orbit to solve, so it is left where it is.
-        if (a <= 0d) return;
+        if (r0Length <= 0d) return;
 
         if (mu <= 0d) {
             // Repulsive takes the magnitude, so the sign is flipped here. A mu of exactly zero
@@ -44,11 +44,11 @@ public static class UniversalKepler
         }
 
         double sqrtMu = Math.Sqrt(mu);
-        double radialVelocity = Double3.Dot(r0, v0) / a;
+        double radialVelocity = Double3.Dot(r0, v0) / r0Length;
 
         // Reciprocal of the semi-major axis: positive for an ellipse, zero for a parabola,
         // negative for a hyperbola.
-        double oneOverA = 2d / a - v0.LengthSquared / mu;
+        double oneOverA = 2d / r0Length - v0.LengthSquared / mu;
 
         double x;
         if (oneOverA > 1e-14) {
@@ -67,9 +67,9 @@ public static class UniversalKepler
                 * Math.Log(Math.Max(
                     -2d * mu * oneOverA * dt
                     / (Double3.Dot(r0, v0) + Math.Sign(dt) * Math.Sqrt(-mu / oneOverA)
-                       * (1d - a * oneOverA)),
+                       * (1d - r0Length * oneOverA)),
                     1e-30));
-            if (double.IsNaN(x) || double.IsInfinity(x) || Math.Abs(oneOverA) < 1e-12) x = sqrtMu * dt / a;
+            if (double.IsNaN(x) || double.IsInfinity(x) || Math.Abs(oneOverA) < 1e-12) x = sqrtMu * dt / r0Length;
         }
 
         double z = 0;
@@ -79,9 +79,9 @@ public static class UniversalKepler
         for (int guard = 0; guard < 100; guard++) {
             z = oneOverA * x * x;
             Stumpff(z, out c, out s);
-            double numerator = a * radialVelocity / sqrtMu * x * x * c + (1d - oneOverA * a) * x * x * x * s
-                                   + a * x - sqrtMu * dt;
-            double slope = a * radialVelocity / sqrtMu * x * (1d - z * s) + (1d - oneOverA * a) * x * x * c + a;
+            double numerator = r0Length * radialVelocity / sqrtMu * x * x * c + (1d - oneOverA * r0Length) * x * x * x * s
+                                   + r0Length * x - sqrtMu * dt;
+            double slope = r0Length * radialVelocity / sqrtMu * x * (1d - z * s) + (1d - oneOverA * r0Length) * x * x * c + r0Length;
             double delta = numerator / slope;
             if (double.IsNaN(delta) || double.IsInfinity(delta)) break;      // the slope vanished or overflowed
             double step = Math.Max(Math.Abs(x), 1d) * 4;
@@ -96,14 +96,14 @@ public static class UniversalKepler
         Stumpff(z, out c, out s);
 
         // The f and g functions give the state directly.
-        double f = 1d - x * x / a * c;
+        double f = 1d - x * x / r0Length * c;
         // dt is the wound-back interval, the same one the solver used, so g agrees with x.
         double g = dt - x * x * x / sqrtMu * s;
         r = r0 * f + v0 * g;
 
         double rn = r.Length;
         // fdot needs the new radius, so r has to be formed before this.
-        double fdot = sqrtMu / (rn * a) * (z * s - 1) * x;
+        double fdot = sqrtMu / (rn * r0Length) * (z * s - 1) * x;
         double gdot = 1d - x * x / rn * c;
         v = r0 * fdot + v0 * gdot;
     }
