@@ -142,9 +142,9 @@ namespace KSPVE.Pure.Space.Particles
                 double a = p / (1.0 - (eccentricity * eccentricity));
                 double n = Math.Sqrt(mu / (a * a * a));
                 double period = 2.0 * Math.PI / n;
-                double here = SinceCentre(-hitAnomaly, eccentricity) / n;
-                double start = SinceCentre(trueAnomaly, eccentricity) / n;
-                // SinceCentre returns a mean anomaly within one period about periapsis, so whole
+                double here = MeanAnomalyFromTrue(-hitAnomaly, eccentricity) / n;
+                double start = MeanAnomalyFromTrue(trueAnomaly, eccentricity) / n;
+                // MeanAnomalyFromTrue returns a mean anomaly within one period about periapsis, so whole
                 // laps are added to make the crossing the next one at or after the start. With
                 // period 100, crossing at -10 and start at 5, laps is 1 and the result is 85.
                 double laps = Math.Ceiling((start - here) / period);
@@ -160,14 +160,14 @@ namespace KSPVE.Pure.Space.Particles
             {
                 double a = p / ((eccentricity * eccentricity) - 1.0);
                 double n = Math.Sqrt(mu / (a * a * a));
-                double here = SinceCentre(-hitAnomaly, eccentricity) / n;
-                double start = SinceCentre(trueAnomaly, eccentricity) / n;
+                double here = MeanAnomalyFromTrue(-hitAnomaly, eccentricity) / n;
+                double start = MeanAnomalyFromTrue(trueAnomaly, eccentricity) / n;
                 return Math.Max(here - start, 0.0);
             }
         }
 
         /// <summary>Mean anomaly since periapsis at true anomaly ν.</summary>
-        private static double SinceCentre(double nu, double e)
+        private static double MeanAnomalyFromTrue(double nu, double e)
         {
             if (e < 1.0)
             {
@@ -311,19 +311,19 @@ namespace KSPVE.Pure.Space.Particles
             double full = state.Total;
             // With atmosphere left, dust is one thousandth of the total loss and gas flows at the
             // full rate; a bare planet sheds only sublimated dust and no gas.
-            double garnish = atmosphere > 1e-3 ? full * 1e-3 : state.DustSublimation;
-            double activity = atmosphere > 1e-3 ? full : 0.0;
+            double dustLossRate = atmosphere > 1e-3 ? full * 1e-3 : state.DustSublimation;
+            double gasLossRate = atmosphere > 1e-3 ? full : 0.0;
 
             // Grain properties for the radiation-pressure model.
             double grainSize = c.N("grainSizeUm") * 1e-6;
             double grainDensity = c.N("grainDensity");
             double starMu = x.StarMu;
-            Double3 starPos = x.BodyFromStar;
-            Double3 starVelocity = x.BodyVelocity;
-            bool hasOrbit = x.HasStar && starPos.LengthSquared > 0.0 && starMu > 0.0;
+            Double3 bodyFromStar = x.BodyFromStar;
+            Double3 bodyVelocity = x.BodyVelocity;
+            bool hasOrbit = x.HasStar && bodyFromStar.LengthSquared > 0.0 && starMu > 0.0;
             double q = x.BodyMass / Math.Max(x.StarMass, 1.0);
-            double l1 = hasOrbit ? ((1.0 - RocheStream.L1FromCompact(q)) * starPos.Length) : (3.0 * radius);
-            double l2 = hasOrbit ? (L2Distance(q) * starPos.Length) : (3.0 * radius);
+            double l1 = hasOrbit ? ((1.0 - RocheStream.L1FromCompact(q)) * bodyFromStar.Length) : (3.0 * radius);
+            double l2 = hasOrbit ? (L2Distance(q) * bodyFromStar.Length) : (3.0 * radius);
             // The floor keeps Lagrange-point launches outside the planet's surface when the points
             // come out very close or no orbit is known.
             l1 = Math.Max(l1, 1.05 * radius);
@@ -343,13 +343,13 @@ namespace KSPVE.Pure.Space.Particles
             double starMass = Math.Max(x.StarMass, 1.0);
 
             // One running index keys every particle, halo and streams alike.
-            int recycled = 0;
+            int particleIndex = 0;
 
             Double3 toStar = x.ToStar;
 
             for (int i = 0; i < haloCount; i++)
             {
-                ulong rk = Rng.Key(key, recycled, 0L);
+                ulong rk = Rng.Key(key, particleIndex, 0L);
                 Double3 dir = Rng.Direction(rk, 0);
                 double cosine = Math.Abs(Double3.Dot(dir, toStar));
                 double cap = Math.Min(state.LobeRadius, 6.0 * radius);
@@ -364,7 +364,7 @@ namespace KSPVE.Pure.Space.Particles
                 double emission = atmosphere > 1e-3 ? 0.6 : 0.0;
                 Double3 gas = gasColor * (c.N("gasEmission") * emission * 0.002 * Math.Sqrt(Math.Min(tailDensity, 1e8)));
                 set.Add(position, radius * 0.28 * scale, dustColor * (surfaceAlbedo * 0.5 * atmosphere), gas, 0.2 * atmosphere, 1);
-                recycled++;
+                particleIndex++;
             }
 
             for (int s = 0; s < 3; s++)
@@ -376,7 +376,7 @@ namespace KSPVE.Pure.Space.Particles
                 {
                     // Emission is staggered over the retention span; each parcel is reborn every span
                     // and recomputed from its birth state.
-                    ulong k = Rng.Key(key, recycled, 0L);
+                    ulong k = Rng.Key(key, particleIndex, 0L);
                     double phase = Rng.U(k, 0);
                     // The phase staggers parcels, and the integer part of born counts rebirths.
                     // With retention 3600 s, phase 0.25 and now 9000 s, born is 2.75, so p is 2,
@@ -388,16 +388,16 @@ namespace KSPVE.Pure.Space.Particles
 
                     // The rebirth count enters this key, so each new life draws fresh ejection
                     // values, while k keeps the same phase and route choice across lives.
-                    ulong mk = Rng.Key(key, recycled, p + 1L);
+                    ulong mk = Rng.Key(key, particleIndex, p + 1L);
                     if (hasOrbit)
                     {
                         // What the body and the star were doing when this parcel was shed.
-                        UniversalKepler.Propagate(starMu, starPos, starVelocity, -age, out Double3 birthPosition, out Double3 birthVelocity);
+                        UniversalKepler.Propagate(starMu, bodyFromStar, bodyVelocity, -age, out Double3 birthPosition, out Double3 birthVelocity);
                         Double3 outward = (-birthPosition).Normalized();
                         // h / r², the orbital angular-rate vector; crossed with the offset it
                         // gives the velocity of a point carried round with the planet.
-                        Double3 birthAcceleration = Double3.Cross(birthPosition, birthVelocity) / birthPosition.LengthSquared;
-                        double eject = Math.Exp(0.5 * Rng.Gauss(mk, 10));
+                        Double3 birthAngularRate = Double3.Cross(birthPosition, birthVelocity) / birthPosition.LengthSquared;
+                        double clumpSizeFactor = Math.Exp(0.5 * Rng.Gauss(mk, 10));
                         double speed = ejectionSpeed * Math.Exp(speedSpread * Rng.Gauss(mk, 12) * 0.5);
 
                         // Clumps leave through L1, past L2 or off the surface; gas off the surface
@@ -450,7 +450,7 @@ namespace KSPVE.Pure.Space.Particles
                             offset = launch * radius;
                             dir = launch;
                             speed *= 0.35;
-                            eject = 1.0;
+                            clumpSizeFactor = 1.0;
                         }
 
                         if (spread > 0.0)
@@ -468,18 +468,18 @@ namespace KSPVE.Pure.Space.Particles
                         Double3 startPosition = birthPosition + offset;
                         // The launch velocity is the planet's velocity, plus the velocity of the
                         // co-rotating offset, plus the ejection itself.
-                        Double3 startVelocity = birthVelocity + Double3.Cross(birthAcceleration, offset) + (dir * speed);
+                        Double3 startVelocity = birthVelocity + Double3.Cross(birthAngularRate, offset) + (dir * speed);
 
                         // Radiation pressure reduces the star's effective pull by beta.
                         double mu = starMu * (1.0 - beta);
                         UniversalKepler.Propagate(mu, startPosition, startVelocity, age, out Double3 position, out Double3 velocity);
-                        Double3 offsetNow = position - starPos;
+                        Double3 offsetNow = position - bodyFromStar;
                         // Fades in over the first 5% of a life and out over the last 30%; at life
                         // 0.85 the factor is 0.5.
                         double appear = Smooth(0.0, 0.05, life) * (1.0 - Smooth(0.7, 1.0, life));
                         if (s == 0)
                         {
-                            double size = (radius * c.N("clumpRadius") * scale) * eject;
+                            double size = (radius * c.N("clumpRadius") * scale) * clumpSizeFactor;
                             set.Add(offsetNow, size, clumpColor * (surfaceAlbedo * appear), Double3.Zero, appear, 0);
                         }
                         else if (s == 1)
@@ -487,7 +487,7 @@ namespace KSPVE.Pure.Space.Particles
                             double size = (radius * c.N("gasPuffRadius") * scale) * (1.0 + (2.5 * life));
                             // The gas mass shed over one retention span, shared among the gas
                             // parcels and spread over the puff's disc, gives its column.
-                            double column = activity * retention / Math.Max(gasCount, 1) * tailDensity
+                            double column = gasLossRate * retention / Math.Max(gasCount, 1) * tailDensity
                                 / (Math.PI * size * size);
                             double emission = Math.Min(c.N("gasEmission") * column / 1e-2, emissionCap) * (1.0 - life) * appear;
                             set.Add(offsetNow, size, Double3.Zero, gasColor * emission, 0.05, 1);
@@ -495,7 +495,7 @@ namespace KSPVE.Pure.Space.Particles
                         else
                         {
                             double size = (radius * c.N("dustPuffRadius") * scale) * (1.0 + (3.0 * life));
-                            double column = garnish * retention / Math.Max(dustCount, 1) * tailDensity
+                            double column = dustLossRate * retention / Math.Max(dustCount, 1) * tailDensity
                                 / ((4.0 / 3.0) * Math.PI * grainSize * grainDensity * size * size);
                             // Optical depth from the column; beyond 50 the factor is already 1 to
                             // double precision.
@@ -506,7 +506,7 @@ namespace KSPVE.Pure.Space.Particles
 
                     // The index advances even when no orbit is known and nothing is drawn, so each
                     // particle keeps its keys.
-                    recycled++;
+                    particleIndex++;
                 }
             }
         }
