@@ -526,14 +526,14 @@ namespace KSPVE.Pure.Space.Particles
 
             ulong key = (ulong)c.N("seed") * 11400714819323198485UL + 777UL;
             double cone = c.N("cloudRadius") * radius;
-            double speed = c.N("speedSpread");
+            double speedSpread = c.N("speedSpread");
             double spin = c.N("impactSpin");
             double blast = c.N("ejectaSpeed");
-            double dropletRadius = (c.N("blobRadius") * radius) * c.N("sizeScale");
+            double blobRadius = (c.N("blobRadius") * radius) * c.N("sizeScale");
             double sizeSpread = c.N("blobSizeSpread");
             double density = c.N("blobDensity");
             double heat = c.N("heatCapacity");
-            double started = c.N("initialTemperature");
+            double startTemp = c.N("initialTemperature");
             double emissivity = c.N("emissivity");
             double albedo = c.N("albedo");
             double flux = x.LocalFlux;
@@ -544,8 +544,8 @@ namespace KSPVE.Pure.Space.Particles
 
             // One origin for the whole burst, so the spin about it is coherent; droplets are
             // scattered within the vent cone.
-            Double3 headA = Rng.Direction(Rng.Key(key, -1, 0), 0);
-            Double3 origin = headA * (radius + (0.35 * cone));
+            Double3 ventDirection = Rng.Direction(Rng.Key(key, -1, 0), 0);
+            Double3 origin = ventDirection * (radius + (0.35 * cone));
 
             for (int i = 0; i < count; i++)
             {
@@ -566,17 +566,17 @@ namespace KSPVE.Pure.Space.Particles
                 // The launch speed runs from 30% of the kick at the vent centre to 100% at the
                 // cone edge, times a log-normal spread. A kick of 1000 m/s at half the cone radius
                 // gives 650 m/s before the spread.
-                double speedMultiplier = kick * (gamma + (centreWeight * Math.Min(((point - origin).Length / Math.Max(cone, 1e-9)), 1.0))) * Math.Exp(speed * Rng.Gauss(k, 4));
-                // The constant push along headA keeps the vector non-zero for a droplet at the
+                double launchSpeed = kick * (gamma + (centreWeight * Math.Min(((point - origin).Length / Math.Max(cone, 1e-9)), 1.0))) * Math.Exp(speedSpread * Rng.Gauss(k, 4));
+                // The constant push along ventDirection keeps the vector non-zero for a droplet at the
                 // origin itself.
-                Double3 head = point - origin + (headA * (0.3 * cone));
-                Double3 tangent = head.Normalized();
+                Double3 head = point - origin + (ventDirection * (0.3 * cone));
+                Double3 launchDirection = head.Normalized();
                 Double3 around = Double3.Cross(axis, point);
                 // A point on the spin axis has no sideways direction, so it falls back to the
                 // launch direction.
-                Double3 sideways = around.LengthSquared > 0.0 ? around.Normalized() : tangent;
-                Double3 velocity = (tangent * speedMultiplier) + (sideways * (spin * Math.Sqrt(mu / point.Length)));
-                double dropletSize = dropletRadius * Math.Exp(sizeSpread * Rng.Gauss(k, 6));
+                Double3 sideways = around.LengthSquared > 0.0 ? around.Normalized() : launchDirection;
+                Double3 velocity = (launchDirection * launchSpeed) + (sideways * (spin * Math.Sqrt(mu / point.Length)));
+                double dropletSize = blobRadius * Math.Exp(sizeSpread * Rng.Gauss(k, 6));
                 double hit = reaccrete ? HitTime(mu, radius, point, velocity) : double.PositiveInfinity;
 
                 // A droplet that has already landed is not drawn.
@@ -586,18 +586,18 @@ namespace KSPVE.Pure.Space.Particles
                 }
 
                 UniversalKepler.Propagate(mu, point, velocity, past, out Double3 position, out _);
-                double start = started * (0.8 + (0.4 * Rng.U(k, 8)));
+                double start = startTemp * (0.8 + (0.4 * Rng.U(k, 8)));
                 double dRad = c.N("dropletRadius") * Math.Exp(c.N("dropletSpread") * Rng.Gauss(k, 9));
 
                 // Radiative cooling of a small sphere, capped by the layer's display ceiling.
-                double tDrift = 1.7011123257e-07 * emissivity / (density * heat * dRad);
-                // Solves dT/dt = -c T⁴ in closed form. When 3·tDrift·past equals start⁻³, the
+                double coolingRate = 1.7011123257e-07 * emissivity / (density * heat * dRad);
+                // Solves dT/dt = -c T⁴ in closed form. When 3·coolingRate·past equals start⁻³, the
                 // temperature falls by 2^(1/3), about 1.26.
-                double remaining = Math.Pow(Math.Pow(start, -3.0) + (3.0 * tDrift * past), -1.0 / 3.0);
+                double temperature = Math.Pow(Math.Pow(start, -3.0) + (3.0 * coolingRate * past), -1.0 / 3.0);
                 // Without re-accretion the hit time is infinite and the droplet never fades;
                 // otherwise it fades over the last 30% of its flight.
                 double appear = reaccrete && !double.IsInfinity(hit) ? (1.0 - Smooth(0.7, 1.0, past / hit)) : 1.0;
-                Double3 glow = StructureLight.Glow(remaining, emissivity, flux, cap, c.N("glowGain")) * appear;
+                Double3 glow = StructureLight.Glow(temperature, emissivity, flux, cap, c.N("glowGain")) * appear;
                 set.Add(position, dropletSize * appear, color * albedo, glow, 1.0, 0.35f);
             }
         }
