@@ -640,7 +640,7 @@ namespace KSPVE.Pure.Space.Particles
             // Decays as (1 + t / cooling)^(-1/3); it halves at seven cooling times.
             double fade = Math.Pow(1.0 + (past / cooling), -1.0 / 3.0);
             double flare = c.N("flareBoost");
-            double blob = c.N("sizeScale");
+            double scale = c.N("sizeScale");
             Double3 color = c.C("clumpColor");
             Double3 axis = x.Axis.Normalized();
             Double3 u = Perpendicular(axis, out Double3 v);
@@ -649,7 +649,7 @@ namespace KSPVE.Pure.Space.Particles
             int moonDots = moon ? count / 6 : 0;
             int bodyDots = count - moonDots;
             // Sized from the band's extent and the dot count, so the dots stay roughly contiguous.
-            double envelope = 0.55 * extent * Math.Pow(1.0 / Math.Max(bodyDots, 1), 1.0 / 3.0) * blob;
+            double dotSize = 0.55 * extent * Math.Pow(1.0 / Math.Max(bodyDots, 1), 1.0 / 3.0) * scale;
 
             for (int i = 0; i < bodyDots; i++)
             {
@@ -659,31 +659,31 @@ namespace KSPVE.Pure.Space.Particles
                 // biasing dots inward. With an extent of 9 radii, a draw of 0.5 gives stretch 2
                 // and a radius of 4 radii.
                 double stretch = 1.0 + ((Math.Sqrt(extent / radius) - 1.0) * fraction);
-                double corotate = radius * stretch * stretch;
-                double temperature = startTemp * Math.Pow(corotate / radius, -0.5) * fade;
+                double orbitRadius = radius * stretch * stretch;
+                double temperature = startTemp * Math.Pow(orbitRadius / radius, -0.5) * fade;
 
                 // Scale height from the vapour's sound speed over the local Keplerian rate.
                 double soundSpeed = Math.Sqrt(1.5187139000000002e-23 * temperature / 4.98161721e-26);
-                double kepler = Math.Sqrt(mu / (corotate * corotate * corotate));
-                double alt = Math.Min(soundSpeed / kepler * flare, 0.7 * corotate);
+                double kepler = Math.Sqrt(mu / (orbitRadius * orbitRadius * orbitRadius));
+                double alt = Math.Min(soundSpeed / kepler * flare, 0.7 * orbitRadius);
                 // Inside corotation the band turns rigidly at the Keplerian rate of the corotation
                 // radius.
-                double omega = corotate < corotation ? corotationRate : kepler;
+                double omega = orbitRadius < corotation ? corotationRate : kepler;
                 // The angle follows scaled Ut only, so startAgeHours cools the vapour but does not
                 // shift orbital phases.
                 double theta = (2.0 * Math.PI * Rng.U(k, 1)) + (omega * Math.Max(x.Ut, 0.0) * c.N("ageRate"));
                 double elevate = alt * Rng.Gauss(k, 2);
-                Double3 position = (u * (corotate * Math.Cos(theta))) + (v * (corotate * Math.Sin(theta))) + (axis * elevate);
+                Double3 position = (u * (orbitRadius * Math.Cos(theta))) + (v * (orbitRadius * Math.Sin(theta))) + (axis * elevate);
                 Double3 glow = StructureLight.Glow(temperature, c.N("emissivity"), flux, cap, c.N("glowGain"));
-                set.Add(position, envelope * (0.7 + (0.6 * Rng.U(k, 4))) * Math.Sqrt(corotate / radius) * 0.6, color * (albedo * 0.5), glow, 0.8, 1);
+                set.Add(position, dotSize * (0.7 + (0.6 * Rng.U(k, 4))) * Math.Sqrt(orbitRadius / radius) * 0.6, color * (albedo * 0.5), glow, 0.8, 1);
             }
 
             if (moon)
             {
                 // The moon condenses from the vapour, filling in exponentially over its growth time.
-                double acceleration = c.N("moonYears") * Year;
+                double growthTime = c.N("moonYears") * Year;
                 // After one growth time, 63% of the moon has condensed.
-                double filled = 1.0 - Math.Exp(-past / acceleration);
+                double filled = 1.0 - Math.Exp(-past / growthTime);
                 double distance = (c.N("moonDistance") > 0.0 ? c.N("moonDistance") : c.N("corotation")) * radius;
                 // The radius goes as the cube root of the filled fraction, so the volume grows
                 // linearly with it; the floor keeps the radius above zero at the start.
@@ -707,7 +707,7 @@ namespace KSPVE.Pure.Space.Particles
                     // one radius once full.
                     double sunken = 1.0 + (3.0 * (1.0 - filled));
                     Double3 position = centre + (Rng.Direction(k, 1) * (moonRadius * sunken * Math.Pow(Rng.U(k, 3), 1.0 / 3.0)));
-                    set.Add(position, moonRadius * 0.22 * blob + 1.0, color * albedo, moonGlow, 1.0, 0.1f);
+                    set.Add(position, moonRadius * 0.22 * scale + 1.0, color * albedo, moonGlow, 1.0, 0.1f);
                 }
             }
         }
@@ -837,7 +837,7 @@ namespace KSPVE.Pure.Space.Particles
             Double3 moonVel = v * periapsisSpeed;
             // The mean motion at the orbit's distance; the grain cloud turns rigidly at this rate
             // until release.
-            double transit = Math.Sqrt(mu / (distance * distance * distance));
+            double meanMotion = Math.Sqrt(mu / (distance * distance * distance));
 
             bool reaccrete = c.N("reaccrete") > 0.5;
             double age = past;
@@ -857,24 +857,24 @@ namespace KSPVE.Pure.Space.Particles
                 if (age < releaseTime)
                 {
                     UniversalKepler.Propagate(mu, moonPos, moonVel, age, out Double3 p0, out _);
-                    clump = p0 + Rotate(scatter, axis, transit * age);
+                    clump = p0 + Rotate(scatter, axis, meanMotion * age);
                 }
                 else
                 {
                     // Flight: a single ballistic arc about the body from the launch conditions, then
                     // — under re-accretion — gone where the arc meets the surface.
-                    UniversalKepler.Propagate(mu, moonPos, moonVel, releaseTime, out Double3 p0, out Double3 peri);
-                    Double3 launch = Rotate(scatter, axis, transit * releaseTime);
+                    UniversalKepler.Propagate(mu, moonPos, moonVel, releaseTime, out Double3 p0, out Double3 releaseVelocity);
+                    Double3 launch = Rotate(scatter, axis, meanMotion * releaseTime);
                     Double3 fromBody = p0 + launch;
                     // A released grain keeps the rigid-rotation velocity of its spot and gets a
                     // random kick of up to 2% of the moon's escape speed.
-                    Double3 kick = Double3.Cross(axis * transit, launch) + (Rng.Direction(k, 5) * (0.02 * speed * Rng.U(k, 7)));
-                    if ((reaccrete ? HitTime(mu, radius, fromBody, peri + kick) : double.PositiveInfinity) <= age - releaseTime)
+                    Double3 kick = Double3.Cross(axis * meanMotion, launch) + (Rng.Direction(k, 5) * (0.02 * speed * Rng.U(k, 7)));
+                    if ((reaccrete ? HitTime(mu, radius, fromBody, releaseVelocity + kick) : double.PositiveInfinity) <= age - releaseTime)
                     {
                         continue;
                     }
 
-                    UniversalKepler.Propagate(mu, fromBody, peri + kick, age - releaseTime, out clump, out _);
+                    UniversalKepler.Propagate(mu, fromBody, releaseVelocity + kick, age - releaseTime, out clump, out _);
                 }
 
                 set.Add(clump, size, color * albedo, Double3.Zero, 1.0, 0.1f);
@@ -898,7 +898,7 @@ namespace KSPVE.Pure.Space.Particles
 
             ulong key = (ulong)c.N("seed") * 11400714819323198485UL + 555UL;
             double albedo = c.N("albedo");
-            double radiusA = c.N("blobRadius") * radius * c.N("sizeScale");
+            double blockRadius = c.N("blobRadius") * radius * c.N("sizeScale");
             double spread = c.N("blobSizeSpread");
             Double3 core = c.C("coreColor");
             Double3 axis = x.Axis.Normalized();
@@ -924,15 +924,15 @@ namespace KSPVE.Pure.Space.Particles
             // Two lobes with masses in the ratio of their volumes, placed about their common centre
             // of mass.
             double lobeRatio = c.N("lobeRatio");
-            double r3 = radius;
-            double r2 = radius * lobeRatio;
-            double m2 = 1.0;
-            double m3 = lobeRatio * lobeRatio * lobeRatio;
+            double bigRadius = radius;
+            double smallRadius = radius * lobeRatio;
+            double bigMass = 1.0;
+            double smallMass = lobeRatio * lobeRatio * lobeRatio;
             // 0.95 of the summed radii makes the lobes slightly overlap, so they touch.
-            double gap = 0.95 * (r3 + r2);
+            double gap = 0.95 * (bigRadius + smallRadius);
             // Mass-weighted offsets put the pair's centre of mass at the origin.
-            Double3 centre2 = u * (-gap * m3 / (m2 + m3));
-            Double3 centreA = u * (gap * m2 / (m2 + m3));
+            Double3 bigCentre = u * (-gap * smallMass / (bigMass + smallMass));
+            Double3 smallCentre = u * (gap * bigMass / (bigMass + smallMass));
             double splitHours = c.N("splitHours") * 3600.0;
             Double3 sep = u * gap;
             Double3 relative = v * (c.N("splitSpeed") * Math.Sqrt(mu / gap));
@@ -940,19 +940,19 @@ namespace KSPVE.Pure.Space.Particles
             for (int i = 0; i < count; i++)
             {
                 ulong k = Rng.Key(key, i, 0L);
-                bool fossil = Rng.U(k, 0) < 0.55;
-                double size = radiusA * Math.Exp(spread * Rng.Gauss(k, 1));
+                bool onSurface = Rng.U(k, 0) < 0.55;
+                double size = blockRadius * Math.Exp(spread * Rng.Gauss(k, 1));
 
                 if (binary)
                 {
                     // Each block belongs to one lobe; after the split the lobes orbit their common
                     // centre of mass while each keeps spinning at the split-time rate.
-                    bool first = Rng.U(k, 2) < (m3 / (m2 + m3));
-                    double reach = first ? r2 : r3;
-                    double size1 = fossil ? reach * (0.9 + (0.1 * Rng.U(k, 3))) : reach * Math.Pow(Rng.U(k, 3), 1.0 / 3.0);
-                    Double3 jump = Rng.Direction(k, 4) * size1;
-                    Double3 centre = first ? centreA : centre2;
-                    double factor = first ? m2 / (m2 + m3) : -m3 / (m2 + m3);
+                    bool inSmallLobe = Rng.U(k, 2) < (smallMass / (bigMass + smallMass));
+                    double reach = inSmallLobe ? smallRadius : bigRadius;
+                    double fromLobeCentre = onSurface ? reach * (0.9 + (0.1 * Rng.U(k, 3))) : reach * Math.Pow(Rng.U(k, 3), 1.0 / 3.0);
+                    Double3 jump = Rng.Direction(k, 4) * fromLobeCentre;
+                    Double3 centre = inSmallLobe ? smallCentre : bigCentre;
+                    double factor = inSmallLobe ? bigMass / (bigMass + smallMass) : -smallMass / (bigMass + smallMass);
                     double phase = Phase(Math.Min(spinAge, splitHours));
                     Double3 point;
                     if (spinAge <= splitHours)
@@ -973,18 +973,18 @@ namespace KSPVE.Pure.Space.Particles
                     continue;
                 }
 
-                double size2 = fossil ? radius * (0.9 + (0.1 * Rng.U(k, 3))) : radius * 0.85 * Math.Pow(Rng.U(k, 3), 1.0 / 3.0);
+                double fromCentre = onSurface ? radius * (0.9 + (0.1 * Rng.U(k, 3))) : radius * 0.85 * Math.Pow(Rng.U(k, 3), 1.0 / 3.0);
                 Double3 direction = Rng.Direction(k, 4);
-                Double3 p = direction * size2;
+                Double3 p = direction * fromCentre;
                 // The block's distance from the axis as a fraction of its radius, floored so polar
                 // blocks get a large but finite breakup rate; blocks near the equator fail first.
-                double oblate = Math.Sqrt(Math.Max(1.0 - (Double3.Dot(direction, axis) * Double3.Dot(direction, axis)), 1e-4));
+                double fromAxis = Math.Sqrt(Math.Max(1.0 - (Double3.Dot(direction, axis) * Double3.Dot(direction, axis)), 1e-4));
                 double ruggedness = 0.15 * Rng.U(k, 6);
                 double failure = double.PositiveInfinity;
-                if (fossil)
+                if (onSurface)
                 {
                     // Surface blocks shed once the spin passes their local breakup rate.
-                    double breakupHere = Math.Sqrt((1.0 + ruggedness) / oblate) * breakup;
+                    double breakupHere = Math.Sqrt((1.0 + ruggedness) / fromAxis) * breakup;
                     // The time at which the doubling spin reaches this block's own limit: t =
                     // d·log2(breakupHere / w0). A limit twice w0 fails after one doubling, and a
                     // block already below w0 fails at once.
@@ -1007,7 +1007,7 @@ namespace KSPVE.Pure.Space.Particles
                 Double3 launch = Double3.Cross(axis * omegaEnd, at) + (at.Normalized() * (0.02 * Math.Sqrt(mu / radius)));
                 // The shard lands when it falls back to the height it left from; the slightly
                 // smaller radius keeps it from counting as already landed at launch.
-                if ((reaccrete ? HitTime(mu, size2 * 0.999, at, launch) : double.PositiveInfinity) <= spinAge - failure)
+                if ((reaccrete ? HitTime(mu, fromCentre * 0.999, at, launch) : double.PositiveInfinity) <= spinAge - failure)
                 {
                     // A shard that has landed is drawn back at its spot on the spinning body.
                     set.Add(Rotate(p, axis, Phase(spinAge)), size, core * albedo, Double3.Zero, 1.0, 0.1f);
@@ -1027,7 +1027,7 @@ namespace KSPVE.Pure.Space.Particles
             double major = c.N("majorRadius") * radius;
             double tube = c.N("tubeRadius") * radius;
             // An angle, not a time: one full turn per torus period of scaled Ut.
-            double age = (2.0 * Math.PI / (c.N("torusPeriodHours") * 3600.0)) * c.N("ageRate") * Math.Max(x.Ut, 0.0);
+            double spinAngle = (2.0 * Math.PI / (c.N("torusPeriodHours") * 3600.0)) * c.N("ageRate") * Math.Max(x.Ut, 0.0);
 
             ulong key = (ulong)c.N("seed") * 11400714819323198485UL + 7UL;
             Double3 color = c.C("coreColor");
@@ -1043,7 +1043,7 @@ namespace KSPVE.Pure.Space.Particles
             for (int i = 0; i < count; i++)
             {
                 ulong k = Rng.Key(key, i, 0L);
-                double phi = (2.0 * Math.PI * Rng.U(k, 0)) + age;   // gyration
+                double phi = (2.0 * Math.PI * Rng.U(k, 0)) + spinAngle;   // gyration
                 double psi = 2.0 * Math.PI * Rng.U(k, 1);           // position on the tube
                 double s = tube * Math.Sqrt(Rng.U(k, 2));           // sqrt for uniform area density
                 if (Rng.U(k, 3) < 0.7)
