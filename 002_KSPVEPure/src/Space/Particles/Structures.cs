@@ -723,7 +723,7 @@ namespace KSPVE.Pure.Space.Particles
         /// </summary>
         public static double EnvelopeLambda(double mass, double coreRadius, double kelvin, double mu)
         {
-            return (6.6743e-11 * mass * mu * 1.66053907e-27)
+            return (UniversalKepler.G * mass * mu * 1.66053907e-27)
                 / (1.380649e-23 * kelvin * coreRadius);
         }
 
@@ -805,7 +805,7 @@ namespace KSPVE.Pure.Space.Particles
             int count = (int)c.N("count");
             double mu = x.BodyMu;
             double radius = x.BodyRadius;
-            double past = Age(c, x);
+            double age = Age(c, x);
 
             double bodyDensity = x.BodyMass / ((4.0 / 3.0) * Math.PI * radius * radius * radius);
             double moonRadius = c.N("moonSizeKm") * 1000.0;
@@ -840,7 +840,6 @@ namespace KSPVE.Pure.Space.Particles
             double meanMotion = Math.Sqrt(mu / (distance * distance * distance));
 
             bool reaccrete = c.N("reaccrete") > 0.5;
-            double age = past;
             for (int i = 0; i < count; i++)
             {
                 ulong k = Rng.Key(key, i, 0L);
