@@ -96,9 +96,9 @@ namespace KSPVE.Pure.Space
         public static double LobeRadius(double q)
         {
             q = Math.Max(q, 1e-9);
-            double cbrt = Math.Pow(q, 2.0 / 3.0);
-            // Here cbrt holds q^(2/3). Example: q = 1 gives 0.49 / (0.6 + ln 2), about 0.379.
-            return 0.49 * cbrt / (0.6 * cbrt + Math.Log(1.0 + Math.Pow(q, 1.0 / 3.0)));
+            double qTwoThirds = Math.Pow(q, 2.0 / 3.0);
+            // Here qTwoThirds holds q^(2/3). Example: q = 1 gives 0.49 / (0.6 + ln 2), about 0.379.
+            return 0.49 * qTwoThirds / (0.6 * qTwoThirds + Math.Log(1.0 + Math.Pow(q, 1.0 / 3.0)));
         }
 
         /// <summary>RK4 fall-in from L1 in the rotating orbital plane, ending at <paramref name="stopRadius"/> or at closest approach, resampled to <paramref name="points"/> points.</summary>
@@ -248,11 +248,11 @@ namespace KSPVE.Pure.Space
             keep = Math.Min(Math.Max(keep, 2), fall.Count);
             var track = fall.GetRange(0, keep);
             var a = track[keep - 1];
-            var out_ = (track[keep - 1] - track[keep - 2]).Normalized();
+            var outgoing = (track[keep - 1] - track[keep - 2]).Normalized();
             double span = (to - a).Length;
             // Both tangents take the chord length, so the blend scales with the gap: doubling the
             // distance doubles every offset.
-            var p0 = out_ * span;
+            var p0 = outgoing * span;
             var p1 = toward.Normalized() * span;
             // Starting at 1 means the last kept point is not repeated, and h = 1 lands exactly on
             // to. Zero or fewer blendPoints adds nothing.
