@@ -92,7 +92,7 @@ namespace KSPVE.Pure.Stars
         public double CycleAmplitude(long cycle)
         {
             // A unit draw of 0.5 gives an amplitude of 1.0. Each cycle index keeps its own draw.
-            return 0.6 + (FlareIndex * StarRandom.Unit(_profile.Seed, cycle, 1));
+            return 0.6 + (0.8 * StarRandom.Unit(_profile.Seed, cycle, 1));
         }
 
         /// <summary>Probability weight of the north hemisphere for a group of a cycle.</summary>
@@ -196,7 +196,7 @@ namespace KSPVE.Pure.Stars
                     regions.Add(new ActiveRegion {
                         Id = (slot * 8) + i,
                         Emerge = emerge,
-                        Life = lifetime * SlotRegions,
+                        Life = lifetime * Day,
                         Latitude = north ? latitude : -latitude,
                         Longitude0 = rng.Next() * 2.0 * Math.PI,
                         AreaMsh = area,
@@ -318,7 +318,7 @@ namespace KSPVE.Pure.Stars
                 FlareFlux = flareFlux,
                 Helicity = -helicity,
                 AxisAngle = ((rng.Next() * 2.0) - 1.0) * (Math.PI * 0.5),
-                Impact = ((rng.Next() * 2.0) - 1.0) * FlareIndex,
+                Impact = ((rng.Next() * 2.0) - 1.0) * 0.8,
                 CloudField = (6.0 + (9.0 * Math.Min(speed / 1.0e6, 2.0))) * 1e-9,
                 Source = source,
             };
@@ -378,14 +378,14 @@ namespace KSPVE.Pure.Stars
                     double pick = rng.Next();
                     if (pick < 0.45)
                         lat = ((40.0 + (25.0 * ph)) + (rng.Gauss() * 5.0)) * Deg;
-                    else if (pick < FlareIndex)
+                    else if (pick < 0.8)
                         lat = (20.0 + (25.0 * rng.Next())) * Deg;
                     else
                         lat = rng.Gauss() * 12.0 * Deg;
                     lat = Math.Min(Math.Max(lat, -80.0 * Deg), 80.0 * Deg);
                     // Only the first two classes get a random sign; the Gaussian class is already
                     // signed.
-                    if (pick < FlareIndex && rng.Next() < 0.5)
+                    if (pick < 0.8 && rng.Next() < 0.5)
                         lat = -lat;
 
                     // Filaments live for weeks to a few months.
@@ -562,7 +562,7 @@ namespace KSPVE.Pure.Stars
         public StarScene Snapshot(double ut, Double3 toViewer, int maxSpots = 24, int maxStructures = 20, int maxShells = 3, bool includeFilaments = true)
         {
             var scene = new StarScene { Time = ut, Activity = Level(ut), CyclePhase = Phase(ut) };
-            scene.StreamerSpread = Math.Min(1.0, Shape(Phase(ut)) * Math.Min(CycleAmplitude(CycleIndex(ut)), RegionRate));
+            scene.StreamerSpread = Math.Min(1.0, Shape(Phase(ut)) * Math.Min(CycleAmplitude(CycleIndex(ut)), 1.2));
             scene.PolarityOfCycle = (CycleIndex(ut) & 1L) == 0 ? 1.0 : -1.0;
 
             var view = toViewer.Length > 0.0 ? toViewer.Normalized() : Double3.UnitZ;
@@ -635,7 +635,7 @@ namespace KSPVE.Pure.Stars
                         int loops = area > 200.0 ? 3 : area > 50.0 ? 2 : 1;
                         var lrng = new StarRandom(_profile.Seed, r.Id, 0, 53);
                         for (int k = 0; k < loops; k++) {
-                            double off = k == 0 ? 0.0 : (lrng.Next() - 0.5) * RegionRate * half;
+                            double off = k == 0 ? 0.0 : (lrng.Next() - 0.5) * 1.2 * half;
                             double height = k == 0 ? 1.0 : 0.55 + (0.5 * lrng.Next());
                             var shift = north * off;
                             // Each loop is slanted against the bipole axis; toward the limb its
@@ -729,7 +729,7 @@ namespace KSPVE.Pure.Stars
                             Kind = StructureKind.Arch,
                             A = a.dir,
                             B = b.dir,
-                            Height = Math.Min(0.6 * span * (FlareIndex + (0.5 * half.Next())), 0.4),
+                            Height = Math.Min(0.6 * span * (0.8 + (0.5 * half.Next())), 0.4),
                             Width = 0.020 + (0.008 * half.Next()),
                             Ribbon = (0.06 * span) + 0.008,
                             Nest = 1.0,
@@ -738,7 +738,7 @@ namespace KSPVE.Pure.Stars
                             Seed = half.Next() * 100.0,
                             Label = "Interconnecting loops"
                         };
-                        structures.Add(new KeyValuePair<double, StarStructure>(-Importance(arcade, view, RegionRate), arcade));
+                        structures.Add(new KeyValuePair<double, StarStructure>(-Importance(arcade, view, 1.2), arcade));
                     }
                 }
             }
@@ -796,7 +796,7 @@ namespace KSPVE.Pure.Stars
                         double spread = Math.Min(0.12 + (0.3 * cme.HalfWidth), 0.45);
                         var p = (dir + (axis * spread)).Normalized();
                         var q = (dir - (axis * spread)).Normalized();
-                        double rise = Math.Max((apex - 1.0) * FlareIndex, 0.02);
+                        double rise = Math.Max((apex - 1.0) * 0.8, 0.02);
                         var arch = new StarStructure {
                             Kind = StructureKind.Arch,
                             A = p,
