@@ -26,8 +26,8 @@ namespace KSPVE.Pure.Atmospherics
             double sin = Math.Sin(el);
             // Effective index for oblique rays; it equals n at elevation 0 and grows as the sun
             // rises.
-            double inner = Math.Sqrt(refractiveIndex * refractiveIndex - sin * sin) / Math.Cos(el);
-            return MinimumDeviationDegrees(inner, 60.0);
+            double effectiveIndex = Math.Sqrt(refractiveIndex * refractiveIndex - sin * sin) / Math.Cos(el);
+            return MinimumDeviationDegrees(effectiveIndex, 60.0);
         }
     }
 }

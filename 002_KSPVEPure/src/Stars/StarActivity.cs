@@ -608,14 +608,14 @@ namespace KSPVE.Pure.Stars
                         if (f.Flux > recent && d < 57600.0) { recent = f.Flux; recentAt = f.Time; }
                     }
 
-                    double area0 = Math.Sqrt(1.1e-6 * area);
+                    double spotRadius = Math.Sqrt(1.1e-6 * area);
                     if (_profile.Spots) {
                         var spotGroup = new SpotGroup {
                             Dir = dir,
                             Axis = axis,
                             HalfSeparation = half,
-                            UmbraRadius = 0.42 * area0,
-                            FaculaRadius = (2.6 * area0) + (0.7 * half) + 0.01,
+                            UmbraRadius = 0.42 * spotRadius,
+                            FaculaRadius = (2.6 * spotRadius) + (0.7 * half) + 0.01,
                             Strength = env,
                             Flare = glow,
                             Seed = r.Seed,
@@ -724,18 +724,18 @@ namespace KSPVE.Pure.Stars
                         if (StarRandom.Unit(_profile.Seed, a.r.Id, b.r.Id, 61) > 0.85)
                             continue;
                         var span = (a.dir - b.dir).Length;
-                        var half = new StarRandom(_profile.Seed, a.r.Id, b.r.Id, 62);
+                        var pairRng = new StarRandom(_profile.Seed, a.r.Id, b.r.Id, 62);
                         var arcade = new StarStructure {
                             Kind = StructureKind.Arch,
                             A = a.dir,
                             B = b.dir,
-                            Height = Math.Min(0.6 * span * (0.8 + (0.5 * half.Next())), 0.4),
-                            Width = 0.020 + (0.008 * half.Next()),
+                            Height = Math.Min(0.6 * span * (0.8 + (0.5 * pairRng.Next())), 0.4),
+                            Width = 0.020 + (0.008 * pairRng.Next()),
                             Ribbon = (0.06 * span) + 0.008,
                             Nest = 1.0,
                             Brightness = 0.55 * Math.Min(a.strength, b.strength) + 0.15,
                             Opacity = 0.4,
-                            Seed = half.Next() * 100.0,
+                            Seed = pairRng.Next() * 100.0,
                             Label = "Interconnecting loops"
                         };
                         structures.Add(new KeyValuePair<double, StarStructure>(-Importance(arcade, view, 1.2), arcade));
@@ -791,8 +791,8 @@ namespace KSPVE.Pure.Stars
 
                     // The eruption is an arch rising with the flux rope.
                     if (apex < 3.0 && _profile.Prominences) {
-                        double herout = cme.AxisAngle * 0.3;
-                        var axis = ((east * Math.Cos(herout)) + (north * Math.Sin(herout))).Normalized();
+                        double tilt = cme.AxisAngle * 0.3;
+                        var axis = ((east * Math.Cos(tilt)) + (north * Math.Sin(tilt))).Normalized();
                         double spread = Math.Min(0.12 + (0.3 * cme.HalfWidth), 0.45);
                         var p = (dir + (axis * spread)).Normalized();
                         var q = (dir - (axis * spread)).Normalized();
