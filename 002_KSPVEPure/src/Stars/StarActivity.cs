@@ -641,8 +641,7 @@ namespace KSPVE.Pure.Stars
                             // Each loop is slanted against the bipole axis; toward the limb its
                             // footpoints turn across the line of sight.
                             double slant = k == 0 ? (lrng.Next() - 0.5) * 1.4 : (lrng.Next() - 0.5) * 2.4;
-                            var across0 = (axis * Math.Cos(slant) + Double3.Cross(dir, axis) * Math.Sin(slant)).Normalized();
-                            var across = across0;
+                            var across = (axis * Math.Cos(slant) + Double3.Cross(dir, axis) * Math.Sin(slant)).Normalized();
                             double polar = 1.0 - Math.Abs(Double3.Dot(dir, view));
                             var side = Double3.Cross(dir, view);
                             // Near disk centre the cross product degenerates, so the slant is kept
@@ -808,7 +807,7 @@ namespace KSPVE.Pure.Stars
                             Brightness = 1.0,
                             Opacity = 0.8,
                             Erupt = 1.0 - Math.Min(1.0, (apex - 1.1) / 1.9),
-                            Seed = (double)(cme.Id % 997L),
+                            Seed = cme.Id % 997L,
                             Label = "Eruption"
                         };
                         structures.Add(new KeyValuePair<double, StarStructure>(-Importance(arch, view, 3.0), arch));
